@@ -1,0 +1,139 @@
+// ReSharper disable InconsistentNaming
+#pragma warning disable CS0169
+#pragma warning disable IDE1006
+
+using GSF;
+using GSF.Parsing;
+using System;
+
+namespace GSFProxyTypes;
+
+/// <summary>
+/// Custom exception data type for data layer calls.
+/// </summary>
+public class ExceptionDataType : ISerializableDataType
+{
+    #region [ Members ]
+
+    // Constants
+
+    /// <summary>
+    /// Defines the total number of bytes before VariableLengthPayload for this <see cref="ExceptionDataType"/>.
+    /// </summary>
+    public const int FixedLength = 8;
+
+    /// <summary>
+    /// Gets the <see cref="DataType.Exception"/> data type.
+    /// </summary>
+    public DataType DataType => DataType.Exception;
+
+    /// <summary>
+    /// Gets or sets the actual <see cref="ExceptionDataType"/> value for this implementation of <see cref="ISerializableDataType"/>.
+    /// </summary>
+    object ISerializableDataType.DataValue
+    {
+        get => this;
+        set
+        {
+            if (value is null)
+                throw new ArgumentNullException("value", $"Cannot set {nameof(ISerializableDataType.DataValue)} of {nameof(ExceptionDataType)} to null.");
+
+            TypeName = ((dynamic)value).TypeName;
+            ErrorMessage = ((dynamic)value).ErrorMessage;
+        }
+    }
+
+    /// <summary>
+    /// Gets the actual binary length required to expose the entire <see cref="ExceptionDataType"/> instance as a binary image.
+    /// </summary>
+    public int BinaryLength => CalcBinaryLength().length;
+
+    #endregion
+
+    // Fields
+
+    /// <summary>
+    /// Exception type name.
+    /// </summary>
+    public string TypeName = string.Empty;
+
+    /// <summary>
+    /// Exception error message.
+    /// </summary>
+    public string ErrorMessage = string.Empty;
+
+    #region [ Binary Image Functions ]
+
+    /// <summary>
+    /// Calculate <see cref="ExceptionDataType"/> binary length.
+    /// </summary>
+    /// <returns>Tuple of string length slots and overall length.</returns>
+    private (StringDataType stringX, StringDataType stringXY, int length) CalcBinaryLength()
+    {
+        StringDataType stringX = new() { Value = TypeName };
+        StringDataType stringXY = new() { Value = ErrorMessage };
+        int length = stringX.BinaryLength + stringXY.BinaryLength;
+
+        return new ValueTuple<StringDataType, StringDataType, int>(stringX, stringXY, length);
+    }
+
+    /// <summary>
+    /// Generates binary image of the <see cref="ExceptionDataType"/> instance.
+    /// </summary>
+    /// <param name="buffer">Buffer used to generate binary image.</param>
+    /// <param name="startIndex">Start index into <paramref name="buffer"/> to begin generation.</param>
+    /// <returns>Binary length of the generated <see cref="ExceptionDataType"/> image.</returns>
+    public int GenerateBinaryImage(byte[] buffer, int startIndex)
+    {
+        (StringDataType stringX, StringDataType stringXY, int length) = CalcBinaryLength();
+
+        // Validate buffer space
+        buffer.ValidateParameters(startIndex, length);
+
+        // TypeName image
+        int binaryOffset = startIndex;
+        length = stringX.GenerateBinaryImage(buffer, binaryOffset);
+        binaryOffset += length;
+
+        // ErrorMessage image
+        length = stringXY.GenerateBinaryImage(buffer, binaryOffset);
+        binaryOffset += length;
+
+        return binaryOffset - startIndex;
+    }
+
+    /// <summary>
+    /// Parses binary image of an <see cref="ExceptionDataType"/> instance.
+    /// </summary>
+    /// <param name="buffer">Buffer containing binary image to parse.</param>
+    /// <param name="startIndex">Start index into <paramref name="buffer"/> to begin parsing.</param>
+    /// <param name="length">Length of valid data within <paramref name="buffer"/>.</param>
+    /// <returns>The length of the bytes used during the parsing of the <see cref="ExceptionDataType"/> image.</returns>
+    public int ParseBinaryImage(byte[] buffer, int startIndex, int length)
+    {
+        // Validate buffer space
+        buffer.ValidateParameters(startIndex, length);
+
+        if (length < FixedLength)
+            throw new ArgumentException($"Insufficient data length for {nameof(ExceptionDataType)}. Expected at least {FixedLength} bytes but received {length} bytes.", nameof(length));
+
+        StringDataType stringX = new();
+        StringDataType stringXY = new();
+        int binaryOffset = startIndex;
+
+        // TypeName image
+        int bytesParsed = stringX.ParseBinaryImage(buffer, binaryOffset, length);
+        binaryOffset += bytesParsed;
+
+        // ErrorMessage image
+        bytesParsed = stringXY.ParseBinaryImage(buffer, binaryOffset, length - (binaryOffset - startIndex));
+        binaryOffset += bytesParsed;
+
+        TypeName = stringX.Value;
+        ErrorMessage = stringXY.Value;
+
+        return binaryOffset - startIndex;
+    }
+
+    #endregion
+}

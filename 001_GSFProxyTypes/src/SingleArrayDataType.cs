@@ -1,0 +1,97 @@
+using System;
+using GSF;
+using GSF.Parsing;
+
+namespace GSFProxyTypes;
+
+/// <summary>
+/// Represents a single-precision floating-point array type.
+/// </summary>
+public class SingleArrayDataType : ISerializableDataType, ISupportBinaryImage
+{
+    /// <summary>
+    /// Represents the fixed length of the data type.
+    /// </summary>
+    public const int FixedLength = 4;
+
+    /// <summary>
+    /// The internal value of the data type.
+    /// </summary>
+    public float[] Value = Array.Empty<float>();
+
+    #region ISerializableDataType Implementation
+
+    /// <inheritdoc />
+    public DataType DataType => DataType.SingleArray;
+
+    object ISerializableDataType.DataValue
+    {
+        get => Value;
+        set => Value = (float[])value;
+    }
+
+    /// <inheritdoc />
+    public int BinaryLength => FixedLength + (Value.Length * sizeof(float));
+
+    /// <inheritdoc />
+    public int GenerateBinaryImage(byte[] buffer, int startIndex)
+    {
+        // Computed once so the validation, the writes and the return value agree, e.g. 3 elements
+        // give 4 + 3 * 4 = 16 bytes.
+        int binaryLength = BinaryLength;
+
+        buffer.ValidateParameters(startIndex, binaryLength);
+
+        // Write number of elements that follow in array
+        buffer.WriteCount(startIndex, Value.Length);
+
+        // Elements start right after the 4-byte element count.
+        int index = startIndex + FixedLength;
+
+        foreach (float value in Value)
+        {
+            // Each float takes exactly 4 bytes in little-endian order.
+            LittleEndian.GetBytes(value).CopyTo(buffer, index);
+            index += sizeof(float);
+        }
+
+        return binaryLength;
+    }
+
+    /// <inheritdoc />
+    public int ParseBinaryImage(byte[] buffer, int startIndex, int length)
+    {
+        // First checks only the range the caller claims to hold, before any count is read from it.
+        buffer.ValidateParameters(startIndex, length);
+
+        // At least the 4-byte count must be present; an empty array is just this count.
+        if (length < FixedLength)
+            throw new ArgumentOutOfRangeException(nameof(length));
+
+        // Read number of array elements
+        int elements = buffer.ReadCount(startIndex);
+        // Size implied by the stored count, e.g. a count of 5 means 4 + 5 * 4 = 24 bytes.
+        int totalLength = FixedLength + elements * sizeof(float);
+
+        // Checked before allocating, so a count larger than the buffer fails here rather than
+        // during the reads.
+        buffer.ValidateParameters(startIndex, totalLength);
+
+        float[] valueArray = new float[elements];
+        int index = startIndex + FixedLength;
+
+        for (int i = 0; i < elements; i++)
+        {
+            valueArray[i] = LittleEndian.ToSingle(buffer, index);
+            index += sizeof(float);
+        }
+
+        // Value is replaced only after all elements are read, so a failed parse keeps the previous
+        // array.
+        Value = valueArray;
+        // Returns the bytes consumed, which can be less than the length passed in.
+        return totalLength;
+    }
+
+    #endregion
+}

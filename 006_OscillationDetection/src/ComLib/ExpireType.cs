@@ -1,0 +1,11 @@
+namespace OscillationDetection.ComLib;
+
+public enum ExpireType
+{
+    NeverExpire,
+    Yearly,
+    Monthly,
+    Daily,
+    Hourly,
+    Minutely
+}
