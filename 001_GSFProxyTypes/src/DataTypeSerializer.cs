@@ -1,6 +1,6 @@
-using GSF;
-using GSF.Diagnostics;
-using GSF.Parsing;
+using Gemstone;
+using Gemstone.Diagnostics;
+using Gemstone.IO.Parsing;
 using System;
 using System.Linq;
 using System.Reflection;

@@ -2,8 +2,8 @@
 #pragma warning disable CS0169
 #pragma warning disable IDE1006
 
-using GSF;
-using GSF.Parsing;
+using Gemstone;
+using Gemstone.IO.Parsing;
 using System;
 
 namespace GSFProxyTypes;

@@ -1,5 +1,5 @@
-using GSF;                  // For LittleEndian conversions
-using GSF.Parsing;         // For ISupportBinaryImage
+using Gemstone;                  // For LittleEndian conversions
+using Gemstone.IO.Parsing;         // For ISupportBinaryImage
 using System;
 using System.Text;
 

@@ -1,5 +1,5 @@
-using GSF;
-using GSF.Parsing;
+using Gemstone;
+using Gemstone.IO.Parsing;
 using System;
 
 namespace GSFProxyTypes;

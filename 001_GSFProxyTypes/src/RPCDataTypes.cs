@@ -1,4 +1,4 @@
-using GSF;
+using Gemstone;
 using System;
 
 namespace GSFProxyTypes;

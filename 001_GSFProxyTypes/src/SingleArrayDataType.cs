@@ -1,6 +1,6 @@
 using System;
-using GSF;
-using GSF.Parsing;
+using Gemstone;
+using Gemstone.IO.Parsing;
 
 namespace GSFProxyTypes;
 
