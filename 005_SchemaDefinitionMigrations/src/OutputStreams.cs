@@ -223,13 +223,13 @@ public class OutputStreams : Migration
             .FromTable("OutputStream");
 
         // Add missing data to OutputStreamDeviceAnalog, OutputStreamDeviceDigital and OutputStreamDevicePhasor
-        Alter.Table("OutputStreamDeviceAnalog").AddColumn("OutputMeasurementID").AsString(36).NotNullable();
-        // The new text columns are added as not-nullable without a default. On tables that already
-        // hold rows, this may fail or need a provider default, depending on the database.
-        Alter.Table("OutputStreamDeviceDigital").AddColumn("OutputMeasurementID").AsString(36).NotNullable();
+        Alter.Table("OutputStreamDeviceAnalog").AddColumn("OutputMeasurementID").AsString(36).NotNullable().WithDefaultValue("");
+        // The new text columns are added as not-nullable with an empty default, so tables that
+        // already hold rows can take them.
+        Alter.Table("OutputStreamDeviceDigital").AddColumn("OutputMeasurementID").AsString(36).NotNullable().WithDefaultValue("");
         Alter.Table("OutputStreamDevicePhasor")
-            .AddColumn("AngleSignalID").AsString(36).NotNullable()
-            .AddColumn("MagnitudeSignalID").AsString(36).NotNullable();
+            .AddColumn("AngleSignalID").AsString(36).NotNullable().WithDefaultValue("")
+            .AddColumn("MagnitudeSignalID").AsString(36).NotNullable().WithDefaultValue("");
 
         ///////////////////////// Views /////////////////////////
 
@@ -387,8 +387,10 @@ public class OutputStreams : Migration
     /// </summary>
     public override void Down()
     {
-        // Delete View to free dependencies
+        // Delete Views to free dependencies; RuntimeOutputStreamDevice reads the device format
+        // columns that are dropped and renamed below.
         Execute.DeleteView("OutputStreamMeasurement");
+        Execute.DeleteView("RuntimeOutputStreamDevice");
 
         // Recreate OutputStreamMeasurement table with created by columns
         Create.Table("OutputStreamMeasurement")
