@@ -1,4 +1,3 @@
-using Gemstone.Configuration;
 using Host;
 
 if (args.Length != 1)
@@ -7,6 +6,13 @@ if (args.Length != 1)
     return 1;
 }
 
-Settings settings = Settings.Load(args[0]);
-SchemaMigrations.MigrateUp(settings["System"]["ConnectionString"]);
+using CancellationTokenSource cancel = new();
+
+Console.CancelKeyPress += (_, e) =>
+{
+    e.Cancel = true;
+    cancel.Cancel();
+};
+
+AdapterHost.Run(args[0], Console.Out, Console.Error, cancel.Token);
 return 0;

@@ -1,0 +1,70 @@
+using Host;
+using Microsoft.Data.Sqlite;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests;
+
+/// <summary>
+/// A configuration database in a folder of its own, migrated by the start program, and runs of the
+/// start program on it.
+/// </summary>
+internal sealed class TestHost : IDisposable
+{
+    public TestHost()
+    {
+        Directory.CreateDirectory(Folder);
+        SettingsFile = Path.Combine(Folder, "settings.ini");
+        File.WriteAllText(SettingsFile, $"[System]\nConnectionString=Data Source={Path.Combine(Folder, "config.db")};Pooling=False\n");
+        Run();
+    }
+
+    public string Folder { get; } = Path.Combine(Path.GetTempPath(), $"host-{Guid.NewGuid():N}");
+
+    public string SettingsFile { get; }
+
+    public string Log { get; private set; } = "";
+
+    public void Dispose() => Directory.Delete(Folder, true);
+
+    /// <summary>
+    /// Runs the start program until its replays are done and returns what it printed.
+    /// </summary>
+    public string Run()
+    {
+        StringWriter output = new(), log = new();
+        using CancellationTokenSource timeout = new(TimeSpan.FromMinutes(2));
+        AdapterHost.Run(SettingsFile, output, log, timeout.Token);
+        Log = log.ToString();
+        return output.ToString();
+    }
+
+    public string WriteFile(string name, string text)
+    {
+        string path = Path.Combine(Folder, name);
+        File.WriteAllText(path, text);
+        return path;
+    }
+
+    public void Execute(string sql)
+    {
+        using SqliteConnection connection = new($"Data Source={Path.Combine(Folder, "config.db")};Pooling=False");
+        connection.Open();
+        using SqliteCommand command = new(sql, connection);
+        command.ExecuteNonQuery();
+    }
+
+    public List<object?[]> Query(string sql)
+    {
+        using SqliteConnection connection = new($"Data Source={Path.Combine(Folder, "config.db")};Pooling=False");
+        connection.Open();
+        using SqliteCommand command = new(sql, connection);
+        using SqliteDataReader reader = command.ExecuteReader();
+        List<object?[]> rows = [];
+
+        while (reader.Read())
+            rows.Add(Enumerable.Range(0, reader.FieldCount).Select(i => reader.IsDBNull(i) ? null : reader.GetValue(i)).ToArray());
+
+        return rows;
+    }
+}
