@@ -10,3 +10,20 @@ INSERT INTO CustomInputAdapter(AdapterName, AssemblyName, TypeName, ConnectionSt
 
 INSERT INTO CustomOutputAdapter(AdapterName, AssemblyName, TypeName, ConnectionString, Enabled) VALUES
     ('EVENTARCHIVE', 'Framework.dll', 'Devices.EventsArchiveAdapter', '', 1);
+
+-- Islanding detection: five PMUs at 30 frames per second, replayed from example/islanding.csv.
+INSERT INTO Device(Acronym, Name, Latitude, Longitude, Enabled) VALUES
+    ('ISL1', 'Islanding PMU 1', 35.05, -85.31, 1), ('ISL2', 'Islanding PMU 2', 35.96, -83.92, 1), ('ISL3', 'Islanding PMU 3', 36.16, -86.78, 1),
+    ('ISL4', 'Islanding PMU 4', 35.15, -90.05, 1), ('ISL5', 'Islanding PMU 5', 34.73, -86.59, 1);
+INSERT INTO Phasor(DeviceID, Label, Type, SourceIndex) SELECT ID, Acronym || ' Bus V', 'V', 1 FROM Device WHERE Acronym LIKE 'ISL%';
+INSERT INTO Measurement(SignalID, HistorianID, DeviceID, PointTag, SignalTypeID, PhasorSourceIndex, SignalReference, Enabled)
+    SELECT lower(hex(randomblob(4)) || '-' || hex(randomblob(2)) || '-4' || substr(hex(randomblob(2)), 2) || '-a' || substr(hex(randomblob(2)), 2) || '-' || hex(randomblob(6))),
+        1, Device.ID, Device.Acronym || ':' || SignalType.Acronym, SignalType.ID, CASE WHEN SignalType.Acronym LIKE 'VPH_' THEN 1 END, Device.Acronym || '-' || SignalType.Suffix, 1
+    FROM Device, SignalType WHERE Device.Acronym LIKE 'ISL%' AND SignalType.Acronym IN ('VPHM', 'VPHA', 'FREQ');
+INSERT INTO Measurement(SignalID, HistorianID, PointTag, SignalTypeID, SignalReference, Enabled) VALUES
+    ('e0000000-0000-0000-0000-000000000002', 1, 'ISLANDING:ALARM', (SELECT ID FROM SignalType WHERE Acronym = 'ALRM'), 'ISLANDING-AL1', 1);
+
+INSERT INTO CustomInputAdapter(AdapterName, AssemblyName, TypeName, ConnectionString, Enabled) VALUES
+    ('ISLPMUS', 'Framework.dll', 'Devices.ReplayInputAdapter', 'FileName=example/islanding.csv', 1);
+INSERT INTO CustomActionAdapter(AdapterName, AssemblyName, TypeName, ConnectionString, Enabled) VALUES
+    ('ISLANDING', 'IslandingAdapter.dll', 'IslandingAdapter.IslandingDetection', 'Voltages={FILTER PhasorValues WHERE Device LIKE ''ISL%''}; OutputMeasurements=ISLANDING:ALARM', 1);

@@ -1,9 +1,18 @@
 #!/usr/bin/env python3
-"""Writes the replay files of the example: python3 example/generate.py"""
-import json, os
+"""Writes the replay files of the example.
+
+python3 example/generate.py              islanding.csv: PMU ISL3 runs 0.1 Hz off for ten seconds, then rejoins
+python3 example/generate.py --together  islanding.csv: all five PMUs move 0.1 Hz together instead
+"""
+import datetime, json, math, os, sys
 
 HERE = os.path.dirname(os.path.abspath(__file__))
-START = "2026-01-05T12:00:00"
+START = datetime.datetime(2026, 1, 5, 12, 0, 0)
+FPS = 30
+
+
+def stamp(seconds):
+    return (START + datetime.timedelta(seconds=seconds)).strftime("%Y-%m-%dT%H:%M:%S.%f") + "Z"
 
 
 def write(name, lines):
@@ -12,8 +21,20 @@ def write(name, lines):
 
 
 # An oscillation event raised by a source outside the program, and cleared a minute later.
-oscillation = json.dumps({"Name": "Oscillation EVENTS:ALARM", "Frequency": 0.5, "AlarmTime": START + "Z", "DeviceLabel": "Station", "PhasorLabel": "Line"})
+oscillation = json.dumps({"Name": "Oscillation EVENTS:ALARM", "Frequency": 0.5, "AlarmTime": stamp(0), "DeviceLabel": "Station", "PhasorLabel": "Line"})
 write("events.csv", [
-    f"{START}.000Z,EVENTS:ALARM,1,9a0e2c52-5c1b-4a52-9a55-2b4f1f0c0001,oscillation,{oscillation}",
-    f"2026-01-05T12:01:00.000Z,EVENTS:ALARM,0,9a0e2c52-5c1b-4a52-9a55-2b4f1f0c0001,oscillation,{oscillation}",
+    f"{stamp(0)},EVENTS:ALARM,1,9a0e2c52-5c1b-4a52-9a55-2b4f1f0c0001,oscillation,{oscillation}",
+    f"{stamp(60)},EVENTS:ALARM,0,9a0e2c52-5c1b-4a52-9a55-2b4f1f0c0001,oscillation,{oscillation}",
 ])
+
+# Islanding: five PMUs with a common slow frequency swing; from 10 s to 20 s one PMU (or all) runs 0.1 Hz off.
+together = "--together" in sys.argv
+lines, angles = [], [10.0 * pmu for pmu in range(5)]
+for frame in range(40 * FPS):
+    t = frame / FPS
+    for pmu in range(5):
+        frequency = 60.0 + 0.005 * math.sin(2 * math.pi * t / 7.0) + (0.1 if 10 <= t < 20 and (together or pmu == 2) else 0.0)
+        angles[pmu] = (angles[pmu] + (frequency - 60.0) * 360.0 / FPS + 180.0) % 360.0 - 180.0
+        name = f"ISL{pmu + 1}"
+        lines += [f"{stamp(t)},{name}:VPHM,{230000 + 500 * pmu}", f"{stamp(t)},{name}:VPHA,{angles[pmu]:.4f}", f"{stamp(t)},{name}:FREQ,{frequency:.5f}"]
+write("islanding.csv", lines)

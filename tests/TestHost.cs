@@ -39,6 +39,23 @@ internal sealed class TestHost : IDisposable
         return output.ToString();
     }
 
+    /// <summary>
+    /// Loads the example configuration with only the named custom adapters enabled, reading its
+    /// files from this host's folder.
+    /// </summary>
+    public void LoadExample(params string[] adapters)
+    {
+        string folder = AppContext.BaseDirectory;
+
+        while (!File.Exists(Path.Combine(folder, "Adapters.sln")))
+            folder = Path.GetDirectoryName(folder)!;
+
+        Execute(File.ReadAllText(Path.Combine(folder, "example", "config.sql")));
+
+        foreach (string table in new[] { "CustomInputAdapter", "CustomActionAdapter", "CustomOutputAdapter" })
+            Execute($"UPDATE {table} SET Enabled = AdapterName IN ('{string.Join("', '", adapters)}'), ConnectionString = replace(ConnectionString, 'example/', '{Folder}/')");
+    }
+
     public string WriteFile(string name, string text)
     {
         string path = Path.Combine(Folder, name);

@@ -3,13 +3,11 @@ using Gemstone.Collections;
 using Gemstone.Collections.CollectionExtensions;
 using Gemstone.Data.Model;
 using Gemstone.Diagnostics;
-using Gemstone.IO.Collections;
 using Gemstone.Numeric.EE;
 using Gemstone.Threading;
 using Gemstone.Timeseries;
 using Gemstone.Timeseries.Adapters;
 using Gemstone.Timeseries.Model;
-using PhasorProtocolAdapters;
 using System.ComponentModel;
 using System.Data;
 using System.Text;
@@ -399,7 +397,7 @@ public class IslandingDetection : CalculatedMeasurementBase
             .ToArray();
 
         // Update the input measurement keys to lookup only the required keys
-        InputMeasurementKeys = sets.SelectMany(s => s.VoltageMagnitude.Concat(s.VoltageAngle).Concat(s.Frequencies).Concat(s.Frequencies)).ToArray();
+        InputMeasurementKeys = sets.SelectMany(s => s.VoltageMagnitude.Concat(s.VoltageAngle).Concat(s.Frequencies)).ToArray();
 
         return sets;
     }
@@ -612,7 +610,7 @@ public class IslandingDetection : CalculatedMeasurementBase
         result.AppendLine($"   Voltage Magnitudes: {string.Join(", ", set.VoltageMagnitude.Select(key => key.SignalID))}");
         result.AppendLine($"   Voltage Angles: {string.Join(", ", set.VoltageAngle.Select(key => key.SignalID))}");
         result.AppendLine($"   Frequencies: {string.Join(", ", set.Frequencies.Select(key => key.SignalID))}");
-        result.AppendLine($"   Current Island: {0}");
+        result.AppendLine($"   Current Island: {m_islandingChecks.First(check => check.Measurements == set).Island}");
         result.AppendLine();
         return result.ToString();
     }
