@@ -27,3 +27,21 @@ INSERT INTO CustomInputAdapter(AdapterName, AssemblyName, TypeName, ConnectionSt
     ('ISLPMUS', 'Framework.dll', 'Devices.ReplayInputAdapter', 'FileName=example/islanding.csv', 1);
 INSERT INTO CustomActionAdapter(AdapterName, AssemblyName, TypeName, ConnectionString, Enabled) VALUES
     ('ISLANDING', 'IslandingAdapter.dll', 'IslandingAdapter.IslandingDetection', 'Voltages={FILTER PhasorValues WHERE Device LIKE ''ISL%''}; OutputMeasurements=ISLANDING:ALARM', 1);
+
+-- Oscillation detection: a device with a current and a voltage phasor and a frequency at 30 frames
+-- per second, replayed from example/oscillation.csv.
+INSERT INTO Device(Acronym, Name, Latitude, Longitude, Enabled) VALUES ('OSC1', 'Oscillation Station', 35.37, -84.99, 1);
+INSERT INTO Phasor(DeviceID, Label, Type, SourceIndex) VALUES
+    ((SELECT ID FROM Device WHERE Acronym = 'OSC1'), 'Line 1 I', 'I', 1), ((SELECT ID FROM Device WHERE Acronym = 'OSC1'), 'Bus 1 V', 'V', 2);
+INSERT INTO Measurement(SignalID, HistorianID, DeviceID, PointTag, SignalTypeID, PhasorSourceIndex, SignalReference, Enabled)
+    SELECT lower(hex(randomblob(4)) || '-' || hex(randomblob(2)) || '-4' || substr(hex(randomblob(2)), 2) || '-a' || substr(hex(randomblob(2)), 2) || '-' || hex(randomblob(6))),
+        1, Device.ID, Device.Acronym || ':' || SignalType.Acronym, SignalType.ID, CASE WHEN SignalType.Acronym LIKE 'IPH_' THEN 1 WHEN SignalType.Acronym LIKE 'VPH_' THEN 2 END, Device.Acronym || '-' || SignalType.Suffix, 1
+    FROM Device, SignalType WHERE Device.Acronym = 'OSC1' AND SignalType.Acronym IN ('IPHM', 'IPHA', 'VPHM', 'VPHA', 'FREQ');
+INSERT INTO Measurement(SignalID, HistorianID, PointTag, SignalTypeID, SignalReference, Enabled) VALUES
+    ('e0000000-0000-0000-0000-000000000003', 1, 'OSCILLATION:ALARM', (SELECT ID FROM SignalType WHERE Acronym = 'ALRM'), 'OSCILLATION-AL1', 1);
+
+INSERT INTO CustomInputAdapter(AdapterName, AssemblyName, TypeName, ConnectionString, Enabled) VALUES
+    ('OSCPMUS', 'Framework.dll', 'Devices.ReplayInputAdapter', 'FileName=example/oscillation.csv', 1);
+INSERT INTO CustomActionAdapter(AdapterName, AssemblyName, TypeName, ConnectionString, Enabled) VALUES
+    ('OSCILLATION', 'OscillationDetection.dll', 'OscillationDetection.OscillationDetection',
+     'InputMeasurementKeys={FILTER ActiveMeasurements WHERE Device = ''OSC1''}; OutputMeasurements=OSCILLATION:ALARM; SubBandOscillationFrequency=0.2,1; SubBandOscillationMagnitudeThreshold=1,0.5; SubBandOscillationDurationThreshold=20; ReportFolder=example/reports', 1);

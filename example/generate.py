@@ -3,6 +3,8 @@
 
 python3 example/generate.py              islanding.csv: PMU ISL3 runs 0.1 Hz off for ten seconds, then rejoins
 python3 example/generate.py --together  islanding.csv: all five PMUs move 0.1 Hz together instead
+                                        oscillation.csv: three minutes; the current of OSC1 swings by 2.5 % at 0.5 Hz from 10 s to 120 s
+python3 example/generate.py --no-swing  oscillation.csv: the same without the swing
 """
 import datetime, json, math, os, sys
 
@@ -38,3 +40,12 @@ for frame in range(40 * FPS):
         name = f"ISL{pmu + 1}"
         lines += [f"{stamp(t)},{name}:VPHM,{230000 + 500 * pmu}", f"{stamp(t)},{name}:VPHA,{angles[pmu]:.4f}", f"{stamp(t)},{name}:FREQ,{frequency:.5f}"]
 write("islanding.csv", lines)
+
+# Oscillation: 500 A at -30 degrees against 76.2 kV; the current magnitude swings by 2.5 % at 0.5 Hz from 10 s to 120 s.
+swing = "--no-swing" not in sys.argv
+lines = []
+for frame in range(180 * FPS):
+    t = frame / FPS
+    current = 500.0 * (1.0 + (0.025 * math.sin(2 * math.pi * 0.5 * (t - 10)) if swing and 10 <= t < 120 else 0.0))
+    lines += [f"{stamp(t)},OSC1:IPHM,{current:.4f}", f"{stamp(t)},OSC1:IPHA,-30", f"{stamp(t)},OSC1:VPHM,76210", f"{stamp(t)},OSC1:VPHA,0", f"{stamp(t)},OSC1:FREQ,60"]
+write("oscillation.csv", lines)

@@ -1,5 +1,4 @@
 using OscillationDetection.ComLib;
-using OscillationDetection.ComLib.DataDef;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using Gemstone.Data.DataExtensions;
 using Gemstone.Data.Model;
 using Gemstone.Timeseries.Adapters;
-using PhasorProtocolAdapters;
 using System.Text;
 
 namespace OscillationDetection;

@@ -13,7 +13,6 @@ using Gemstone.Timeseries;
 using Gemstone.Timeseries.Adapters;
 using Gemstone.Timeseries.Model;
 using MathNet.Numerics.Statistics;
-using PhasorProtocolAdapters;
 using PowerCalculations;
 
 /// <summary>
@@ -486,7 +485,7 @@ public class OscillationDetection : VIFCalculatedMeasurementBase
                 {
                     // Names are concatenated without a separator between detectors.
                     deviceNames += tmp.MeasurementMetadata.DeviceLabel + "_" + tmp.MeasurementMetadata.CurrentLabel;
-                    voltages.Add(tmp.MeasurementMetadata.CurrentMagnitude.SignalID);
+                    voltages.Add(tmp.MeasurementMetadata.VoltageMagnitude[0].SignalID);
                 }
             }
 
@@ -507,23 +506,25 @@ public class OscillationDetection : VIFCalculatedMeasurementBase
             };
 
             // Labels are resolved from the first voted detector's current signal. The phasor's
-            // AlternateLabel is preferred over Label, and the device's AlternateAcronym over Name.
+            // AlternateLabel is preferred over Label, and the device's AlternateAcronym over Name,
+            // where the metadata has those columns.
             DataRow? copTmp = DataSource.Tables["ActiveMeasurements"]?.Select($"SignalID = '{details.SignalTag}'").FirstOrDefault();
             DataRow? deviceTmp = DataSource.Tables["Device"]?.Select($"Acronym = '{copTmp?.ConvertField<string>("Device")}'").FirstOrDefault();
             DataRow? phasorTmp = DataSource.Tables["PhasorValues"]?.Select($"MagnitudeSignalID = '{details.SignalTag}'")?.FirstOrDefault();
 
-            details.PhasorLabel = phasorTmp?.ConvertField<string>("AlternateLabel") ?? "";
+            details.PhasorLabel = phasorTmp?.Table.Columns.Contains("AlternateLabel") == true ? phasorTmp.ConvertField<string>("AlternateLabel") ?? "" : "";
 
             if (string.IsNullOrWhiteSpace(details.PhasorLabel))
                 details.PhasorLabel = phasorTmp?.ConvertField<string>("Label") ?? "";
 
-            details.DeviceLabel = deviceTmp?.ConvertField<string>("AlternateAcronym") ?? "";
+            details.DeviceLabel = deviceTmp?.Table.Columns.Contains("AlternateAcronym") == true ? deviceTmp.ConvertField<string>("AlternateAcronym") ?? "" : "";
 
             if (string.IsNullOrWhiteSpace(details.DeviceLabel))
                 details.DeviceLabel = deviceTmp?.ConvertField<string>("Name") ?? "";
 
             details.CurrentTag = copTmp?.ConvertField<string>("PointTag") ?? "";
 
+            m_lastDetails = details;
             measurement.SetAlarmDetails(details);
             OnNewMeasurements(new List<IMeasurement>(1) { measurement });
         }

@@ -19,11 +19,11 @@ public class ActiveMeasurement
 
     public char? Phase { get; set; }
 
-    public int? BaseKV { get; set; }
+    public int BaseKV { get; set; }
 
-    public double? Longitude { get; set; }
+    public double Longitude { get; set; }
 
-    public double? Latitude { get; set; }
+    public double Latitude { get; set; }
 }
 
 /// <summary>
