@@ -45,3 +45,12 @@ INSERT INTO CustomInputAdapter(AdapterName, AssemblyName, TypeName, ConnectionSt
 INSERT INTO CustomActionAdapter(AdapterName, AssemblyName, TypeName, ConnectionString, Enabled) VALUES
     ('OSCILLATION', 'OscillationDetection.dll', 'OscillationDetection.OscillationDetection',
      'InputMeasurementKeys={FILTER ActiveMeasurements WHERE Device = ''OSC1''}; OutputMeasurements=OSCILLATION:ALARM; SubBandOscillationFrequency=0.2,1; SubBandOscillationMagnitudeThreshold=1,0.5; SubBandOscillationDurationThreshold=20; ReportFolder=example/reports', 1);
+
+-- The RPC bridge: the remote adapter host (a stand-in) listens on port 7175 of this machine, the
+-- subscriber proxy connects to it, and the PI buffer adapter registers with it; the PI archive is
+-- example/pi-archive.csv.
+INSERT INTO CustomActionAdapter(AdapterName, AssemblyName, TypeName, ConnectionString, Enabled) VALUES
+    ('PROXYHOST', 'ProxyHost.dll', 'ProxyHost.RemoteProxyHost', 'port=7175', 1);
+INSERT INTO CustomInputAdapter(AdapterName, AssemblyName, TypeName, ConnectionString, Enabled) VALUES
+    ('PROXY', 'GemstoneProxyAdapters.dll', 'GemstoneProxyAdapters.STTPSubscriberProxy', 'server=127.0.0.1:7175; RPCTimeout=30', 1),
+    ('PI', 'PIAdapters.dll', 'PIAdapters.PIBufferAdapter', 'ServerName=example/pi-archive.csv', 1);

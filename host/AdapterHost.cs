@@ -7,6 +7,7 @@ using Gemstone.Data;
 using Gemstone.Diagnostics;
 using Gemstone.Timeseries;
 using Gemstone.Timeseries.Adapters;
+using GemstoneProxyAdapters;
 using Microsoft.Data.Sqlite;
 
 namespace Host;
@@ -113,6 +114,9 @@ public static class AdapterHost
         catch (AggregateException)
         {
         }
+
+        // The adapter loader is initialized: proxies of remote adapters may now initialize.
+        STTPSubscriberProxy.GSFProxyHostInitialized = true;
 
         foreach ((AdapterBase adapter, _) in adapters.Where(item => item.adapter.Initialized && !IsWaiting(item.adapter)))
             adapter.Start();

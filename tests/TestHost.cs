@@ -30,10 +30,11 @@ internal sealed class TestHost : IDisposable
     /// <summary>
     /// Runs the start program until its replays are done and returns what it printed.
     /// </summary>
-    public string Run()
+    public string Run(CancellationToken stop = default)
     {
         StringWriter output = new(), log = new();
-        using CancellationTokenSource timeout = new(TimeSpan.FromMinutes(2));
+        using CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(stop);
+        timeout.CancelAfter(TimeSpan.FromMinutes(2));
         AdapterHost.Run(SettingsFile, output, log, timeout.Token);
         Log = log.ToString();
         return output.ToString();

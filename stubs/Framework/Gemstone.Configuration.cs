@@ -1,6 +1,35 @@
 // Stand-in for the Gemstone configuration library (namespace Gemstone.Configuration): the program's
-// INI-style settings file, whose name the start program gives. Not the library's own code.
+// INI-style settings file, whose name the start program gives, and the connection string parser.
+// Not the library's own code.
+using System.ComponentModel;
+using System.Reflection;
+using Gemstone.Data.Model;
+using Gemstone.Timeseries.Adapters;
+
 namespace Gemstone.Configuration;
+
+/// <summary>
+/// Fills the properties marked with <typeparamref name="TAttribute"/> from a connection string.
+/// </summary>
+public class ConnectionStringParser<TAttribute> where TAttribute : Attribute
+{
+    /// <summary>
+    /// Sets each marked property of <paramref name="instance"/> to its setting in
+    /// <paramref name="connectionString"/> (keys case-insensitive), or else to its <see cref="DefaultValueAttribute"/>.
+    /// </summary>
+    public void ParseConnectionString(string connectionString, object instance)
+    {
+        Dictionary<string, string> settings = connectionString.ParseKeyValuePairs();
+
+        foreach (PropertyInfo property in instance.GetType().GetProperties().Where(property => property.CanWrite && property.IsDefined(typeof(TAttribute))))
+        {
+            if (settings.TryGetValue(property.Name, out string? setting))
+                property.SetValue(instance, DataValue.Convert(setting, property.PropertyType));
+            else if (property.GetCustomAttribute<DefaultValueAttribute>() is { } defaultValue)
+                property.SetValue(instance, DataValue.Convert(defaultValue.Value, property.PropertyType));
+        }
+    }
+}
 
 /// <summary>
 /// Settings of the program, by section and key (case-insensitive).

@@ -26,3 +26,23 @@ public class AdoDataConnection : IDisposable
 
     public void Dispose() => Connection.Dispose();
 }
+
+/// <summary>
+/// Compares data sets by their content.
+/// </summary>
+public class DataSetEqualityComparer : IEqualityComparer<System.Data.DataSet>
+{
+    public static DataSetEqualityComparer Default { get; } = new();
+
+    public bool Equals(System.Data.DataSet? x, System.Data.DataSet? y) =>
+        ReferenceEquals(x, y) || x is not null && y is not null && Xml(x) == Xml(y);
+
+    public int GetHashCode(System.Data.DataSet obj) => Xml(obj).GetHashCode();
+
+    private static string Xml(System.Data.DataSet dataSet)
+    {
+        using StringWriter writer = new();
+        dataSet.WriteXml(writer, System.Data.XmlWriteMode.WriteSchema);
+        return writer.ToString();
+    }
+}

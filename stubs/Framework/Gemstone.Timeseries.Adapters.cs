@@ -3,9 +3,8 @@
 // them, measurement keys parsed from the metadata, and frames published in time order. Not the library's own code.
 using System.ComponentModel;
 using System.Data;
-using System.Reflection;
 using System.Text;
-using Gemstone.Data.Model;
+using Gemstone.Configuration;
 using Gemstone.Diagnostics;
 using Gemstone.Numeric.EE;
 
@@ -32,6 +31,52 @@ public class AdapterCommandAttribute(string description) : Attribute
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
 public class UIResourceAttribute(string assemblyName, string resourceName) : Attribute
 {
+    public string AssemblyName { get; } = assemblyName;
+
+    public string ResourceName { get; } = resourceName;
+}
+
+/// <summary>
+/// Kinds of protocol an adapter serves.
+/// </summary>
+public enum ProtocolType
+{
+    Frame,
+    Measurement
+}
+
+/// <summary>
+/// Where a protocol is offered in the user interface.
+/// </summary>
+public enum UIVisibility
+{
+    Input,
+    Output
+}
+
+/// <summary>
+/// Names the protocol an adapter serves.
+/// </summary>
+[AttributeUsage(AttributeTargets.Class)]
+public class AdapterProtocolAttribute(string acronym, string name, ProtocolType type, UIVisibility visibility) : Attribute
+{
+    public string Acronym { get; } = acronym;
+
+    public string Name { get; } = name;
+
+    public ProtocolType Type { get; } = type;
+
+    public UIVisibility Visibility { get; } = visibility;
+}
+
+/// <summary>
+/// Names a user interface resource of a protocol.
+/// </summary>
+[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+public class UIAdapterProtocolAttribute(string acronym, string assemblyName, string resourceName) : Attribute
+{
+    public string Acronym { get; } = acronym;
+
     public string AssemblyName { get; } = assemblyName;
 
     public string ResourceName { get; } = resourceName;
@@ -170,13 +215,7 @@ public abstract class AdapterBase : IAdapter
     {
         Dictionary<string, string> settings = Settings;
 
-        foreach (PropertyInfo property in GetType().GetProperties().Where(property => property.CanWrite && property.IsDefined(typeof(ConnectionStringParameterAttribute))))
-        {
-            if (settings.TryGetValue(property.Name, out string? setting))
-                property.SetValue(this, DataValue.Convert(setting, property.PropertyType));
-            else if (property.GetCustomAttribute<DefaultValueAttribute>() is { } defaultValue)
-                property.SetValue(this, DataValue.Convert(defaultValue.Value, property.PropertyType));
-        }
+        new ConnectionStringParser<ConnectionStringParameterAttribute>().ParseConnectionString(ConnectionString, this);
 
         if (settings.TryGetValue("InputMeasurementKeys", out string? inputs))
             InputMeasurementKeys = ParseInputMeasurementKeys(DataSource, true, inputs);
@@ -194,6 +233,10 @@ public abstract class AdapterBase : IAdapter
     }
 
     public virtual void SetInitializedState(bool initialized) => Initialized = initialized;
+
+    public virtual void ResetStatistics()
+    {
+    }
 
     public virtual void SetTemporalConstraint(string startTime, string stopTime, string constraintParameters)
     {
@@ -371,6 +414,10 @@ public abstract class ActionAdapterBase : AdapterBase
     [DefaultValue(30)]
     public int FramesPerSecond { get; set; }
 
+    public string? InputSourceIDs { get; set; }
+
+    public string? OutputSourceIDs { get; set; }
+
     public override void QueueMeasurementsForProcessing(IEnumerable<IMeasurement> measurements)
     {
         lock (m_lock)
@@ -401,8 +448,13 @@ public abstract class ActionAdapterBase : AdapterBase
             PublishFrames(long.MaxValue);
     }
 
-    public virtual void ResetStatistics()
+    /// <summary>
+    /// Describes the frames waiting to be published.
+    /// </summary>
+    public string ExamineQueueState()
     {
+        lock (m_lock)
+            return $"{m_frames.Count} frames waiting, last published {new Ticks(m_lastPublished == long.MinValue ? 0 : m_lastPublished)}";
     }
 
     protected abstract void PublishFrame(IFrame frame, int index);
