@@ -54,3 +54,20 @@ INSERT INTO CustomActionAdapter(AdapterName, AssemblyName, TypeName, ConnectionS
 INSERT INTO CustomInputAdapter(AdapterName, AssemblyName, TypeName, ConnectionString, Enabled) VALUES
     ('PROXY', 'GemstoneProxyAdapters.dll', 'GemstoneProxyAdapters.STTPSubscriberProxy', 'server=127.0.0.1:7175; RPCTimeout=30', 1),
     ('PI', 'PIAdapters.dll', 'PIAdapters.PIBufferAdapter', 'ServerName=example/pi-archive.csv', 1);
+
+-- Oscillation source location: a DEF computation and a DEF identification (from the upstream
+-- adapters that are not part of this program, replayed from example/events.csv) drive the SCADA
+-- computation (PI data through the bridge), the EMS alarm message and the DEF e-mail, which goes to
+-- an SMTP server on port 2525 of this machine.
+INSERT INTO Measurement(SignalID, HistorianID, PointTag, SignalTypeID, SignalReference, Enabled) VALUES
+    ('e0000000-0000-0000-0000-000000000004', 1, 'DEF:COMPUTATION', (SELECT ID FROM SignalType WHERE Acronym = 'ALRM'), 'DEF-AL1', 1),
+    ('e0000000-0000-0000-0000-000000000005', 1, 'DEF:IDENTIFICATION', (SELECT ID FROM SignalType WHERE Acronym = 'ALRM'), 'DEF-AL2', 1),
+    ('e0000000-0000-0000-0000-000000000006', 1, 'SCADA:ALARM', (SELECT ID FROM SignalType WHERE Acronym = 'ALRM'), 'SCADA-AL1', 1);
+
+INSERT INTO CustomActionAdapter(AdapterName, AssemblyName, TypeName, ConnectionString, Enabled) VALUES
+    ('SCADA', 'OscillationSourceLocationAdapters.dll', 'OscillationSourceLocationAdapters.SCADAComputationAdapter',
+     'InputMeasurementKeys=DEF:COMPUTATION; OutputMeasurements=SCADA:ALARM; SCADAMappingFile=example/scada-mapping.csv; ClassificationFile=example/classification.csv; ReportFolder=example/reports/scada', 1),
+    ('EMS', 'OscillationSourceLocationAdapters.dll', 'OscillationSourceLocationAdapters.EMSAlarmMsgAdapter',
+     'InputMeasurementKeys=DEF:IDENTIFICATION; OutputDirectory=example/reports/ems', 1),
+    ('DEFEMAIL', 'OscillationSourceLocationAdapters.dll', 'OscillationSourceLocationAdapters.DEFEmailAdapter',
+     'InputMeasurementKeys=DEF:IDENTIFICATION; OutputDirectory=example/reports/def; SmtpServer=127.0.0.1:2525; From=osl@example.com; ToRecipients=operator@example.com', 1);

@@ -1,7 +1,8 @@
 #!/usr/bin/env python3
 """Writes the replay files of the example.
 
-python3 example/generate.py              islanding.csv: PMU ISL3 runs 0.1 Hz off for ten seconds, then rejoins
+python3 example/generate.py              events.csv, pi-archive.csv: the oscillation source location events and PI data
+                                        islanding.csv: PMU ISL3 runs 0.1 Hz off for ten seconds, then rejoins
 python3 example/generate.py --together  islanding.csv: all five PMUs move 0.1 Hz together instead
                                         oscillation.csv: three minutes; the current of OSC1 swings by 2.5 % at 0.5 Hz from 10 s to 120 s
 python3 example/generate.py --no-swing  oscillation.csv: the same without the swing
@@ -22,12 +23,32 @@ def write(name, lines):
         f.write("\n".join(lines) + "\n")
 
 
-# An oscillation event raised by a source outside the program, and cleared a minute later.
-oscillation = json.dumps({"Name": "Oscillation EVENTS:ALARM", "Frequency": 0.5, "AlarmTime": stamp(0), "DeviceLabel": "Station", "PhasorLabel": "Line"})
+# Events from the upstream adapters that are not part of this program: an oscillation at 0.1 Hz,
+# its DEF computation, and the DEF identification of its source.
+OSCILLATION, COMPUTATION, IDENTIFICATION = "9a0e2c52-5c1b-4a52-9a55-2b4f1f0c0001", "9a0e2c52-5c1b-4a52-9a55-2b4f1f0c0002", "9a0e2c52-5c1b-4a52-9a55-2b4f1f0c0003"
+lines = [("STA_A", "LINE_1"), ("STA_B", "LINE_2")]
+oscillation = {"Name": "Oscillation EVENTS:ALARM", "Frequency": 0.1, "AlarmTime": stamp(0), "DeviceLabel": "Station A", "PhasorLabel": "Line 1", "CurrentTag": "STA_A:LINE_1"}
+computation = {"OscillationID": OSCILLATION, "AlarmTime": stamp(0), "StudyIntervalStart": 0, "StudyIntervalEnd": 120, "Frequency": 0.1, "StudiedFrequency": 0.1,
+               "MethodFlag": 0, "SourceType": 0, "PMUStatus": 0, "TimeStatus": 0, "TrippingStatus": 0, "CDEF_Normalizer": 1e6,
+               "LineNames": [{"Substation": s, "Line": l} for s, l in lines],
+               "PMagDesc": [{"Substation": "STA_A", "Line": "LINE_1", "Magnitude": 40.0}], "QMagDesc": [{"Substation": "STA_B", "Line": "LINE_2", "Magnitude": 25.0}],
+               "SpectraPeaks": {"Frequency_Hz": [0.1, 0.3], "Energy_pu": [1.0, 0.1]},
+               "CDEF_DECurve": [0.8, -0.2], "CDEF_DECurvePF": [0.5, -0.1], "CDEF_DECurveQV": [0.1, 0.0], "CDEF_DECurveQF": [0.1, -0.1], "CDEF_DECurvePV": [0.1, 0.0]}
+identification = {"ComputationID": COMPUTATION, "AlarmTime": stamp(0), "Frequency": 0.1,
+                  "Rank_CDEF": {"Probability": 0.87, "Area": "AREA1", "Station": "STA_A", "Unit": "UNIT_A", "Message": "", "NumberOfSubstations": 1, "MaxRank": 0.9}}
 write("events.csv", [
-    f"{stamp(0)},EVENTS:ALARM,1,9a0e2c52-5c1b-4a52-9a55-2b4f1f0c0001,oscillation,{oscillation}",
-    f"{stamp(60)},EVENTS:ALARM,0,9a0e2c52-5c1b-4a52-9a55-2b4f1f0c0001,oscillation,{oscillation}",
+    f"{stamp(0)},EVENTS:ALARM,1,{OSCILLATION},oscillation,{json.dumps(oscillation)}",
+    f"{stamp(300)},DEF:COMPUTATION,1,{COMPUTATION},DEFComputation,{json.dumps(computation)}",
+    f"{stamp(360)},DEF:IDENTIFICATION,1,{IDENTIFICATION},DEFIdentification,{json.dumps(identification)}",
 ])
+
+# The PI archive: three units at one sample a second; UNIT_A swings in MW and UNIT_B in MVAR at
+# 0.1 Hz, UNIT_C runs steady below the 50 MW/MVar threshold.
+units = {"UNIT_A": (lambda t: 200 + 20 * math.sin(2 * math.pi * 0.1 * t), lambda t: 40.0),
+         "UNIT_B": (lambda t: 150.0, lambda t: 80 + 15 * math.sin(2 * math.pi * 0.1 * t + 1)),
+         "UNIT_C": (lambda t: 30.0, lambda t: 10.0)}
+write("pi-archive.csv", [f"{unit}.{quantity},{stamp(t)},{value(t):.3f}" for t in range(-120, 240)
+                         for unit, (mw, mvar) in units.items() for quantity, value in (("MW", mw), ("MVAR", mvar))])
 
 # Islanding: five PMUs with a common slow frequency swing; from 10 s to 20 s one PMU (or all) runs 0.1 Hz off.
 together = "--together" in sys.argv

@@ -5,6 +5,7 @@ using Devices;
 using Gemstone.Configuration;
 using Gemstone.Data;
 using Gemstone.Diagnostics;
+using Gemstone.Threading.SynchronizedOperations;
 using Gemstone.Timeseries;
 using Gemstone.Timeseries.Adapters;
 using GemstoneProxyAdapters;
@@ -88,8 +89,9 @@ public static class AdapterHost
         foreach ((AdapterBase adapter, string view) in adapters)
             adapter.NewMeasurements += (source, measurements) => Route(source, measurements, view == "IaonActionAdapter" ? output : null, receivers, log);
 
-        // Adapters that wait on others (InitializationTimeout=-1) start once they have initialized.
-        List<Task> ready = [];
+        // Adapters that wait on others (InitializationTimeout=-1) start once they have initialized and
+        // do not hold up the rest; the replays, standing in for outside sources, start when all are up.
+        List<Task> ready = [], started = [];
 
         foreach ((AdapterBase adapter, _) in adapters)
         {
@@ -101,40 +103,46 @@ public static class AdapterHost
 
             initialized.ContinueWith(task => log.WriteLine($"[{adapter.Name}] initialization failed: {task.Exception?.InnerException?.Message}"), TaskContinuationOptions.OnlyOnFaulted);
 
-            if (adapter.Settings.TryGetValue("InitializationTimeout", out string? timeout) && timeout.Trim() == "-1")
-                initialized.ContinueWith(_ => adapter.Start(), TaskContinuationOptions.OnlyOnRanToCompletion);
+            if (IsWaiting(adapter))
+                started.Add(initialized.ContinueWith(_ => Start(adapter), TaskContinuationOptions.OnlyOnRanToCompletion));
             else
                 ready.Add(initialized);
         }
 
-        try
-        {
-            Task.WaitAll(ready.ToArray(), cancellationToken);
-        }
-        catch (AggregateException)
-        {
-        }
+        Wait(ready, TimeSpan.FromSeconds(30), cancellationToken);
 
         // The adapter loader is initialized: proxies of remote adapters may now initialize.
         STTPSubscriberProxy.GSFProxyHostInitialized = true;
 
-        foreach ((AdapterBase adapter, _) in adapters.Where(item => item.adapter.Initialized && !IsWaiting(item.adapter)))
-            adapter.Start();
+        foreach ((AdapterBase adapter, _) in adapters.Where(item => item.adapter.Initialized && item.adapter is not ReplayInputAdapter && !IsWaiting(item.adapter)))
+            Start(adapter);
 
-        Task[] replays = adapters.Select(item => item.adapter).OfType<ReplayInputAdapter>().Select(replay => replay.Completion).ToArray();
+        Wait(started, TimeSpan.FromSeconds(60), cancellationToken);
+        ReplayInputAdapter[] replays = adapters.Select(item => item.adapter).OfType<ReplayInputAdapter>().Where(replay => replay.Initialized).ToArray();
+
+        foreach (ReplayInputAdapter replay in replays)
+            Start(replay);
 
         try
         {
             if (replays.Length > 0)
-                Task.WaitAll(replays, cancellationToken);
+            {
+                Task.WaitAll(replays.Select(replay => replay.Completion).ToArray(), cancellationToken);
+
+                // Let the adapters finish what the replays handed them
+                SpinWait.SpinUntil(() => !LongSynchronizedOperation.AnyRunning || cancellationToken.IsCancellationRequested, TimeSpan.FromSeconds(60));
+            }
             else if (adapters.Count > 0)
+            {
                 cancellationToken.WaitHandle.WaitOne();
+            }
         }
         catch (OperationCanceledException)
         {
         }
 
-        foreach ((AdapterBase adapter, _) in adapters.OrderByDescending(item => Array.IndexOf(s_adapterViews, item.view)))
+        // Stop in the reverse order of loading: inputs, then actions, then outputs
+        foreach ((AdapterBase adapter, _) in Enumerable.Reverse(adapters))
         {
             try
             {
@@ -147,6 +155,23 @@ public static class AdapterHost
 
             adapter.Dispose();
         }
+    }
+
+    private static void Wait(List<Task> tasks, TimeSpan timeout, CancellationToken cancellationToken)
+    {
+        try
+        {
+            Task.WaitAll(tasks.ToArray(), (int)timeout.TotalMilliseconds, cancellationToken);
+        }
+        catch (Exception ex) when (ex is AggregateException or OperationCanceledException)
+        {
+        }
+    }
+
+    private static void Start(AdapterBase adapter)
+    {
+        adapter.Enabled = true;
+        adapter.Start();
     }
 
     private static bool IsWaiting(AdapterBase adapter) =>

@@ -46,15 +46,23 @@ internal sealed class TestHost : IDisposable
     /// </summary>
     public void LoadExample(params string[] adapters)
     {
+        Execute(File.ReadAllText(ExampleFile("config.sql")));
+
+        foreach (string table in new[] { "CustomInputAdapter", "CustomActionAdapter", "CustomOutputAdapter" })
+            Execute($"UPDATE {table} SET Enabled = AdapterName IN ('{string.Join("', '", adapters)}'), ConnectionString = replace(ConnectionString, 'example/', '{Folder}/')");
+    }
+
+    /// <summary>
+    /// Gets the path of a file of the repository's example folder.
+    /// </summary>
+    public static string ExampleFile(string name)
+    {
         string folder = AppContext.BaseDirectory;
 
         while (!File.Exists(Path.Combine(folder, "Adapters.sln")))
             folder = Path.GetDirectoryName(folder)!;
 
-        Execute(File.ReadAllText(Path.Combine(folder, "example", "config.sql")));
-
-        foreach (string table in new[] { "CustomInputAdapter", "CustomActionAdapter", "CustomOutputAdapter" })
-            Execute($"UPDATE {table} SET Enabled = AdapterName IN ('{string.Join("', '", adapters)}'), ConnectionString = replace(ConnectionString, 'example/', '{Folder}/')");
+        return Path.Combine(folder, "example", name);
     }
 
     public string WriteFile(string name, string text)

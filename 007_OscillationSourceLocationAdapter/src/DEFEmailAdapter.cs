@@ -7,7 +7,6 @@ using System.Text;
 using Gemstone.Configuration;
 using Gemstone.Data;
 using Gemstone.Data.Model;
-using Gemstone.DateTimeExtensions;
 using Gemstone.Diagnostics;
 using Gemstone.StringExtensions;
 using Gemstone.Threading.SynchronizedOperations;
@@ -283,9 +282,9 @@ public class DEFEmailAdapter : FacileActionAdapterBase
     {
         using AdoDataConnection database = new(Gemstone.Configuration.Settings.Instance);
         TableOperations<EventDetails> table = new(database);
-        // Identification records are keyed by their ComputationID. When that is empty, the linked
-        // visualization's IdentificationID is used instead.
-        EventDetails? details = table.QueryRecordWhere("EventGuid = {0}", identification.ComputationID != Guid.Empty ? identification.ComputationID : visualization?.IdentificationID);
+        // The computation record is keyed by the identification's ComputationID. When that is
+        // empty, the linked visualization's ComputationID is used instead.
+        EventDetails? details = table.QueryRecordWhere("EventGuid = {0}", identification.ComputationID != Guid.Empty ? identification.ComputationID : visualization?.ComputationID);
 
         if (details == null)
         {

@@ -10,7 +10,6 @@ using Gemstone.Timeseries.Model;
 using Newtonsoft.Json;
 using OscillationDetection;
 using OscillationSourceLocationAdapters.Model;
-using PhasorProtocolAdapters;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

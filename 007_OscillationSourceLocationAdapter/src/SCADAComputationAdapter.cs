@@ -16,7 +16,6 @@ using Gemstone.Threading.SynchronizedOperations;
 using Gemstone.Timeseries;
 using Gemstone.Timeseries.Adapters;
 using OscillationSourceLocationAdapters.Model;
-using PhasorProtocolAdapters;
 using PIAdapters;
 
 namespace OscillationSourceLocationAdapters;

@@ -200,6 +200,11 @@ public abstract class AdapterBase : IAdapter
 
     public bool Initialized { get; set; }
 
+    /// <summary>
+    /// Gets or sets whether the adapter is running: the host sets it when it starts the adapter.
+    /// </summary>
+    public bool Enabled { get; set; }
+
     public virtual bool SupportsTemporalProcessing => false;
 
     public virtual string ConnectionInfo => "";

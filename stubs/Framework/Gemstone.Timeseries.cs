@@ -8,7 +8,6 @@ using Newtonsoft.Json;
 
 namespace Gemstone
 {
-
     /// <summary>
     /// A time stamp in 100-nanosecond ticks.
     /// </summary>
@@ -32,6 +31,15 @@ namespace Gemstone
 
         public static implicit operator DateTime(Ticks ticks) => new(ticks.Value, DateTimeKind.Utc);
 
+        /// <summary>
+        /// Rounds <paramref name="timestamp"/> to the nearest frame of <paramref name="framesPerSecond"/> frames per second.
+        /// </summary>
+        public static Ticks RoundToSubsecondDistribution(Ticks timestamp, int framesPerSecond)
+        {
+            long second = timestamp.Value - timestamp.Value % PerSecond;
+            return second + (long)Math.Round((timestamp.Value - second) * (double)framesPerSecond / PerSecond) * PerSecond / framesPerSecond;
+        }
+
         public int CompareTo(Ticks other) => Value.CompareTo(other.Value);
 
         public bool Equals(Ticks other) => Value == other.Value;
@@ -40,7 +48,9 @@ namespace Gemstone
 
         public override int GetHashCode() => Value.GetHashCode();
 
-        public override string ToString() => ((DateTime)this).ToString("yyyy-MM-dd HH:mm:ss.fffffff", CultureInfo.InvariantCulture);
+        public override string ToString() => ToString("yyyy-MM-dd HH:mm:ss.fffffff");
+
+        public string ToString(string format) => ((DateTime)this).ToString(format, CultureInfo.InvariantCulture);
     }
 }
 
@@ -150,6 +160,15 @@ namespace Gemstone.Timeseries
         public double Value { get; set; }
 
         public double AdjustedValue => Value;
+    }
+
+    /// <summary>
+    /// State of an alarm, as the value of its measurement.
+    /// </summary>
+    public enum State
+    {
+        Cleared = 0,
+        Raised = 1
     }
 
     /// <summary>

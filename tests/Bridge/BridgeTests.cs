@@ -21,30 +21,16 @@ public class BridgeTests
     }
 
     /// <summary>
-    /// Runs the program with the example's remote host stand-in, subscriber proxy and PI buffer adapter
-    /// on a free port, and hands the PI buffer adapter to <paramref name="use"/> once it has registered.
+    /// Loads the example with its remote host stand-in, subscriber proxy and PI buffer adapter on a
+    /// free port, besides <paramref name="adapters"/>.
     /// </summary>
-    internal static void WithBridge(TestHost host, Action<PIBufferAdapter> use, params string[] adapters)
+    internal static void LoadBridge(TestHost host, params string[] adapters)
     {
         int port = FreePort();
         host.LoadExample(["PROXYHOST", "PROXY", "PI", .. adapters]);
         host.Execute($"UPDATE CustomActionAdapter SET ConnectionString = 'port={port}' WHERE AdapterName = 'PROXYHOST'");
         host.Execute($"UPDATE CustomInputAdapter SET ConnectionString = replace(ConnectionString, '7175', '{port}') WHERE AdapterName = 'PROXY'");
         typeof(ProxyAdapterRemoteCalls).GetField("s_proxy", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
-
-        using CancellationTokenSource stop = new();
-        Task run = Task.Run(() => host.Run(stop.Token));
-
-        try
-        {
-            SpinWait.SpinUntil(() => PIBufferAdapter.Default is { Initialized: true } || run.IsCompleted, TimeSpan.FromSeconds(30));
-            use(PIBufferAdapter.Default);
-        }
-        finally
-        {
-            stop.Cancel();
-            run.Wait();
-        }
     }
 
     [Fact]
@@ -59,14 +45,19 @@ public class BridgeTests
             UNIT2.MVAR,2026-01-05T12:00:03Z,-4
             """);
 
-        WithBridge(host, pi =>
-        {
-            Dictionary<string, List<Tuple<long, double>>> buffer = pi.ReadBuffer(new DateTime(2026, 1, 5, 12, 0, 0), new DateTime(2026, 1, 5, 12, 0, 2), ["UNIT1.MW", "UNIT2.MVAR"], 0);
+        LoadBridge(host);
+        PIBufferAdapter? previous = PIBufferAdapter.Default;
+        using CancellationTokenSource stop = new();
+        Task run = Task.Run(() => host.Run(stop.Token));
+        Assert.True(SpinWait.SpinUntil(() => PIBufferAdapter.Default is { Initialized: true } pi && pi != previous, TimeSpan.FromSeconds(30)));
 
-            Assert.Equal([10.5, 11.25], buffer["UNIT1.MW"].Select(sample => sample.Item2));
-            Assert.Equal(new DateTime(2026, 1, 5, 12, 0, 0).Ticks, buffer["UNIT1.MW"][0].Item1);
-            Assert.Equal([-3.0], buffer["UNIT2.MVAR"].Select(sample => sample.Item2));
-        });
+        Dictionary<string, List<Tuple<long, double>>> buffer = PIBufferAdapter.Default.ReadBuffer(new DateTime(2026, 1, 5, 12, 0, 0), new DateTime(2026, 1, 5, 12, 0, 2), ["UNIT1.MW", "UNIT2.MVAR"], 0);
+        stop.Cancel();
+        run.Wait();
+
+        Assert.Equal([10.5, 11.25], buffer["UNIT1.MW"].Select(sample => sample.Item2));
+        Assert.Equal(new DateTime(2026, 1, 5, 12, 0, 0).Ticks, buffer["UNIT1.MW"][0].Item1);
+        Assert.Equal([-3.0], buffer["UNIT2.MVAR"].Select(sample => sample.Item2));
     }
 
     private static STTPSubscriberProxy Connect(sttp.DataPublisher publisher, string settings = "")

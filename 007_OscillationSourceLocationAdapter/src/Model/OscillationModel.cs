@@ -11,12 +11,14 @@ namespace OscillationSourceLocationAdapters.Model
     {
         MWControl = 0,
         VControl = 1,
-        LikelyVControl = 2
+        LikelyVControl = 2,
+        Unknown = -1
     }
     public enum DataStatus
     {
         Success = 0,
         SuspectData = 1,
-        BadData = 2
+        BadData = 2,
+        Unknown = -1
     }
 }

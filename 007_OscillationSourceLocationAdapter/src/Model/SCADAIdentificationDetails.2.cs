@@ -9,7 +9,7 @@ namespace OscillationSourceLocationAdapters.Model
     /// SCADA details.
     /// </summary>
     [EventType("DEFSCADAIdentification")]
-    public class SCADAIdentificationDetails : IEventType
+    public partial class SCADAIdentificationDetails : IEventType
     {
         /// <summary>
         /// Ranking from the SCADA algorithm.
