@@ -125,7 +125,7 @@ public class EventsArchiveAdapter : OutputAdapterBase
 
             command.Parameters.AddWithValue("@id", alarm.AlarmID.ToString());
             command.Parameters.AddWithValue("@type", alarm.EventType ?? "");
-            command.Parameters.AddWithValue("@time", ((DateTime)(alarm.AlarmTimestamp == 0 ? alarm.Timestamp : alarm.AlarmTimestamp)).ToString("yyyy-MM-dd HH:mm:ss.fffffff", CultureInfo.InvariantCulture));
+            command.Parameters.AddWithValue("@time", (alarm.AlarmTimestamp == 0 ? alarm.Timestamp : alarm.AlarmTimestamp).ToString());
             command.Parameters.AddWithValue("@details", alarm.Details ?? "");
             command.ExecuteNonQuery();
         }
