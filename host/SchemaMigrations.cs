@@ -12,16 +12,16 @@ public static class SchemaMigrations
 {
     /// <summary>
     /// Creates a migration runner for the SQLite database of <paramref name="connectionString"/>,
-    /// taking the migrations tagged with any of <paramref name="tags"/> besides the untagged ones.
+    /// taking the migrations tagged "Dataset" (the initial dataset) besides the untagged ones.
     /// </summary>
-    public static ServiceProvider CreateRunner(string connectionString, params string[] tags) =>
+    public static ServiceProvider CreateRunner(string connectionString) =>
         new ServiceCollection()
             .AddFluentMigratorCore()
             .ConfigureRunner(runner => runner
                 .AddSQLite()
                 .WithGlobalConnectionString(connectionString)
                 .ScanIn(typeof(InitialSchema).Assembly).For.Migrations())
-            .Configure<RunnerOptions>(options => options.Tags = tags)
+            .Configure<RunnerOptions>(options => options.Tags = ["Dataset"])
             .BuildServiceProvider(false);
 
     /// <summary>

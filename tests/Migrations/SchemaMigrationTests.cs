@@ -68,8 +68,7 @@ public class SchemaMigrationTests : IDisposable
     [Fact]
     public void DatasetTagAddsTheInitialClaims()
     {
-        using (ServiceProvider services = SchemaMigrations.CreateRunner(ConnectionString, "Dataset"))
-            services.GetRequiredService<IMigrationRunner>().MigrateUp();
+        SchemaMigrations.MigrateUp(ConnectionString);
 
         Assert.Equal(27L, Scalar("SELECT COUNT(*) FROM AssignedClaim"));
         Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM ProviderClaims"));
