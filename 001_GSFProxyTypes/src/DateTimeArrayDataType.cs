@@ -74,8 +74,11 @@ public class DateTimeArrayDataType : ISerializableDataType, ISupportBinaryImage
         // Size implied by the stored count, e.g. a count of 2 means 4 + 2 * 8 = 20 bytes.
         int totalLength = FixedLength + elements * sizeof(long);
 
-        // Checked before allocating, so a count larger than the buffer fails here rather than
-        // during the reads.
+        // Checked before allocating, so a count larger than the given length fails here rather
+        // than during the reads.
+        if (elements < 0 || elements > (length - FixedLength) / sizeof(long))
+            throw new ArgumentOutOfRangeException(nameof(length));
+
         buffer.ValidateParameters(startIndex, totalLength);
 
         DateTime[] valueArray = new DateTime[elements];

@@ -80,8 +80,11 @@ public class DecimalArrayDataType : ISerializableDataType, ISupportBinaryImage
         // Size implied by the stored count, e.g. a count of 2 means 4 + 2 * 16 = 36 bytes.
         int totalLength = FixedLength + elements * (4 * sizeof(int));
 
-        // Checked before allocating, so a count larger than the buffer fails here rather than
-        // during the reads.
+        // Checked before allocating, so a count larger than the given length fails here rather
+        // than during the reads.
+        if (elements < 0 || elements > (length - FixedLength) / (4 * sizeof(int)))
+            throw new ArgumentOutOfRangeException(nameof(length));
+
         buffer.ValidateParameters(startIndex, totalLength);
 
         decimal[] valueArray = new decimal[elements];

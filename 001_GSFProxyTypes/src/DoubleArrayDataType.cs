@@ -73,8 +73,11 @@ public class DoubleArrayDataType : ISerializableDataType, ISupportBinaryImage
         // Size implied by the stored count, e.g. a count of 3 means 4 + 3 * 8 = 28 bytes.
         int totalLength = FixedLength + elements * sizeof(double);
 
-        // Checked before allocating, so a count larger than the buffer fails here rather than
-        // during the reads.
+        // Checked before allocating, so a count larger than the given length fails here rather
+        // than during the reads.
+        if (elements < 0 || elements > (length - FixedLength) / sizeof(double))
+            throw new ArgumentOutOfRangeException(nameof(length));
+
         buffer.ValidateParameters(startIndex, totalLength);
 
         double[] valueArray = new double[elements];

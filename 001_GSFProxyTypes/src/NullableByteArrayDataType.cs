@@ -77,8 +77,11 @@ public class NullableByteArrayDataType : ISerializableDataType, ISupportBinaryIm
         // Size implied by the stored count, which can be less than the length passed in.
         int totalLength = FixedLength + (elements * NullableByteDataType.FixedLength);
 
-        // Checked before allocating, so a count larger than the buffer fails here rather than in
-        // the element loop.
+        // Checked before allocating, so a count larger than the given length fails here rather
+        // than in the element loop.
+        if (elements < 0 || elements > (length - FixedLength) / NullableByteDataType.FixedLength)
+            throw new ArgumentOutOfRangeException(nameof(length));
+
         buffer.ValidateParameters(startIndex, totalLength);
 
         byte?[] array = new byte?[elements];

@@ -77,8 +77,11 @@ public class NullableCharArrayDataType : ISerializableDataType, ISupportBinaryIm
         // Size implied by the stored count, which can be less than the length passed in.
         int totalLength = FixedLength + (elements * NullableCharDataType.FixedLength);
 
-        // Checked before allocating, so a count larger than the buffer fails here rather than in
-        // the element loop.
+        // Checked before allocating, so a count larger than the given length fails here rather
+        // than in the element loop.
+        if (elements < 0 || elements > (length - FixedLength) / NullableCharDataType.FixedLength)
+            throw new ArgumentOutOfRangeException(nameof(length));
+
         buffer.ValidateParameters(startIndex, totalLength);
 
         char?[] array = new char?[elements];

@@ -77,8 +77,11 @@ public class NullableInt32ArrayDataType : ISerializableDataType, ISupportBinaryI
         // Size implied by the stored count, which can be less than the length passed in.
         int totalLength = FixedLength + (elements * NullableInt32DataType.FixedLength);
 
-        // Checked before allocating, so a count larger than the buffer fails here rather than in
-        // the element loop.
+        // Checked before allocating, so a count larger than the given length fails here rather
+        // than in the element loop.
+        if (elements < 0 || elements > (length - FixedLength) / NullableInt32DataType.FixedLength)
+            throw new ArgumentOutOfRangeException(nameof(length));
+
         buffer.ValidateParameters(startIndex, totalLength);
 
         int?[] array = new int?[elements];

@@ -77,8 +77,11 @@ public class NullableInt64ArrayDataType : ISerializableDataType, ISupportBinaryI
         // Size implied by the stored count, which can be less than the length passed in.
         int totalLength = FixedLength + (elements * NullableInt64DataType.FixedLength);
 
-        // Checked before allocating, so a count larger than the buffer fails here rather than in
-        // the element loop.
+        // Checked before allocating, so a count larger than the given length fails here rather
+        // than in the element loop.
+        if (elements < 0 || elements > (length - FixedLength) / NullableInt64DataType.FixedLength)
+            throw new ArgumentOutOfRangeException(nameof(length));
+
         buffer.ValidateParameters(startIndex, totalLength);
 
         long?[] array = new long?[elements];

@@ -90,6 +90,8 @@ public class BooleanArrayDataType : ISerializableDataType
         int count = buffer.ReadCount(startIndex);
 
         int totalLength = 4 + count; // only 1 byte per bool
+        if (count < 0 || count > length - 4)
+            throw new ArgumentOutOfRangeException(nameof(length));
         buffer.ValidateParameters(startIndex, totalLength);
 
         bool[] val = new bool[count];
@@ -194,6 +196,8 @@ public class CharArrayDataType : ISerializableDataType
 
         int count = buffer.ReadCount(startIndex);
         int totalLength = 4 + count * 2; // 2 bytes per char
+        if (count < 0 || count > (length - 4) / 2)
+            throw new ArgumentOutOfRangeException(nameof(length));
         buffer.ValidateParameters(startIndex, totalLength);
 
         char[] val = new char[count];
@@ -298,6 +302,8 @@ public class SByteArrayDataType : ISerializableDataType
         int count = buffer.ReadCount(startIndex);
 
         int totalLength = 4 + count; // 1 byte per sbyte
+        if (count < 0 || count > length - 4)
+            throw new ArgumentOutOfRangeException(nameof(length));
         buffer.ValidateParameters(startIndex, totalLength);
 
         sbyte[] val = new sbyte[count];
@@ -400,6 +406,8 @@ public class ByteArrayDataType : ISerializableDataType
         int count = buffer.ReadCount(startIndex);
 
         int totalLength = 4 + count; // 1 byte per byte
+        if (count < 0 || count > length - 4)
+            throw new ArgumentOutOfRangeException(nameof(length));
         buffer.ValidateParameters(startIndex, totalLength);
 
         byte[] val = new byte[count];
@@ -501,6 +509,8 @@ public class Int16ArrayDataType : ISerializableDataType
 
         int count = buffer.ReadCount(startIndex);
         int totalLength = 4 + count * 2; // 2 bytes per short
+        if (count < 0 || count > (length - 4) / 2)
+            throw new ArgumentOutOfRangeException(nameof(length));
         buffer.ValidateParameters(startIndex, totalLength);
 
         short[] val = new short[count];
@@ -606,6 +616,8 @@ public class UInt16ArrayDataType : ISerializableDataType
 
         int count = buffer.ReadCount(startIndex);
         int totalLength = 4 + count * 2; // 2 bytes per short
+        if (count < 0 || count > (length - 4) / 2)
+            throw new ArgumentOutOfRangeException(nameof(length));
         buffer.ValidateParameters(startIndex, totalLength);
 
         ushort[] val = new ushort[count];
@@ -711,6 +723,8 @@ public class Int32ArrayDataType : ISerializableDataType
 
         int count = buffer.ReadCount(startIndex);
         int totalLength = 4 + count * 4;
+        if (count < 0 || count > (length - 4) / 4)
+            throw new ArgumentOutOfRangeException(nameof(length));
         buffer.ValidateParameters(startIndex, totalLength);
 
         int[] val = new int[count];
@@ -816,6 +830,8 @@ public class UInt32ArrayDataType : ISerializableDataType
 
         int count = buffer.ReadCount(startIndex);
         int totalLength = 4 + count * 4;
+        if (count < 0 || count > (length - 4) / 4)
+            throw new ArgumentOutOfRangeException(nameof(length));
         buffer.ValidateParameters(startIndex, totalLength);
 
         uint[] val = new uint[count];
@@ -921,6 +937,8 @@ public class Int64ArrayDataType : ISerializableDataType
 
         int count = buffer.ReadCount(startIndex);
         int totalLength = 4 + count * 8;
+        if (count < 0 || count > (length - 4) / 8)
+            throw new ArgumentOutOfRangeException(nameof(length));
         buffer.ValidateParameters(startIndex, totalLength);
 
         long[] val = new long[count];

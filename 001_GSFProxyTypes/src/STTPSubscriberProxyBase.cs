@@ -146,7 +146,12 @@ namespace GSFProxyTypes
                 Task<RPCPackage> waitTask = m_signaler.WaitAsync(callID, tokenSource.Token);
 
                 if (!SendRPCRequest(package))
+                {
+                    // Cancelled here, since disposing the token source would leave the waiter
+                    // registered.
+                    tokenSource.Cancel();
                     throw new IOException("Failed to send RPC request to remote STTP subscriber.");
+                }
 
                 return DataTypeSerializer.Deserialize<TResult>(await waitTask);
             }

@@ -73,8 +73,11 @@ public class SingleArrayDataType : ISerializableDataType, ISupportBinaryImage
         // Size implied by the stored count, e.g. a count of 5 means 4 + 5 * 4 = 24 bytes.
         int totalLength = FixedLength + elements * sizeof(float);
 
-        // Checked before allocating, so a count larger than the buffer fails here rather than
-        // during the reads.
+        // Checked before allocating, so a count larger than the given length fails here rather
+        // than during the reads.
+        if (elements < 0 || elements > (length - FixedLength) / sizeof(float))
+            throw new ArgumentOutOfRangeException(nameof(length));
+
         buffer.ValidateParameters(startIndex, totalLength);
 
         float[] valueArray = new float[elements];

@@ -74,8 +74,11 @@ public class UInt64ArrayDataType : ISerializableDataType, ISupportBinaryImage
         // Size implied by the stored count, e.g. a count of 2 means 4 + 2 * 8 = 20 bytes.
         int totalLength = FixedLength + elements * sizeof(ulong);
 
-        // Checked against the buffer before allocating, so a count larger than the data fails here
-        // instead of during the reads.
+        // Checked against the given length before allocating, so a count larger than the data
+        // fails here instead of during the reads.
+        if (elements < 0 || elements > (length - FixedLength) / sizeof(ulong))
+            throw new ArgumentOutOfRangeException(nameof(length));
+
         buffer.ValidateParameters(startIndex, totalLength);
 
         ulong[] valueArray = new ulong[elements];

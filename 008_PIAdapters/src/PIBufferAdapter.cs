@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.ComponentModel;
 using Gemstone.ComponentModel.DataAnnotations;
 using Gemstone.Timeseries.Adapters;
@@ -114,7 +115,7 @@ public class PIBufferAdapter : ProxyInputAdapterBase
     /// </summary>
     [AdapterCommand("Read a buffer from PI"), Label("Read Buffer")]
     public Dictionary<string, List<Tuple<long, double>>> ReadBuffer(DateTime start, DateTime end, string[] tags, int samplingInterval) =>
-    (from line in ExecuteCommandAction("ReadBuffer", start.ToString(), end.ToString(),
+    (from line in ExecuteCommandAction("ReadBuffer", start.ToString("yyyy-MM-dd HH:mm:ss.fffffff", CultureInfo.InvariantCulture), end.ToString("yyyy-MM-dd HH:mm:ss.fffffff", CultureInfo.InvariantCulture),
             string.Join(";", tags.Distinct()), samplingInterval.ToString()).Split(Environment.NewLine)
         let parts = line.Split(":")
         select parts.Length > 2 ? [string.Join(":", parts.Take(parts.Length - 1)), parts.Last()] : parts)

@@ -114,5 +114,14 @@ public class DataTypeTests
         byte[] truncated = image[..^3];
         Assert.ThrowsAny<ArgumentException>(() => new RPCPackage().ParseBinaryImage(truncated, 0, truncated.Length));
         Assert.ThrowsAny<ArgumentException>(() => new RPCPackage().ParseBinaryImage(image, 0, RPCPackage.FixedLength - 1));
+
+        // The stored count needs more bytes than the given length, though the buffer holds them.
+        foreach (Type type in s_types.Where(type => ValueType(type) is { IsArray: true }))
+        {
+            ISerializableDataType array = (ISerializableDataType)Activator.CreateInstance(type)!;
+            array.DataValue = Sample(ValueType(type), false);
+            byte[] whole = array.BinaryImage();
+            Assert.ThrowsAny<ArgumentException>(() => array.ParseBinaryImage(whole, 0, whole.Length - 1));
+        }
     }
 }

@@ -118,7 +118,11 @@ public abstract class STTPSubscriberProxyBase : sttp.DataSubscriber
         Task<RPCPackage> wait = m_signaler.WaitAsync(callID, tokenSource.Token);
 
         if (!SendRPCRequest(package))
+        {
+            // Cancelled here, since disposing the token source would leave the waiter registered.
+            tokenSource.Cancel();
             throw new IOException("Failed to send RPC request to remote STTP subscriber.");
+        }
 
         return DataTypeSerializer.Deserialize<TResult>(await wait);
     }
