@@ -210,6 +210,7 @@ public class IslandingDetection : CalculatedMeasurementBase
         finally
         {
             m_disposed = true;          // Prevent duplicate dispose.
+            base.Dispose(disposing);    // Call base class Dispose().
         }
     }
 
@@ -374,8 +375,8 @@ public class IslandingDetection : CalculatedMeasurementBase
                     VoltageAngle = values.Select(v => MeasurementKey.LookUpBySignalID(v.AngleSignalID ?? Guid.Empty)).ToArray(),
                     VoltageMagnitude = values.Select(v => MeasurementKey.LookUpBySignalID(v.MagnitudeSignalID ?? Guid.Empty)).ToArray(),
                     DeviceLabel = key,
-                    Latitude = grouping.Select(v => (double)v.Latitude!).Where(v => !double.IsNaN(v)).FirstOrDefault(),
-                    Longitude = grouping.Select(v => (double)v.Longitude!).Where(v => !double.IsNaN(v)).FirstOrDefault()
+                    Latitude = grouping.Select(v => v.Latitude ?? double.NaN).Where(v => !double.IsNaN(v)).FirstOrDefault(),
+                    Longitude = grouping.Select(v => v.Longitude ?? double.NaN).Where(v => !double.IsNaN(v)).FirstOrDefault()
                 };
 
                 if (string.IsNullOrEmpty(frequency))

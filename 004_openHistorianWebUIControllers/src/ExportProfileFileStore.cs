@@ -139,7 +139,11 @@ internal static class ExportProfileFileStore
                 // deleted. Each profile is written to the sanitized form of its current Name, so a
                 // rename produces a new file here and the old one is handled below.
                 string targetFile = GetProfileFilePath(directoryPath, profile);
-                filesToKeep.Add(targetFile);
+
+                // A file name that another profile took in this pass gets the ID added, so neither
+                // profile overwrites the other.
+                if (!filesToKeep.Add(targetFile))
+                    filesToKeep.Add(targetFile = Path.Combine(directoryPath, SanitizeFileName($"{profile.Name} ({profile.ID})") + ".json"));
 
                 string tmpFile = targetFile + ".tmp";
 

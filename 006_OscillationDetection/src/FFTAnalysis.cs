@@ -419,8 +419,8 @@ namespace OscillationDetection
             {
                 m_furtherAnalyzed = true;
                 // Enough units must share the same dominant mode, not merely show concentration at
-                // any frequency.
-                if (m_dominantModeInfo.Count >= triggerObj.VoteCountThreshold)
+                // any frequency, and its largest magnitude must reach the threshold.
+                if (m_dominantModeInfo.Count >= triggerObj.VoteCountThreshold && m_dominantModeInfo.MaxMagnitude >= triggerObj.OscillationMagThresholdP)
                 {
                     List<Detector> descendingDs = spectrumVoterDetectors.ToList();
                     // Units are passed in order of their oscillation magnitude, largest first.

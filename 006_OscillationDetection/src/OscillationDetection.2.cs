@@ -299,13 +299,13 @@ public class OscillationDetection : VIFCalculatedMeasurementBase
 
     /// <summary>
     /// Splits "a,b|c,d" on '|' and pulls the numbers out of each part with a regex. For example,
-    /// "0.2,1|1,3" gives [[0.2,1],[1,3]]. Input shorter than two characters yields an empty list.
+    /// "0.2,1|1,3" gives [[0.2,1],[1,3]]. Empty input yields an empty list.
     /// Parts with no number are skipped, so later bands shift to earlier positions.
     /// </summary>
     private static List<List<double>> GetSubBandParameters(string parameters)
     {
         List<List<double>> ret = [];
-        if (parameters is null || parameters.Length < 2)
+        if (parameters is null || parameters.Length < 1)
         {
             return ret;
         }

@@ -356,9 +356,8 @@ public class DEFEmailAdapter : FacileActionAdapterBase
         // the ranking message is printed.
         if (identification.Rank_CDEF.NumberOfSubstations > 0)
         {
-            // The custom format "%#0" scales the value by 100 and keeps a literal '%' in front, so
-            // a Probability of 0.87 prints as "%87 %".
-            sb.AppendFormat("Source: Area={0} (confidence={1:%#0} %)", identification.Rank_CDEF.Area, identification.Rank_CDEF.Probability);
+            // The probability is scaled by 100, so a Probability of 0.87 prints as "87 %".
+            sb.AppendFormat("Source: Area={0} (confidence={1:#0} %)", identification.Rank_CDEF.Area, identification.Rank_CDEF.Probability * 100);
             if (!string.IsNullOrWhiteSpace(identification.Rank_CDEF.Station)) sb.AppendFormat(" Station={0} ", identification.Rank_CDEF.Station);
             if (!string.IsNullOrWhiteSpace(identification.Rank_CDEF.Unit)) sb.AppendFormat(" Unit={0} ", identification.Rank_CDEF.Unit);
             if (!string.IsNullOrWhiteSpace(identification.Rank_CDEF.Message)) sb.AppendFormat(" {0} ", identification.Rank_CDEF.Message);
@@ -407,8 +406,6 @@ public class DEFEmailAdapter : FacileActionAdapterBase
 
         OnStatusMessage(MessageLevel.Info, "Email adapter is generating report file:" + filename);
 
-        StreamWriter sw;
-
         // Create the directory if it doesn't exist
         try
         {
@@ -416,7 +413,7 @@ public class DEFEmailAdapter : FacileActionAdapterBase
                 Directory.CreateDirectory(OutputDirectory);
 
             // StreamWriter creates the file or overwrites an existing one.
-            sw = new StreamWriter(filename);
+            using StreamWriter sw = new StreamWriter(filename);
             sw.Write(sb.ToString());
             sw.Close();
 
@@ -452,7 +449,7 @@ public class DEFEmailAdapter : FacileActionAdapterBase
             // belongs to. The identification is then looked up by that ID.
             visualizationInfo = JsonConvert.DeserializeObject<VisualInformation>(details.Details);
             details = table.QueryRecordWhere("EventGuid = {0}", visualizationInfo!.IdentificationID);
-            return true;
+            return details is not null;
         }
         return false;
     }

@@ -180,7 +180,7 @@ namespace OscillationSourceLocationAdapters
                     if (!Directory.Exists(OutputDirectory))
                         Directory.CreateDirectory(OutputDirectory);
 
-                    StreamWriter outputFile = new(filePath);
+                    using StreamWriter outputFile = new(filePath);
 
                     string message = OutputMessage(oscillation, computation, identification, oscEnd);
                     outputFile.Write(message);

@@ -333,10 +333,10 @@ public class SCADAComputationAdapter : FacileActionAdapterBase
         double[] mileageMvar = GetMileage(mvarMatrix, 1000);
 
         // Normalize with recpect to each other
-        double mw_max = mileageMW.Max();
-        double mvar_max = mileageMvar.Max();
+        double mw_max = mileageMW.DefaultIfEmpty().Max();
+        double mvar_max = mileageMvar.DefaultIfEmpty().Max();
         // Both series are divided by the shared maximum, so MW and MVAR indexes stay comparable
-        // and the top unit scores 1. If one side has no units, Max on its empty array throws.
+        // and the top unit scores 1. A side with no units counts as 0.
         double m_max = Math.Max(mw_max, mvar_max);
 
         mileageMW = mileageMW.Select(d => d / m_max).ToArray();
@@ -498,7 +498,8 @@ public class SCADAComputationAdapter : FacileActionAdapterBase
     /// <returns>Matrix of signals with removed steady state.</returns>
     public Matrix<double> SteadyStateRemoval(Matrix<double> x, double penalityFactor)
     {
-        Matrix<double> yn = null;
+        // A matrix with no columns, as when every unit of one quantity was dropped, gives none.
+        Matrix<double> yn = new Matrix<double>(x.NRows, 0, 0);
 
 
         for (int i = 0; i < x.NColumns; i++)

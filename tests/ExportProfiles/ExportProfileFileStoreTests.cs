@@ -31,6 +31,10 @@ public class ExportProfileFileStoreTests : IDisposable
 
         List<ExportProfile> read = await ExportProfileFileStore.ReadProfilesAsync(m_folder, CancellationToken.None);
         Assert.Equal(("1", "Hourly"), (read.Single().ID, read.Single().Name));
+
+        await Mutate(items => items.Add(new ExportProfile { ID = "3", Name = "Hourly" }));
+        read = await ExportProfileFileStore.ReadProfilesAsync(m_folder, CancellationToken.None);
+        Assert.Equal(["1", "3"], read.Select(p => p.ID).Order());
     }
 
     [Fact]

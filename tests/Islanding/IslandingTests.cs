@@ -58,6 +58,7 @@ public class IslandingTests
         using TestHost host = new();
         host.LoadExample("ISLPMUS", "ISLANDING");
         host.Execute("UPDATE CustomActionAdapter SET ConnectionString = ConnectionString || '; AggregateEvents=true' WHERE AdapterName = 'ISLANDING'");
+        host.Execute("UPDATE Device SET Latitude = NULL, Longitude = NULL WHERE Acronym = 'ISL5'");
         host.WriteFile("islanding.csv", Replay(2, 4));
 
         string[] alarms = host.Run().Split('\n', StringSplitOptions.RemoveEmptyEntries);

@@ -66,6 +66,22 @@ public class OscillationTests
 
         Assert.Empty(Run(host, 2.5, 3.0));
         Assert.Empty(Run(host, 0.2, 0.5));
+
+        // The detectors vote, but the dominant mode's spectrum stays below the raised threshold.
+        host.Execute("UPDATE CustomActionAdapter SET ConnectionString = replace(ConnectionString, 'MagnitudeThreshold=1,', 'MagnitudeThreshold=3,') WHERE AdapterName = 'OSCILLATION'");
+        Assert.Empty(Run(host, 2.5, 0.5));
+    }
+
+    [Fact]
+    public void SlidingMaxRejectsAnItemEarlierThanItsNewest()
+    {
+        DateTime start = new(2026, 1, 5, 12, 0, 0, DateTimeKind.Utc);
+        USlideWindowForMax<TimeStampedValue> window = new(1, 60, (a, b) => a >= b, item => item.Value);
+        window.Push(new TimeStampedValue(start.AddSeconds(2), 5));
+        window.Push(new TimeStampedValue(start.AddSeconds(3), 3));
+
+        Assert.False(window.Push(new TimeStampedValue(start.AddSeconds(1), 6)));
+        Assert.Equal(5, window.MaxValue);
     }
 
     [Fact]

@@ -1,7 +1,9 @@
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using GemstoneProxyAdapters;
 using Newtonsoft.Json;
 using OscillationDetection;
 using OscillationSourceLocationAdapters.Functions;
@@ -25,6 +27,7 @@ public class SourceLocationTests
         AlarmTime = s_start,
         StudyIntervalEnd = 120,
         Frequency = 0.1,
+        TrippingStatus = DataStatus.BadData,
         LineNames = [new EMSName { Substation = "STA_A", Line = "LINE_1" }],
         PMagDesc = [new MagnitudeInfo { Substation = "STA_A", Line = "LINE_1", Magnitude = 40 }],
         QMagDesc = [new MagnitudeInfo { Substation = "STA_B", Line = "LINE_2", Magnitude = 25 }],
@@ -72,6 +75,13 @@ public class SourceLocationTests
         Assert.Equal("1,STA_A,UNIT_A,1.000,0.000", report[2]);
         Assert.StartsWith("2,STA_B,UNIT_B,0.000,0.", report[3]);
         Assert.DoesNotContain(report, line => line.Contains("STA_C"));
+
+        // Above a threshold of 100 only MW columns stay, and the MVAR side ranks no unit.
+        host.Execute("UPDATE CustomActionAdapter SET ConnectionString = ConnectionString || '; MWThreshold=100' WHERE AdapterName = 'SCADA'");
+        typeof(ProxyAdapterRemoteCalls).GetField("s_proxy", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
+        Assert.Equal(2, host.Run().Split('\n', StringSplitOptions.RemoveEmptyEntries).Length);
+        report = File.ReadAllLines(Assert.Single(Directory.GetFiles(Path.Combine(host.Folder, "reports", "scada"))));
+        Assert.Equal("1,STA_A,UNIT_A,1.000,0.000", report[2]);
     }
 
     [Fact]
@@ -172,7 +182,9 @@ public class SourceLocationTests
         Assert.Contains("Subject: DEF Identification Notification", mail);
         Assert.Contains("To: operator@example.com", mail);
         Assert.Contains("name=Report_DE20260105_120000.csv", mail);
-        Assert.Contains("~~~ Peak-to-peak MW magnitude", File.ReadAllText(Path.Combine(host.Folder, "reports", "def", "Report_DE20260105_120000.csv")));
+        string report = File.ReadAllText(Path.Combine(host.Folder, "reports", "def", "Report_DE20260105_120000.csv"));
+        Assert.Contains("~~~ Peak-to-peak MW magnitude", report);
+        Assert.Contains("*** Ring down event. Alarm could be false", report);
     }
 
     [Fact]
@@ -187,11 +199,13 @@ public class SourceLocationTests
             Event(0, "EVENTS:ALARM", 1, oscillation, "oscillation", Oscillation()),
             Event(300, "DEF:COMPUTATION", 1, computation, "DEFComputation", Computation(oscillation)),
             Event(360, "EVENTS:ALARM", 1, identification, "DEFIdentification", Identification(Guid.Empty, 0)),
+            Event(380, "DEF:IDENTIFICATION", 1, Guid.NewGuid(), "DEFVisualization", new VisualInformation { IdentificationID = Guid.NewGuid(), ComputationID = computation }),
             Event(400, "DEF:IDENTIFICATION", 1, Guid.NewGuid(), "DEFVisualization", new VisualInformation { IdentificationID = identification, ComputationID = computation, CDEFFileName = picture })));
 
         string mail = RunWithMail(host);
 
         Assert.Contains("name=cdef.png", mail);
+        Assert.DoesNotContain("[DEFEMAIL] Error", host.Log);
         Assert.Contains("name=Report_DE20260105_120000.csv", mail);
     }
 

@@ -22,8 +22,8 @@ public class USlideWindowForMax<T>(
     public override bool Push(T item)
     {
         // Drops head items that the new value beats, so values decrease from tail to head and the
-        // tail stays the maximum.
-        while (Count > 0 && compareHandler(getValueHandler(item), getValueHandler(Head)))
+        // tail stays the maximum. An item earlier than the head drops none, and the base rejects it.
+        while (Count > 0 && item.TimeStamp >= Head.TimeStamp && compareHandler(getValueHandler(item), getValueHandler(Head)))
         {
             PopHead();
         }

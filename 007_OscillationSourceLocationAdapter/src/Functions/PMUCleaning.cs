@@ -126,21 +126,21 @@ namespace OscillationSourceLocationAdapters.Functions
             if (temp_condition == DataStatus.BadData || condition == DataStatus.BadData) condition = DataStatus.BadData;
 
             m_logger("Start clearning Va, time=" + DateTime.Now.ToString("HH:mm:ss.fff"));
-            m_matrixLog(Va, "BeforeClean_Vm-" + DateTime.Now.ToString("HH.mm.ss.fff") + ".txt");
+            m_matrixLog(Va, "BeforeClean_Va-" + DateTime.Now.ToString("HH.mm.ss.fff") + ".txt");
             Va = PMU_Cleaning(
                 Va.TransformByColumn((col, _) => col.Select(b => Angle.FromDegrees(b)).Unwrap().Select(c => c.ToDegrees()).ToArray()),
                 0.5, 1, 0.05, samplingFrequency, CleanOutlier, out temp_condition);
             if (temp_condition == DataStatus.BadData || condition == DataStatus.BadData) condition = DataStatus.BadData;
 
             m_logger("Start clearning Im, time=" + DateTime.Now.ToString("HH:mm:ss.fff"));
-            m_matrixLog(Im, "BeforeClean_Vm-" + DateTime.Now.ToString("HH.mm.ss.fff") + ".txt");
+            m_matrixLog(Im, "BeforeClean_Im-" + DateTime.Now.ToString("HH.mm.ss.fff") + ".txt");
             Im = PMU_Cleaning(
                 Im,
                 0.5, 3, 0.05, samplingFrequency, CleanOutlier, out temp_condition);
             if (temp_condition == DataStatus.BadData || condition == DataStatus.BadData) condition = DataStatus.BadData;
 
             m_logger("Start clearning Ia, time=" + DateTime.Now.ToString("HH:mm:ss.fff"));
-            m_matrixLog(Ia, "BeforeClean_Vm-" + DateTime.Now.ToString("HH.mm.ss.fff") + ".txt");
+            m_matrixLog(Ia, "BeforeClean_Ia-" + DateTime.Now.ToString("HH.mm.ss.fff") + ".txt");
             Ia = PMU_Cleaning(
                 Ia.TransformByColumn((col, _) => col.Select(b => Angle.FromDegrees(b)).Unwrap().Select(c => c.ToDegrees()).ToArray()),
                 0.5, 1, 0.05, samplingFrequency, CleanOutlier, out temp_condition);
@@ -148,7 +148,7 @@ namespace OscillationSourceLocationAdapters.Functions
 
 
             m_logger("Start clearning Fbus, time=" + DateTime.Now.ToString("HH:mm:ss.fff"));
-            m_matrixLog(Fbus, "BeforeClean_Vm-" + DateTime.Now.ToString("HH.mm.ss.fff") + ".txt");
+            m_matrixLog(Fbus, "BeforeClean_Fbus-" + DateTime.Now.ToString("HH.mm.ss.fff") + ".txt");
             Fbus = PMU_Cleaning(
                 Fbus,
                 0.5, 48, 0.00005, samplingFrequency, CleanOutlier, out temp_condition);

@@ -276,15 +276,14 @@ namespace OscillationSourceLocationAdapters.Model
 
             result.Append(message);
             result.AppendLine();
-            // Tripping text depends on two flags: tripping Success gives "no tripping"; otherwise
-            // a successful time status gives the ring-down suspicion; any other time status keeps
-            // the "could be false" text.
+            // Tripping text follows the tripping flag: Success gives "no tripping", suspect data
+            // gives the ring-down suspicion, and any other status keeps the "could be false" text.
             message = "*** Ring down event. Alarm could be false";
             if (details.TrippingStatus == DataStatus.Success)
             {
                 message = "No tripping was detected";
             }
-            else if (details.TimeStatus == DataStatus.Success)
+            else if (details.TrippingStatus == DataStatus.SuspectData)
             {
                 message = "*** Suspect that a ring down event is causing alarm/oscillations";
             }

@@ -60,9 +60,9 @@ namespace OscillationSourceLocationAdapters.Model
             // written, which may be empty.
             if (details.NumberOfSubstations > 0)
             {
-                // The "%" custom specifier multiplies by 100, so a probability of 0.87 prints as
-                // "87", and the literal sign follows.
-                result.AppendFormat("Source: Area={0} (confidence={1:%#0} %)", details.Area, details.Probability);
+                // The probability is scaled by 100, so 0.87 prints as "87", and the literal sign
+                // follows.
+                result.AppendFormat("Source: Area={0} (confidence={1:#0} %)", details.Area, details.Probability * 100);
                 if (!string.IsNullOrWhiteSpace(details.Station))
                 {
                     result.AppendFormat(" Station={0} ", details.Station);
