@@ -36,7 +36,7 @@ public class ExceptionDataType : ISerializableDataType
         set
         {
             if (value is null)
-                throw new ArgumentNullException("value", $"Cannot set {nameof(ISerializableDataType.DataValue)} of {nameof(ExceptionDataType)} to null.");
+                throw new ArgumentNullException(nameof(value), $"Cannot set {nameof(ISerializableDataType.DataValue)} of {nameof(ExceptionDataType)} to null.");
 
             TypeName = ((dynamic)value).TypeName;
             ErrorMessage = ((dynamic)value).ErrorMessage;
@@ -68,13 +68,13 @@ public class ExceptionDataType : ISerializableDataType
     /// Calculate <see cref="ExceptionDataType"/> binary length.
     /// </summary>
     /// <returns>Tuple of string length slots and overall length.</returns>
-    private (StringDataType stringX, StringDataType stringXY, int length) CalcBinaryLength()
+    private (StringDataType typeName, StringDataType errorMessage, int length) CalcBinaryLength()
     {
-        StringDataType stringX = new() { Value = TypeName };
-        StringDataType stringXY = new() { Value = ErrorMessage };
-        int length = stringX.BinaryLength + stringXY.BinaryLength;
+        StringDataType typeName = new() { Value = TypeName };
+        StringDataType errorMessage = new() { Value = ErrorMessage };
+        int length = typeName.BinaryLength + errorMessage.BinaryLength;
 
-        return new ValueTuple<StringDataType, StringDataType, int>(stringX, stringXY, length);
+        return (typeName, errorMessage, length);
     }
 
     /// <summary>
@@ -85,18 +85,18 @@ public class ExceptionDataType : ISerializableDataType
     /// <returns>Binary length of the generated <see cref="ExceptionDataType"/> image.</returns>
     public int GenerateBinaryImage(byte[] buffer, int startIndex)
     {
-        (StringDataType stringX, StringDataType stringXY, int length) = CalcBinaryLength();
+        (StringDataType typeName, StringDataType errorMessage, int length) = CalcBinaryLength();
 
         // Validate buffer space
         buffer.ValidateParameters(startIndex, length);
 
         // TypeName image
         int binaryOffset = startIndex;
-        length = stringX.GenerateBinaryImage(buffer, binaryOffset);
+        length = typeName.GenerateBinaryImage(buffer, binaryOffset);
         binaryOffset += length;
 
         // ErrorMessage image
-        length = stringXY.GenerateBinaryImage(buffer, binaryOffset);
+        length = errorMessage.GenerateBinaryImage(buffer, binaryOffset);
         binaryOffset += length;
 
         return binaryOffset - startIndex;
@@ -117,20 +117,20 @@ public class ExceptionDataType : ISerializableDataType
         if (length < FixedLength)
             throw new ArgumentException($"Insufficient data length for {nameof(ExceptionDataType)}. Expected at least {FixedLength} bytes but received {length} bytes.", nameof(length));
 
-        StringDataType stringX = new();
-        StringDataType stringXY = new();
+        StringDataType typeName = new();
+        StringDataType errorMessage = new();
         int binaryOffset = startIndex;
 
         // TypeName image
-        int bytesParsed = stringX.ParseBinaryImage(buffer, binaryOffset, length);
+        int bytesParsed = typeName.ParseBinaryImage(buffer, binaryOffset, length);
         binaryOffset += bytesParsed;
 
         // ErrorMessage image
-        bytesParsed = stringXY.ParseBinaryImage(buffer, binaryOffset, length - (binaryOffset - startIndex));
+        bytesParsed = errorMessage.ParseBinaryImage(buffer, binaryOffset, length - (binaryOffset - startIndex));
         binaryOffset += bytesParsed;
 
-        TypeName = stringX.Value;
-        ErrorMessage = stringXY.Value;
+        TypeName = typeName.Value;
+        ErrorMessage = errorMessage.Value;
 
         return binaryOffset - startIndex;
     }

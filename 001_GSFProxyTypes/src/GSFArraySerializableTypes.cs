@@ -32,7 +32,7 @@ namespace GSFProxyTypes
         /// The 3-byte stride must equal the element type's fixed length; for 10 elements this gives
         /// 4 + 30 = 34 bytes.
         /// </summary>
-        public int BinaryLength => FixedLength + (Value.Length * 3); // 3 bytes per element (1 for HasValue, 2 for Int16)
+        public int BinaryLength => FixedLength + (Value.Length * NullableInt16DataType.FixedLength); // 3 bytes per element (1 for HasValue, 2 for Int16)
 
         public int GenerateBinaryImage(byte[] buffer, int startIndex)
         {
@@ -50,7 +50,7 @@ namespace GSFProxyTypes
             {
                 element.Value = value;
                 element.GenerateBinaryImage(buffer, offset);
-                offset += 3;
+                offset += NullableInt16DataType.FixedLength;
             }
 
             return length;
@@ -70,10 +70,10 @@ namespace GSFProxyTypes
             // Bounds the count by the bytes actually supplied before allocating, so a corrupt
             // count cannot force a huge array; with length 34 at most (34 - 4) / 3 = 10 elements
             // fit.
-            if (count < 0 || count > (length - FixedLength) / 3)
+            if (count < 0 || count > (length - FixedLength) / NullableInt16DataType.FixedLength)
                 throw new ArgumentOutOfRangeException(nameof(length));
 
-            int totalLength = FixedLength + count * 3;
+            int totalLength = FixedLength + count * NullableInt16DataType.FixedLength;
 
             // The final checked span is only what the count requires, which can be shorter than
             // the supplied length.
@@ -85,9 +85,9 @@ namespace GSFProxyTypes
 
             for (int i = 0; i < count; i++)
             {
-                element.ParseBinaryImage(buffer, offset, 3);
+                element.ParseBinaryImage(buffer, offset, NullableInt16DataType.FixedLength);
                 values[i] = element.Value;
-                offset += 3;
+                offset += NullableInt16DataType.FixedLength;
             }
 
             // Value is replaced only after every element parses, so a failure part-way leaves the
@@ -116,7 +116,7 @@ namespace GSFProxyTypes
         /// <summary>
         /// The 5-byte stride is a flag byte plus a 4-byte Int32; 3 elements give 4 + 15 = 19 bytes.
         /// </summary>
-        public int BinaryLength => FixedLength + (Value.Length * 5); // 5 bytes per element (1 for HasValue, 4 for Int32)
+        public int BinaryLength => FixedLength + (Value.Length * NullableInt32DataType.FixedLength); // 5 bytes per element (1 for HasValue, 4 for Int32)
 
         public int GenerateBinaryImage(byte[] buffer, int startIndex)
         {
@@ -131,7 +131,7 @@ namespace GSFProxyTypes
             {
                 element.Value = value;
                 element.GenerateBinaryImage(buffer, offset);
-                offset += 5;
+                offset += NullableInt32DataType.FixedLength;
             }
 
             return length;
@@ -150,10 +150,10 @@ namespace GSFProxyTypes
 
             // Dividing the remaining bytes by the stride caps the count before allocation, so a
             // count that would overflow the total length never reaches the multiplication below.
-            if (count < 0 || count > (length - FixedLength) / 5)
+            if (count < 0 || count > (length - FixedLength) / NullableInt32DataType.FixedLength)
                 throw new ArgumentOutOfRangeException(nameof(length));
 
-            int totalLength = FixedLength + count * 5;
+            int totalLength = FixedLength + count * NullableInt32DataType.FixedLength;
 
             ArrayExtensions.ValidateParameters(buffer, startIndex, totalLength);
 
@@ -163,9 +163,9 @@ namespace GSFProxyTypes
 
             for (int i = 0; i < count; i++)
             {
-                element.ParseBinaryImage(buffer, offset, 5);
+                element.ParseBinaryImage(buffer, offset, NullableInt32DataType.FixedLength);
                 values[i] = element.Value;
-                offset += 5;
+                offset += NullableInt32DataType.FixedLength;
             }
 
             Value = values;
@@ -191,7 +191,7 @@ namespace GSFProxyTypes
         /// <summary>
         /// The 9-byte stride is a flag byte plus an 8-byte Int64.
         /// </summary>
-        public int BinaryLength => FixedLength + (Value.Length * 9); // 9 bytes per element (1 for HasValue, 8 for Int64)
+        public int BinaryLength => FixedLength + (Value.Length * NullableInt64DataType.FixedLength); // 9 bytes per element (1 for HasValue, 8 for Int64)
 
         public int GenerateBinaryImage(byte[] buffer, int startIndex)
         {
@@ -206,7 +206,7 @@ namespace GSFProxyTypes
             {
                 element.Value = value;
                 element.GenerateBinaryImage(buffer, offset);
-                offset += 9;
+                offset += NullableInt64DataType.FixedLength;
             }
 
             return length;
@@ -224,10 +224,10 @@ namespace GSFProxyTypes
             int count = ArraySerializationExtensions.ReadCount(buffer, startIndex);
 
             // Rejects negative counts and any count that needs more than the supplied bytes.
-            if (count < 0 || count > (length - FixedLength) / 9)
+            if (count < 0 || count > (length - FixedLength) / NullableInt64DataType.FixedLength)
                 throw new ArgumentOutOfRangeException(nameof(length));
 
-            int totalLength = FixedLength + count * 9;
+            int totalLength = FixedLength + count * NullableInt64DataType.FixedLength;
 
             ArrayExtensions.ValidateParameters(buffer, startIndex, totalLength);
 
@@ -237,9 +237,9 @@ namespace GSFProxyTypes
 
             for (int i = 0; i < count; i++)
             {
-                element.ParseBinaryImage(buffer, offset, 9);
+                element.ParseBinaryImage(buffer, offset, NullableInt64DataType.FixedLength);
                 values[i] = element.Value;
-                offset += 9;
+                offset += NullableInt64DataType.FixedLength;
             }
 
             Value = values;
@@ -268,7 +268,7 @@ namespace GSFProxyTypes
         /// <summary>
         /// The 3-byte stride is a flag byte plus a 2-byte UInt16.
         /// </summary>
-        public int BinaryLength => FixedLength + (Value.Length * 3); // 3 bytes per element (1 for HasValue, 2 for UInt16)
+        public int BinaryLength => FixedLength + (Value.Length * NullableUInt16DataType.FixedLength); // 3 bytes per element (1 for HasValue, 2 for UInt16)
 
         public int GenerateBinaryImage(byte[] buffer, int startIndex)
         {
@@ -283,7 +283,7 @@ namespace GSFProxyTypes
             {
                 element.Value = value;
                 element.GenerateBinaryImage(buffer, offset);
-                offset += 3;
+                offset += NullableUInt16DataType.FixedLength;
             }
 
             return length;
@@ -300,10 +300,10 @@ namespace GSFProxyTypes
 
             int count = ArraySerializationExtensions.ReadCount(buffer, startIndex);
 
-            if (count < 0 || count > (length - FixedLength) / 3)
+            if (count < 0 || count > (length - FixedLength) / NullableUInt16DataType.FixedLength)
                 throw new ArgumentOutOfRangeException(nameof(length));
 
-            int totalLength = FixedLength + count * 3;
+            int totalLength = FixedLength + count * NullableUInt16DataType.FixedLength;
 
             ArrayExtensions.ValidateParameters(buffer, startIndex, totalLength);
 
@@ -313,9 +313,9 @@ namespace GSFProxyTypes
 
             for (int i = 0; i < count; i++)
             {
-                element.ParseBinaryImage(buffer, offset, 3);
+                element.ParseBinaryImage(buffer, offset, NullableUInt16DataType.FixedLength);
                 values[i] = element.Value;
-                offset += 3;
+                offset += NullableUInt16DataType.FixedLength;
             }
 
             Value = values;
@@ -342,7 +342,7 @@ namespace GSFProxyTypes
         /// <summary>
         /// The 5-byte stride is a flag byte plus a 4-byte UInt32.
         /// </summary>
-        public int BinaryLength => FixedLength + (Value.Length * 5); // 5 bytes per element (1 for HasValue, 4 for UInt32)
+        public int BinaryLength => FixedLength + (Value.Length * NullableUInt32DataType.FixedLength); // 5 bytes per element (1 for HasValue, 4 for UInt32)
 
         public int GenerateBinaryImage(byte[] buffer, int startIndex)
         {
@@ -357,7 +357,7 @@ namespace GSFProxyTypes
             {
                 element.Value = value;
                 element.GenerateBinaryImage(buffer, offset);
-                offset += 5;
+                offset += NullableUInt32DataType.FixedLength;
             }
 
             return length;
@@ -374,10 +374,10 @@ namespace GSFProxyTypes
 
             int count = ArraySerializationExtensions.ReadCount(buffer, startIndex);
 
-            if (count < 0 || count > (length - FixedLength) / 5)
+            if (count < 0 || count > (length - FixedLength) / NullableUInt32DataType.FixedLength)
                 throw new ArgumentOutOfRangeException(nameof(length));
 
-            int totalLength = FixedLength + count * 5;
+            int totalLength = FixedLength + count * NullableUInt32DataType.FixedLength;
 
             ArrayExtensions.ValidateParameters(buffer, startIndex, totalLength);
 
@@ -387,9 +387,9 @@ namespace GSFProxyTypes
 
             for (int i = 0; i < count; i++)
             {
-                element.ParseBinaryImage(buffer, offset, 5);
+                element.ParseBinaryImage(buffer, offset, NullableUInt32DataType.FixedLength);
                 values[i] = element.Value;
-                offset += 5;
+                offset += NullableUInt32DataType.FixedLength;
             }
 
             Value = values;
@@ -419,7 +419,7 @@ namespace GSFProxyTypes
         /// <summary>
         /// The 9-byte stride must equal NullableUInt64DataType.FixedLength.
         /// </summary>
-        public int BinaryLength => FixedLength + (Value.Length * 9); // 9 bytes per element (1 for HasValue, 8 for UInt64)
+        public int BinaryLength => FixedLength + (Value.Length * NullableUInt64DataType.FixedLength); // 9 bytes per element (1 for HasValue, 8 for UInt64)
 
         public int GenerateBinaryImage(byte[] buffer, int startIndex)
         {
@@ -434,7 +434,7 @@ namespace GSFProxyTypes
             {
                 element.Value = value;
                 element.GenerateBinaryImage(buffer, offset);
-                offset += 9;
+                offset += NullableUInt64DataType.FixedLength;
             }
 
             return length;
@@ -452,10 +452,10 @@ namespace GSFProxyTypes
             int count = ArraySerializationExtensions.ReadCount(buffer, startIndex);
 
             // Caps the count by the available bytes before allocation.
-            if (count < 0 || count > (length - FixedLength) / 9)
+            if (count < 0 || count > (length - FixedLength) / NullableUInt64DataType.FixedLength)
                 throw new ArgumentOutOfRangeException(nameof(length));
 
-            int totalLength = FixedLength + count * 9;
+            int totalLength = FixedLength + count * NullableUInt64DataType.FixedLength;
 
             ArrayExtensions.ValidateParameters(buffer, startIndex, totalLength);
 
@@ -465,9 +465,9 @@ namespace GSFProxyTypes
 
             for (int i = 0; i < count; i++)
             {
-                element.ParseBinaryImage(buffer, offset, 9);
+                element.ParseBinaryImage(buffer, offset, NullableUInt64DataType.FixedLength);
                 values[i] = element.Value;
-                offset += 9;
+                offset += NullableUInt64DataType.FixedLength;
             }
 
             Value = values;
@@ -496,7 +496,7 @@ namespace GSFProxyTypes
         /// <summary>
         /// The 5-byte stride must equal NullableSingleDataType.FixedLength.
         /// </summary>
-        public int BinaryLength => FixedLength + (Value.Length * 5);
+        public int BinaryLength => FixedLength + (Value.Length * NullableSingleDataType.FixedLength);
 
         public int GenerateBinaryImage(byte[] buffer, int startIndex)
         {
@@ -511,7 +511,7 @@ namespace GSFProxyTypes
             {
                 element.Value = value;
                 element.GenerateBinaryImage(buffer, offset);
-                offset += 5;
+                offset += NullableSingleDataType.FixedLength;
             }
 
             return length;
@@ -525,8 +525,8 @@ namespace GSFProxyTypes
             int count = ArraySerializationExtensions.ReadCount(buffer, startIndex);
             // Any count larger than (length - 4) / 5 cannot fit, so it is rejected before
             // allocation.
-            if (count < 0 || count > (length - FixedLength) / 5) throw new ArgumentOutOfRangeException(nameof(length));
-            int totalLength = FixedLength + count * 5;
+            if (count < 0 || count > (length - FixedLength) / NullableSingleDataType.FixedLength) throw new ArgumentOutOfRangeException(nameof(length));
+            int totalLength = FixedLength + count * NullableSingleDataType.FixedLength;
             ArrayExtensions.ValidateParameters(buffer, startIndex, totalLength);
 
             var values = new float?[count];
@@ -535,9 +535,9 @@ namespace GSFProxyTypes
 
             for (int i = 0; i < count; i++)
             {
-                element.ParseBinaryImage(buffer, offset, 5);
+                element.ParseBinaryImage(buffer, offset, NullableSingleDataType.FixedLength);
                 values[i] = element.Value;
-                offset += 5;
+                offset += NullableSingleDataType.FixedLength;
             }
 
             Value = values;
@@ -564,7 +564,7 @@ namespace GSFProxyTypes
         /// <summary>
         /// The 9-byte stride must equal NullableDoubleDataType.FixedLength.
         /// </summary>
-        public int BinaryLength => FixedLength + (Value.Length * 9);
+        public int BinaryLength => FixedLength + (Value.Length * NullableDoubleDataType.FixedLength);
 
         public int GenerateBinaryImage(byte[] buffer, int startIndex)
         {
@@ -579,7 +579,7 @@ namespace GSFProxyTypes
             {
                 element.Value = value;
                 element.GenerateBinaryImage(buffer, offset);
-                offset += 9;
+                offset += NullableDoubleDataType.FixedLength;
             }
 
             return length;
@@ -591,8 +591,8 @@ namespace GSFProxyTypes
             if (length < FixedLength) throw new ArgumentOutOfRangeException(nameof(length));
 
             int count = ArraySerializationExtensions.ReadCount(buffer, startIndex);
-            if (count < 0 || count > (length - FixedLength) / 9) throw new ArgumentOutOfRangeException(nameof(length));
-            int totalLength = FixedLength + count * 9;
+            if (count < 0 || count > (length - FixedLength) / NullableDoubleDataType.FixedLength) throw new ArgumentOutOfRangeException(nameof(length));
+            int totalLength = FixedLength + count * NullableDoubleDataType.FixedLength;
             ArrayExtensions.ValidateParameters(buffer, startIndex, totalLength);
 
             var values = new double?[count];
@@ -601,9 +601,9 @@ namespace GSFProxyTypes
 
             for (int i = 0; i < count; i++)
             {
-                element.ParseBinaryImage(buffer, offset, 9);
+                element.ParseBinaryImage(buffer, offset, NullableDoubleDataType.FixedLength);
                 values[i] = element.Value;
-                offset += 9;
+                offset += NullableDoubleDataType.FixedLength;
             }
 
             Value = values;
@@ -631,7 +631,7 @@ namespace GSFProxyTypes
         /// The 17-byte stride must equal NullableDecimalDataType.FixedLength; 2 decimals give 4 +
         /// 34 = 38 bytes.
         /// </summary>
-        public int BinaryLength => FixedLength + (Value.Length * 17);
+        public int BinaryLength => FixedLength + (Value.Length * NullableDecimalDataType.FixedLength);
 
         public int GenerateBinaryImage(byte[] buffer, int startIndex)
         {
@@ -646,7 +646,7 @@ namespace GSFProxyTypes
             {
                 element.Value = value;
                 element.GenerateBinaryImage(buffer, offset);
-                offset += 17;
+                offset += NullableDecimalDataType.FixedLength;
             }
 
             return length;
@@ -659,8 +659,8 @@ namespace GSFProxyTypes
 
             int count = ArraySerializationExtensions.ReadCount(buffer, startIndex);
             // Rejects counts that do not fit at 17 bytes each in the supplied length.
-            if (count < 0 || count > (length - FixedLength) / 17) throw new ArgumentOutOfRangeException(nameof(length));
-            int totalLength = FixedLength + count * 17;
+            if (count < 0 || count > (length - FixedLength) / NullableDecimalDataType.FixedLength) throw new ArgumentOutOfRangeException(nameof(length));
+            int totalLength = FixedLength + count * NullableDecimalDataType.FixedLength;
             ArrayExtensions.ValidateParameters(buffer, startIndex, totalLength);
 
             var values = new decimal?[count];
@@ -671,9 +671,9 @@ namespace GSFProxyTypes
             {
                 // A corrupt flags word inside any element throws from the decimal constructor and
                 // aborts the whole parse.
-                element.ParseBinaryImage(buffer, offset, 17);
+                element.ParseBinaryImage(buffer, offset, NullableDecimalDataType.FixedLength);
                 values[i] = element.Value;
-                offset += 17;
+                offset += NullableDecimalDataType.FixedLength;
             }
 
             Value = values;
@@ -700,7 +700,7 @@ namespace GSFProxyTypes
         /// <summary>
         /// The 9-byte stride must equal NullableDateTimeDataType.FixedLength.
         /// </summary>
-        public int BinaryLength => FixedLength + (Value.Length * 9);
+        public int BinaryLength => FixedLength + (Value.Length * NullableDateTimeDataType.FixedLength);
 
         public int GenerateBinaryImage(byte[] buffer, int startIndex)
         {
@@ -715,7 +715,7 @@ namespace GSFProxyTypes
             {
                 element.Value = value;
                 element.GenerateBinaryImage(buffer, offset);
-                offset += 9;
+                offset += NullableDateTimeDataType.FixedLength;
             }
 
             return length;
@@ -727,8 +727,8 @@ namespace GSFProxyTypes
             if (length < FixedLength) throw new ArgumentOutOfRangeException(nameof(length));
 
             int count = ArraySerializationExtensions.ReadCount(buffer, startIndex);
-            if (count < 0 || count > (length - FixedLength) / 9) throw new ArgumentOutOfRangeException(nameof(length));
-            int totalLength = FixedLength + count * 9;
+            if (count < 0 || count > (length - FixedLength) / NullableDateTimeDataType.FixedLength) throw new ArgumentOutOfRangeException(nameof(length));
+            int totalLength = FixedLength + count * NullableDateTimeDataType.FixedLength;
             ArrayExtensions.ValidateParameters(buffer, startIndex, totalLength);
 
             var values = new DateTime?[count];
@@ -738,9 +738,9 @@ namespace GSFProxyTypes
             for (int i = 0; i < count; i++)
             {
                 // Each parsed DateTime comes back with DateTimeKind.Unspecified.
-                element.ParseBinaryImage(buffer, offset, 9);
+                element.ParseBinaryImage(buffer, offset, NullableDateTimeDataType.FixedLength);
                 values[i] = element.Value;
-                offset += 9;
+                offset += NullableDateTimeDataType.FixedLength;
             }
 
             Value = values;

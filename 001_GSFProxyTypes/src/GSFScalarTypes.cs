@@ -29,7 +29,7 @@ namespace GSFProxyTypes
             set => Value = (bool)value;
         }
 
-        public int BinaryLength => 1;
+        public int BinaryLength => FixedLength;
 
         public int GenerateBinaryImage(byte[] buffer, int startIndex)
         {
@@ -65,7 +65,7 @@ namespace GSFProxyTypes
             set => Value = (char)value;
         }
 
-        public int BinaryLength => 2;
+        public int BinaryLength => FixedLength;
 
         public int GenerateBinaryImage(byte[] buffer, int startIndex)
         {
@@ -88,7 +88,7 @@ namespace GSFProxyTypes
         public DataType DataType => DataType.SByte;
         public sbyte Value;
         object ISerializableDataType.DataValue { get => Value; set => Value = (sbyte)value; }
-        public int BinaryLength => 1;
+        public int BinaryLength => FixedLength;
         public int GenerateBinaryImage(byte[] buffer, int startIndex)
         {
             ArrayExtensions.ValidateParameters(buffer, startIndex, BinaryLength);
@@ -110,7 +110,7 @@ namespace GSFProxyTypes
         public DataType DataType => DataType.Byte;
         public byte Value;
         object ISerializableDataType.DataValue { get => Value; set => Value = (byte)value; }
-        public int BinaryLength => 1;
+        public int BinaryLength => FixedLength;
         public int GenerateBinaryImage(byte[] buffer, int startIndex)
         {
             ArrayExtensions.ValidateParameters(buffer, startIndex, BinaryLength);
@@ -131,7 +131,7 @@ namespace GSFProxyTypes
         public DataType DataType => DataType.Int16;
         public short Value;
         object ISerializableDataType.DataValue { get => Value; set => Value = (short)value; }
-        public int BinaryLength => 2;
+        public int BinaryLength => FixedLength;
         public int GenerateBinaryImage(byte[] buffer, int startIndex)
         {
             ArrayExtensions.ValidateParameters(buffer, startIndex, BinaryLength);
@@ -152,7 +152,7 @@ namespace GSFProxyTypes
         public DataType DataType => DataType.UInt16;
         public ushort Value;
         object ISerializableDataType.DataValue { get => Value; set => Value = (ushort)value; }
-        public int BinaryLength => 2;
+        public int BinaryLength => FixedLength;
         public int GenerateBinaryImage(byte[] buffer, int startIndex)
         {
             ArrayExtensions.ValidateParameters(buffer, startIndex, BinaryLength);
@@ -173,7 +173,7 @@ namespace GSFProxyTypes
         public DataType DataType => DataType.Int32;
         public int Value;
         object ISerializableDataType.DataValue { get => Value; set => Value = (int)value; }
-        public int BinaryLength => 4;
+        public int BinaryLength => FixedLength;
         public int GenerateBinaryImage(byte[] buffer, int startIndex)
         {
             ArrayExtensions.ValidateParameters(buffer, startIndex, BinaryLength);
@@ -194,7 +194,7 @@ namespace GSFProxyTypes
         public DataType DataType => DataType.UInt32;
         public uint Value;
         object ISerializableDataType.DataValue { get => Value; set => Value = (uint)value; }
-        public int BinaryLength => 4;
+        public int BinaryLength => FixedLength;
         public int GenerateBinaryImage(byte[] buffer, int startIndex)
         {
             ArrayExtensions.ValidateParameters(buffer, startIndex, BinaryLength);
@@ -215,7 +215,7 @@ namespace GSFProxyTypes
         public DataType DataType => DataType.Int64;
         public long Value;
         object ISerializableDataType.DataValue { get => Value; set => Value = (long)value; }
-        public int BinaryLength => 8;
+        public int BinaryLength => FixedLength;
         public int GenerateBinaryImage(byte[] buffer, int startIndex)
         {
             ArrayExtensions.ValidateParameters(buffer, startIndex, BinaryLength);
@@ -236,7 +236,7 @@ namespace GSFProxyTypes
         public DataType DataType => DataType.UInt64;
         public ulong Value;
         object ISerializableDataType.DataValue { get => Value; set => Value = (ulong)value; }
-        public int BinaryLength => 8;
+        public int BinaryLength => FixedLength;
         public int GenerateBinaryImage(byte[] buffer, int startIndex)
         {
             ArrayExtensions.ValidateParameters(buffer, startIndex, BinaryLength);
@@ -257,7 +257,7 @@ namespace GSFProxyTypes
         public DataType DataType => DataType.Single;
         public float Value;
         object ISerializableDataType.DataValue { get => Value; set => Value = (float)value; }
-        public int BinaryLength => 4;
+        public int BinaryLength => FixedLength;
         public int GenerateBinaryImage(byte[] buffer, int startIndex)
         {
             ArrayExtensions.ValidateParameters(buffer, startIndex, BinaryLength);
@@ -278,7 +278,7 @@ namespace GSFProxyTypes
         public DataType DataType => DataType.Double;
         public double Value;
         object ISerializableDataType.DataValue { get => Value; set => Value = (double)value; }
-        public int BinaryLength => 8;
+        public int BinaryLength => FixedLength;
         public int GenerateBinaryImage(byte[] buffer, int startIndex)
         {
             ArrayExtensions.ValidateParameters(buffer, startIndex, BinaryLength);
@@ -299,7 +299,7 @@ namespace GSFProxyTypes
         public DataType DataType => DataType.Decimal;
         public decimal Value;
         object ISerializableDataType.DataValue { get => Value; set => Value = (decimal)value; }
-        public int BinaryLength => 16;
+        public int BinaryLength => FixedLength;
         public int GenerateBinaryImage(byte[] buffer, int startIndex)
         {
             ArrayExtensions.ValidateParameters(buffer, startIndex, BinaryLength);
@@ -328,7 +328,7 @@ namespace GSFProxyTypes
         public DataType DataType => DataType.DateTime;
         public DateTime Value;
         object ISerializableDataType.DataValue { get => Value; set => Value = (DateTime)value; }
-        public int BinaryLength => 8;
+        public int BinaryLength => FixedLength;
         public int GenerateBinaryImage(byte[] buffer, int startIndex)
         {
             ArrayExtensions.ValidateParameters(buffer, startIndex, BinaryLength);
@@ -366,42 +366,41 @@ namespace GSFProxyTypes
                 // Must match GenerateBinaryImage: a 4-byte byte count plus the UTF-8 body, so
                 // "abc" gives 7.
                 byte[] bytes = Encoding.UTF8.GetBytes(Value);
-                return 4 + bytes.Length;
+                return FixedLength + bytes.Length;
             }
         }
 
         public int GenerateBinaryImage(byte[] buffer, int startIndex)
         {
-            string val = Value;
-            byte[] bytes = Encoding.UTF8.GetBytes(val);
-            int length = 4 + bytes.Length;
+            byte[] bytes = Encoding.UTF8.GetBytes(Value);
+            int length = FixedLength + bytes.Length;
             ArrayExtensions.ValidateParameters(buffer, startIndex, length);
             ArraySerializationExtensions.WriteCount(buffer, startIndex, bytes.Length);
-            bytes.CopyTo(buffer, startIndex + 4);
+            bytes.CopyTo(buffer, startIndex + FixedLength);
             return length;
         }
 
         public int ParseBinaryImage(byte[] buffer, int startIndex, int length)
         {
             ArrayExtensions.ValidateParameters(buffer, startIndex, length);
-            if (length < 4) throw new ArgumentOutOfRangeException(nameof(length), "Insufficient length for StringDataType length prefix.");
+            if (length < FixedLength) throw new ArgumentOutOfRangeException(nameof(length), "Insufficient length for StringDataType length prefix.");
             
             int strLen = ArraySerializationExtensions.ReadCount(buffer, startIndex);
             // A negative prefix is read as an empty string that consumes only the 4 prefix bytes.
             if (strLen < 0)
             {
                 Value = string.Empty;
-                return 4;
+                return FixedLength;
             }
             
             // Rejects a body running past the supplied length before decoding.
-            if (strLen > length - 4)
+            if (strLen > length - FixedLength)
                 throw new ArgumentOutOfRangeException(nameof(length), "Insufficient length for StringDataType body.");
 
-            int totalLength = 4 + strLen;
+            int totalLength = FixedLength + strLen;
             ArrayExtensions.ValidateParameters(buffer, startIndex, totalLength);
             
-            Value = Encoding.UTF8.GetString(buffer, startIndex + 4, strLen);
+            Value = Encoding.UTF8.GetString(buffer, startIndex + FixedLength, strLen);
             return totalLength;
         }
     }
@@ -427,20 +426,20 @@ namespace GSFProxyTypes
             set => Value = (bool?)value;
         }
 
-        public int BinaryLength => 2;
+        public int BinaryLength => FixedLength;
 
         /// <summary>
         /// Generates binary image of the data type.
         /// </summary>
         public int GenerateBinaryImage(byte[] buffer, int startIndex)
         {
-            ArrayExtensions.ValidateParameters(buffer, startIndex, 2);
+            ArrayExtensions.ValidateParameters(buffer, startIndex, FixedLength);
 
             buffer[startIndex] = (byte)(Value.HasValue ? 1 : 0);
             // For null, the value byte is written as 0 so the output stays deterministic.
             buffer[startIndex + 1] = (byte)(Value == true ? 1 : 0);
 
-            return 2;
+            return FixedLength;
         }
 
         /// <summary>
@@ -453,9 +452,9 @@ namespace GSFProxyTypes
             bool hasValue = buffer[startIndex] != 0;
             // The value byte is ignored when the flag is 0, and any non-zero value byte reads as
             // true.
-            Value = hasValue ? (bool?)(buffer[startIndex + 1] != 0) : null;
+            Value = hasValue ? buffer[startIndex + 1] != 0 : null;
 
-            return 2;
+            return FixedLength;
         }
     }
 }

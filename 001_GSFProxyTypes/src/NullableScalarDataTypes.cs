@@ -16,7 +16,7 @@ public class NullableCharDataType : ISerializableDataType
     public const int FixedLength = 3;
 
     /// <summary>
-    /// Gets the binary length of this object.
+    /// Gets the data type of this object.
     /// </summary>
     public DataType DataType => DataType.NullableChar;
     
@@ -99,7 +99,7 @@ public class NullableSByteDataType : ISerializableDataType
     public const int FixedLength = 2;
 
     /// <summary>
-    /// Gets the binary length of this object.
+    /// Gets the data type of this object.
     /// </summary>
     public DataType DataType => DataType.NullableSByte;
     
@@ -170,7 +170,7 @@ public class NullableByteDataType : ISerializableDataType
     public const int FixedLength = 2;
 
     /// <summary>
-    /// Gets the binary length of this object.
+    /// Gets the data type of this object.
     /// </summary>
     public DataType DataType => DataType.NullableByte;
 
@@ -239,7 +239,7 @@ public class NullableInt16DataType : ISerializableDataType
     public const int FixedLength = 3;
 
     /// <summary>
-    /// Gets the binary length of this object.
+    /// Gets the data type of this object.
     /// </summary>
     public DataType DataType => DataType.NullableInt16;
     
@@ -314,7 +314,7 @@ public class NullableUInt16DataType : ISerializableDataType
     public const int FixedLength = 3;
 
     /// <summary>
-    /// Gets the binary length of this object.
+    /// Gets the data type of this object.
     /// </summary>
     public DataType DataType => DataType.NullableUInt16;
     
@@ -386,7 +386,7 @@ public class NullableInt32DataType : ISerializableDataType
     public const int FixedLength = 5;
 
     /// <summary>
-    /// Gets the binary length of this object.
+    /// Gets the data type of this object.
     /// </summary>
     public DataType DataType => DataType.NullableInt32;
     
@@ -463,7 +463,7 @@ public class NullableUInt32DataType : ISerializableDataType
     public const int FixedLength = 5;
 
     /// <summary>
-    /// Gets the binary length of this object.
+    /// Gets the data type of this object.
     /// </summary>
     public DataType DataType => DataType.NullableUInt32;
     
@@ -537,7 +537,7 @@ public class NullableInt64DataType : ISerializableDataType
     public const int FixedLength = 9;
 
     /// <summary>
-    /// Gets the binary length of this object.
+    /// Gets the data type of this object.
     /// </summary>
     public DataType DataType => DataType.NullableInt64;
     
@@ -612,7 +612,7 @@ public class NullableUInt64DataType : ISerializableDataType
     public const int FixedLength = 9;
 
     /// <summary>
-    /// Gets the binary length of this object.
+    /// Gets the data type of this object.
     /// </summary>
     public DataType DataType => DataType.NullableUInt64;
     
@@ -686,7 +686,7 @@ public class NullableSingleDataType : ISerializableDataType
     public const int FixedLength = 5;
 
     /// <summary>
-    /// Gets the binary length of this object.
+    /// Gets the data type of this object.
     /// </summary>
     public DataType DataType => DataType.NullableSingle;
     
@@ -762,7 +762,7 @@ public class NullableDoubleDataType : ISerializableDataType
     public const int FixedLength = 9;
 
     /// <summary>
-    /// Gets the binary length of this object.
+    /// Gets the data type of this object.
     /// </summary>
     public DataType DataType => DataType.NullableDouble;
     
@@ -837,7 +837,7 @@ public class NullableDecimalDataType : ISerializableDataType
     public const int FixedLength = 17;
 
     /// <summary>
-    /// Gets the binary length of this object.
+    /// Gets the data type of this object.
     /// </summary>
     public DataType DataType => DataType.NullableDecimal;
     
@@ -940,7 +940,7 @@ public class NullableDateTimeDataType : ISerializableDataType
     public const int FixedLength = 9;
 
     /// <summary>
-    /// Gets the binary length of this object.
+    /// Gets the data type of this object.
     /// </summary>
     public DataType DataType => DataType.NullableDateTime;
     
@@ -1017,7 +1017,7 @@ public class NullableStringDataType : ISerializableDataType
     public const int FixedLength = 1;
 
     /// <summary>
-    /// Gets the binary length of this object.
+    /// Gets the data type of this object.
     /// </summary>
     public DataType DataType => DataType.NullableString;
     

@@ -43,7 +43,7 @@ public class BooleanArrayDataType : ISerializableDataType
     /// <summary>
     /// Gets the actual binary length required to expose the entire <see cref="BooleanArrayDataType"/> instance as a binary image.
     /// </summary>
-    public int BinaryLength => 4 + Value.Length;
+    public int BinaryLength => FixedLength + Value.Length;
 
     #region [ Binary Image Functions ]
 
@@ -64,7 +64,7 @@ public class BooleanArrayDataType : ISerializableDataType
         buffer.WriteCount(startIndex, Value.Length);
 
         // Write array elements
-        int bufferIndex = startIndex + 4;
+        int bufferIndex = startIndex + FixedLength;
 
         foreach (bool val in Value)
             buffer[bufferIndex++] = (byte)(val ? 1 : 0);
@@ -83,19 +83,19 @@ public class BooleanArrayDataType : ISerializableDataType
     {
         buffer.ValidateParameters(startIndex, length);
 
-        if (length < 4)
+        if (length < FixedLength)
             throw new ArgumentOutOfRangeException(nameof(length), "Insufficient length for count prefix.");
 
         // Read array length
         int count = buffer.ReadCount(startIndex);
 
-        int totalLength = 4 + count; // only 1 byte per bool
-        if (count < 0 || count > length - 4)
+        int totalLength = FixedLength + count; // only 1 byte per bool
+        if (count < 0 || count > length - FixedLength)
             throw new ArgumentOutOfRangeException(nameof(length));
         buffer.ValidateParameters(startIndex, totalLength);
 
         bool[] val = new bool[count];
-        int bufferIndex = startIndex + 4;
+        int bufferIndex = startIndex + FixedLength;
 
         for (int i = 0; i < count; i++)
             val[i] = buffer[bufferIndex++] != 0;
@@ -148,7 +148,7 @@ public class CharArrayDataType : ISerializableDataType
     /// <summary>
     /// Gets the actual binary length required to expose the entire <see cref="CharArrayDataType"/> instance as a binary image.
     /// </summary>
-    public int BinaryLength => 4 + Value.Length * 2;
+    public int BinaryLength => FixedLength + Value.Length * 2;
 
     #region [ Binary Image Functions ]
 
@@ -169,7 +169,7 @@ public class CharArrayDataType : ISerializableDataType
         buffer.WriteCount(startIndex, Value.Length);
 
         // Write array elements
-        int bufferIndex = startIndex + 4;
+        int bufferIndex = startIndex + FixedLength;
 
         foreach (char val in Value)
         {
@@ -191,17 +191,17 @@ public class CharArrayDataType : ISerializableDataType
     {
         buffer.ValidateParameters(startIndex, length);
 
-        if (length < 4)
+        if (length < FixedLength)
             throw new ArgumentOutOfRangeException(nameof(length));
 
         int count = buffer.ReadCount(startIndex);
-        int totalLength = 4 + count * 2; // 2 bytes per char
-        if (count < 0 || count > (length - 4) / 2)
+        int totalLength = FixedLength + count * 2; // 2 bytes per char
+        if (count < 0 || count > (length - FixedLength) / 2)
             throw new ArgumentOutOfRangeException(nameof(length));
         buffer.ValidateParameters(startIndex, totalLength);
 
         char[] val = new char[count];
-        int bufferIndex = startIndex + 4;
+        int bufferIndex = startIndex + FixedLength;
 
         for (int i = 0; i < count; i++)
         {
@@ -257,7 +257,7 @@ public class SByteArrayDataType : ISerializableDataType
     /// <summary>
     /// Gets the actual binary length required to expose the entire <see cref="SByteArrayDataType"/> instance as a binary image.
     /// </summary>
-    public int BinaryLength => 4 + Value.Length;
+    public int BinaryLength => FixedLength + Value.Length;
 
     #region [ Binary Image Functions ]
 
@@ -276,7 +276,7 @@ public class SByteArrayDataType : ISerializableDataType
 
         // Write array length
         buffer.WriteCount(startIndex, Value.Length);
-        int bufferIndex = startIndex + 4;
+        int bufferIndex = startIndex + FixedLength;
 
         foreach (sbyte val in Value)
             buffer[bufferIndex++] = (byte)val;
@@ -295,19 +295,19 @@ public class SByteArrayDataType : ISerializableDataType
     {
         buffer.ValidateParameters(startIndex, length);
 
-        if (length < 4)
+        if (length < FixedLength)
             throw new ArgumentOutOfRangeException(nameof(length));
 
         // Read array length
         int count = buffer.ReadCount(startIndex);
 
-        int totalLength = 4 + count; // 1 byte per sbyte
-        if (count < 0 || count > length - 4)
+        int totalLength = FixedLength + count; // 1 byte per sbyte
+        if (count < 0 || count > length - FixedLength)
             throw new ArgumentOutOfRangeException(nameof(length));
         buffer.ValidateParameters(startIndex, totalLength);
 
         sbyte[] val = new sbyte[count];
-        int bufferIndex = startIndex + 4;
+        int bufferIndex = startIndex + FixedLength;
 
         for (int i = 0; i < count; i++)
             val[i] = (sbyte)buffer[bufferIndex++];
@@ -361,7 +361,7 @@ public class ByteArrayDataType : ISerializableDataType
     /// <summary>
     /// Gets the actual binary length required to expose the entire <see cref="ByteArrayDataType"/> instance as a binary image.
     /// </summary>
-    public int BinaryLength => 4 + Value.Length;
+    public int BinaryLength => FixedLength + Value.Length;
 
     #region [ Binary Image Functions ]
 
@@ -374,7 +374,7 @@ public class ByteArrayDataType : ISerializableDataType
     public int GenerateBinaryImage(byte[] buffer, int startIndex)
     {
         int length = Value.Length;
-        int totalLength = 4 + length;
+        int totalLength = FixedLength + length;
 
         // Validate buffer space
         buffer.ValidateParameters(startIndex, totalLength);
@@ -383,7 +383,7 @@ public class ByteArrayDataType : ISerializableDataType
         buffer.WriteCount(startIndex, length);
 
         // Write array bytes
-        Array.Copy(Value, 0, buffer, startIndex + 4, length);
+        Array.Copy(Value, 0, buffer, startIndex + FixedLength, length);
 
         return totalLength;
     }
@@ -399,21 +399,21 @@ public class ByteArrayDataType : ISerializableDataType
     {
         buffer.ValidateParameters(startIndex, length);
 
-        if (length < 4)
+        if (length < FixedLength)
             throw new ArgumentOutOfRangeException(nameof(length));
 
         // Read array length
         int count = buffer.ReadCount(startIndex);
 
-        int totalLength = 4 + count; // 1 byte per byte
-        if (count < 0 || count > length - 4)
+        int totalLength = FixedLength + count; // 1 byte per byte
+        if (count < 0 || count > length - FixedLength)
             throw new ArgumentOutOfRangeException(nameof(length));
         buffer.ValidateParameters(startIndex, totalLength);
 
         byte[] val = new byte[count];
 
         // Read array values
-        Array.Copy(buffer, startIndex + 4, val, 0, count);
+        Array.Copy(buffer, startIndex + FixedLength, val, 0, count);
 
         Value = val;
 
@@ -463,7 +463,7 @@ public class Int16ArrayDataType : ISerializableDataType
     /// <summary>
     /// Gets the actual binary length required to expose the entire <see cref="Int16ArrayDataType"/> instance as a binary image.
     /// </summary>
-    public int BinaryLength => 4 + Value.Length * 2;
+    public int BinaryLength => FixedLength + Value.Length * 2;
 
     #region [ Binary Image Functions ]
 
@@ -482,7 +482,7 @@ public class Int16ArrayDataType : ISerializableDataType
 
         // Write array length
         buffer.WriteCount(startIndex, Value.Length);
-        int bufferIndex = startIndex + 4;
+        int bufferIndex = startIndex + FixedLength;
 
         foreach (short val in Value)
         {
@@ -504,17 +504,17 @@ public class Int16ArrayDataType : ISerializableDataType
     {
         buffer.ValidateParameters(startIndex, length);
 
-        if (length < 4)
+        if (length < FixedLength)
             throw new ArgumentOutOfRangeException(nameof(length));
 
         int count = buffer.ReadCount(startIndex);
-        int totalLength = 4 + count * 2; // 2 bytes per short
-        if (count < 0 || count > (length - 4) / 2)
+        int totalLength = FixedLength + count * 2; // 2 bytes per short
+        if (count < 0 || count > (length - FixedLength) / 2)
             throw new ArgumentOutOfRangeException(nameof(length));
         buffer.ValidateParameters(startIndex, totalLength);
 
         short[] val = new short[count];
-        int bufferIndex = startIndex + 4;
+        int bufferIndex = startIndex + FixedLength;
 
         for (int i = 0; i < count; i++)
         {
@@ -570,7 +570,7 @@ public class UInt16ArrayDataType : ISerializableDataType
     /// <summary>
     /// Gets the actual binary length required to expose the entire <see cref="UInt16ArrayDataType"/> instance as a binary image.
     /// </summary>
-    public int BinaryLength => 4 + Value.Length * 2;
+    public int BinaryLength => FixedLength + Value.Length * 2;
 
     #region [ Binary Image Functions ]
 
@@ -589,7 +589,7 @@ public class UInt16ArrayDataType : ISerializableDataType
 
         // Write array length
         buffer.WriteCount(startIndex, Value.Length);
-        int bufferIndex = startIndex + 4;
+        int bufferIndex = startIndex + FixedLength;
 
         foreach (ushort val in Value)
         {
@@ -611,17 +611,17 @@ public class UInt16ArrayDataType : ISerializableDataType
     {
         buffer.ValidateParameters(startIndex, length);
 
-        if (length < 4)
+        if (length < FixedLength)
             throw new ArgumentOutOfRangeException(nameof(length));
 
         int count = buffer.ReadCount(startIndex);
-        int totalLength = 4 + count * 2; // 2 bytes per short
-        if (count < 0 || count > (length - 4) / 2)
+        int totalLength = FixedLength + count * 2; // 2 bytes per short
+        if (count < 0 || count > (length - FixedLength) / 2)
             throw new ArgumentOutOfRangeException(nameof(length));
         buffer.ValidateParameters(startIndex, totalLength);
 
         ushort[] val = new ushort[count];
-        int bufferIndex = startIndex + 4;
+        int bufferIndex = startIndex + FixedLength;
 
         for (int i = 0; i < count; i++)
         {
@@ -677,7 +677,7 @@ public class Int32ArrayDataType : ISerializableDataType
     /// <summary>
     /// Gets the actual binary length required to expose the entire <see cref="Int32ArrayDataType"/> instance as a binary image.
     /// </summary>
-    public int BinaryLength => 4 + Value.Length * 4;
+    public int BinaryLength => FixedLength + Value.Length * 4;
 
     #region [ Binary Image Functions ]
 
@@ -696,7 +696,7 @@ public class Int32ArrayDataType : ISerializableDataType
 
         // Write array length
         buffer.WriteCount(startIndex, Value.Length);
-        int bufferIndex = startIndex + 4;
+        int bufferIndex = startIndex + FixedLength;
 
         foreach (int val in Value)
         {
@@ -718,17 +718,17 @@ public class Int32ArrayDataType : ISerializableDataType
     {
         buffer.ValidateParameters(startIndex, length);
 
-        if (length < 4)
+        if (length < FixedLength)
             throw new ArgumentOutOfRangeException(nameof(length));
 
         int count = buffer.ReadCount(startIndex);
-        int totalLength = 4 + count * 4;
-        if (count < 0 || count > (length - 4) / 4)
+        int totalLength = FixedLength + count * 4;
+        if (count < 0 || count > (length - FixedLength) / 4)
             throw new ArgumentOutOfRangeException(nameof(length));
         buffer.ValidateParameters(startIndex, totalLength);
 
         int[] val = new int[count];
-        int bufferIndex = startIndex + 4;
+        int bufferIndex = startIndex + FixedLength;
 
         for (int i = 0; i < count; i++)
         {
@@ -784,7 +784,7 @@ public class UInt32ArrayDataType : ISerializableDataType
     /// <summary>
     /// Gets the actual binary length required to expose the entire <see cref="UInt32ArrayDataType"/> instance as a binary image.
     /// </summary>
-    public int BinaryLength => 4 + Value.Length * 4;
+    public int BinaryLength => FixedLength + Value.Length * 4;
 
     #region [ Binary Image Functions ]
 
@@ -803,7 +803,7 @@ public class UInt32ArrayDataType : ISerializableDataType
 
         // Write array length
         buffer.WriteCount(startIndex, Value.Length);
-        int bufferIndex = startIndex + 4;
+        int bufferIndex = startIndex + FixedLength;
 
         foreach (uint val in Value)
         {
@@ -825,17 +825,17 @@ public class UInt32ArrayDataType : ISerializableDataType
     {
         buffer.ValidateParameters(startIndex, length);
 
-        if (length < 4)
+        if (length < FixedLength)
             throw new ArgumentOutOfRangeException(nameof(length));
 
         int count = buffer.ReadCount(startIndex);
-        int totalLength = 4 + count * 4;
-        if (count < 0 || count > (length - 4) / 4)
+        int totalLength = FixedLength + count * 4;
+        if (count < 0 || count > (length - FixedLength) / 4)
             throw new ArgumentOutOfRangeException(nameof(length));
         buffer.ValidateParameters(startIndex, totalLength);
 
         uint[] val = new uint[count];
-        int bufferIndex = startIndex + 4;
+        int bufferIndex = startIndex + FixedLength;
 
         for (int i = 0; i < count; i++)
         {
@@ -891,7 +891,7 @@ public class Int64ArrayDataType : ISerializableDataType
     /// <summary>
     /// Gets the actual binary length required to expose the entire <see cref="Int64ArrayDataType"/> instance as a binary image.
     /// </summary>
-    public int BinaryLength => 4 + Value.Length * 8;
+    public int BinaryLength => FixedLength + Value.Length * 8;
 
     #region [ Binary Image Functions ]
 
@@ -910,7 +910,7 @@ public class Int64ArrayDataType : ISerializableDataType
 
         // Write array length
         buffer.WriteCount(startIndex, Value.Length);
-        int bufferIndex = startIndex + 4;
+        int bufferIndex = startIndex + FixedLength;
 
         foreach (long val in Value)
         {
@@ -932,17 +932,17 @@ public class Int64ArrayDataType : ISerializableDataType
     {
         buffer.ValidateParameters(startIndex, length);
 
-        if (length < 4)
+        if (length < FixedLength)
             throw new ArgumentOutOfRangeException(nameof(length));
 
         int count = buffer.ReadCount(startIndex);
-        int totalLength = 4 + count * 8;
-        if (count < 0 || count > (length - 4) / 8)
+        int totalLength = FixedLength + count * 8;
+        if (count < 0 || count > (length - FixedLength) / 8)
             throw new ArgumentOutOfRangeException(nameof(length));
         buffer.ValidateParameters(startIndex, totalLength);
 
         long[] val = new long[count];
-        int bufferIndex = startIndex + 4;
+        int bufferIndex = startIndex + FixedLength;
 
         for (int i = 0; i < count; i++)
         {

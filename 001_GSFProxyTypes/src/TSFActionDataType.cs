@@ -36,7 +36,7 @@ public class TSFActionDataType : ISerializableDataType
         set
         {
             if (value is null)
-                throw new ArgumentNullException("value", $"Cannot set {nameof(ISerializableDataType.DataValue)} of {nameof(TSFActionDataType)} to null.");
+                throw new ArgumentNullException(nameof(value), $"Cannot set {nameof(ISerializableDataType.DataValue)} of {nameof(TSFActionDataType)} to null.");
 
             Action = ((dynamic)value).Action;
             Parameters = ((dynamic)value).Parameters;
@@ -74,7 +74,7 @@ public class TSFActionDataType : ISerializableDataType
         StringArrayDataType parameters = new() { Value = Parameters };
         int length = action.BinaryLength + parameters.BinaryLength;
 
-        return new ValueTuple<StringDataType, StringArrayDataType, int>(action, parameters, length);
+        return (action, parameters, length);
     }
 
     /// <summary>

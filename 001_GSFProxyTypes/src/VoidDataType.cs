@@ -32,7 +32,7 @@ namespace GSFProxyTypes
         /// <summary>
         /// Returns the length required to encode this <see cref="ISupportBinaryImage"/> instance. This value is <c>0</c> as defined by <see cref="FixedLength"/>.
         /// </summary>
-        public int BinaryLength => 0;
+        public int BinaryLength => FixedLength;
 
         /// <summary>
         /// Encodes this <see cref="ISupportBinaryImage"/> instance into its equivalent binary image.
