@@ -237,7 +237,7 @@ public class IslandingDetection : CalculatedMeasurementBase
 
         if (!string.IsNullOrEmpty(Voltages))
         {
-            sets = ParsePMUs(Voltages, Frequencies!);
+            sets = ParsePMUs(Voltages, Frequencies);
         }
         else
         {
@@ -539,7 +539,7 @@ public class IslandingDetection : CalculatedMeasurementBase
             throw new InvalidOperationException("Exaclty one Output Measurement must be specified.");
 
         // Identify and alarm on all systems present in the result which do not include the largest 'main' system. Also see whether the identification has previously been identified.
-        List<IEnumerable<IslandingPMU>> islands = m_islandingChecks.GroupBy(pmu => pmu.Island).OrderByDescending(d => d.Count()).Skip(1).Select(item => item).ToList<IEnumerable<IslandingPMU>>();
+        List<IEnumerable<IslandingPMU>> islands = m_islandingChecks.GroupBy(pmu => pmu.Island).OrderByDescending(d => d.Count()).Skip(1).ToList<IEnumerable<IslandingPMU>>();
 
         // If we are to produce one aggregated event for the whole island, then we let the IslandingAlarm Object determine how to handle the individula events.
         if (!AggregateEvents)
@@ -549,7 +549,7 @@ public class IslandingDetection : CalculatedMeasurementBase
         }
 
         List<IMeasurement> measurements = [];
-        HashSet<string> key = [];
+        HashSet<string> islandKeys = [];
         Ticks ticks = frame.Timestamp;
 
         foreach (IEnumerable<IslandingPMU> island in islands)
@@ -558,7 +558,7 @@ public class IslandingDetection : CalculatedMeasurementBase
             // Names are sorted before joining, so the same set of members always yields the same
             // key regardless of enumeration order.
             string islandKey = string.Join(",", island.Select(pmu => pmu.Name).OrderBy(name => name));
-            key.Add(islandKey);
+            islandKeys.Add(islandKey);
 
             // We will only alarm on a change in an island.
             if (!m_currentIslands.ContainsKey(islandKey))
@@ -576,7 +576,7 @@ public class IslandingDetection : CalculatedMeasurementBase
         {
             // An open island whose key did not appear in this frame has rejoined or changed
             // membership, so its alarm is closed under the original alarm ID.
-            if(!key.Contains(pair.Key))
+            if(!islandKeys.Contains(pair.Key))
             {
                 measurements.Add(CloseIslandAlarm(pair.Value, ticks));
                 ticks += 1;
