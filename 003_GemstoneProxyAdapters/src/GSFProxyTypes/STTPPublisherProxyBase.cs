@@ -69,7 +69,7 @@ public abstract class STTPPublisherProxyBase : sttp.DataPublisher
             RPCPackage package = new()
             {
                 CallID = callID,
-                DataType = (int)DataType.Exception,
+                DataType = (ushort)DataType.Exception,
                 Payload = exceptionDataType.BinaryImage()
             };
 

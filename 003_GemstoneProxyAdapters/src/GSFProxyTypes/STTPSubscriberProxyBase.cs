@@ -155,16 +155,16 @@ public abstract class STTPSubscriberProxyBase : sttp.DataSubscriber
                 // Try signal for RPC response caller waiting for response via STTP transport
                 // Due to timing out via lack of response from STTP transport, no caller may be waiting for this response
                 if (package.CallID > 0 && !m_signaler.TrySignal(package.CallID, package))
-                    this.OnStatusMessage(MessageLevel.Warning, $"RPC response for call ID \"{package.CallID:N0}\", {package.Payload.Length:N0}-byte \"{(DataType)package.DataType}\" data type, had no waiters. Callers may have timed out.");
+                    OnStatusMessage(MessageLevel.Warning, $"RPC response for call ID \"{package.CallID:N0}\", {package.Payload.Length:N0}-byte \"{(DataType)package.DataType}\" data type, had no waiters. Callers may have timed out.");
             }
             catch (Exception ex)
             {
-                this.OnProcessException(MessageLevel.Warning, new InvalidOperationException($"Error parsing RPC package request: {ex.Message}", ex));
+                OnProcessException(MessageLevel.Warning, new InvalidOperationException($"Error parsing RPC package request: {ex.Message}", ex));
             }
         }
         else
         {
-            this.OnStatusMessage(MessageLevel.Warning, $"User response \"{response}\" for \"{command}\" not supported by {nameof(STTPSubscriberProxyBase)}");
+            OnStatusMessage(MessageLevel.Warning, $"User response \"{response}\" for \"{command}\" not supported by {nameof(STTPSubscriberProxyBase)}");
         }
 
         // The base handler runs for every response, handled or not.

@@ -21,7 +21,7 @@ public abstract class ProxyInputAdapterBase : InputAdapterBase, IProxyAdapter
             // Every connection string assigned here is rewritten with InitializationTimeout set to
             // -1, so the local initialization wait has no limit while the remote adapter is set
             // up.
-            Settings["InitializationTimeout"] = $"{-1}";
+            Settings["InitializationTimeout"] = $"{ProxyAdapterRemoteCalls.ProxyInitializationTimeout}";
             // Rejoining the settings after the edit keeps the stored connection string and the
             // Settings dictionary in step.
             base.ConnectionString = Settings.JoinKeyValuePairs();

@@ -20,7 +20,7 @@ public abstract class ProxyOutputAdapterBase : OutputAdapterBase, IProxyAdapter
             base.ConnectionString = value;
             // The proxy forces InitializationTimeout to -1 on every assignment, so callers cannot
             // override it through the connection string.
-            Settings["InitializationTimeout"] = $"{-1}";
+            Settings["InitializationTimeout"] = $"{ProxyAdapterRemoteCalls.ProxyInitializationTimeout}";
             // The settings are rejoined so the stored string matches the edited dictionary.
             base.ConnectionString = Settings.JoinKeyValuePairs();
         }

@@ -48,7 +48,7 @@ public class STTPSubscriberProxy : STTPSubscriberProxyBase
             base.ConnectionString = value;
             // InitializationTimeout is forced to -1 here as well, so the host waits without limit
             // during Initialize, which can block until the proxy host is ready.
-            Settings["InitializationTimeout"] = $"{-1}";
+            Settings["InitializationTimeout"] = $"{ProxyAdapterRemoteCalls.ProxyInitializationTimeout}";
             base.ConnectionString = Settings.JoinKeyValuePairs();
         }
     }
