@@ -83,9 +83,9 @@ public class InternalFlag : Migration
             .WithDefaultValue(true);
 
         // Update the existing rows
-        this.Update.Table("Phasor").Set(new { Internal = true }).AllRows();
-        this.Update.Table("Device").Set(new { Internal = true }).AllRows();
-        this.Update.Table("Measurement").Set(new { Internal = true }).AllRows();
+        Update.Table("Phasor").Set(new { Internal = true }).AllRows();
+        Update.Table("Device").Set(new { Internal = true }).AllRows();
+        Update.Table("Measurement").Set(new { Internal = true }).AllRows();
 
         // A view keeps the column list it was created with, so it must be dropped and recreated to
         // expose D.Internal. It is recreated only after the column is added and rows are updated.

@@ -25,20 +25,20 @@ public class PhasorMeasurementFix : Migration
     public override void Up()
     {
         // Views that depend on the Measurement table are deleted so its columns can be rebuilt
-        FluentExtension.DeleteView(Execute, "PhasorDetail");
+        Execute.DeleteView("PhasorDetail");
         // ActiveMeasurement selects Measurement columns by name and PhasorValues reads
         // ActiveMeasurement, so both must be dropped before columns of Measurement can be removed
         // and recreated.
-        FluentExtension.DeleteView(Execute, "ActiveMeasurement");
+        Execute.DeleteView("ActiveMeasurement");
         // PhasorValues is dropped after ActiveMeasurement but is only recreated after it, because
         // it selects from ActiveMeasurement twice.
-        FluentExtension.DeleteView(Execute, "PhasorValues");
+        Execute.DeleteView("PhasorValues");
         // MeasurementDetail also names the AlternateTag and Description columns, so it is dropped
         // here and recreated last, once those columns exist again.
-        FluentExtension.DeleteView(Execute, "MeasurementDetail");
+        Execute.DeleteView("MeasurementDetail");
 
         // PhasorDetail
-        FluentExtension.AddView(this, "PhasorDetail",
+        this.AddView("PhasorDetail",
             $@"
                 P.*,
                 COALESCE(PrimaryVoltagePhasor.Label, '') AS PrimaryVoltageLabel,
@@ -120,7 +120,7 @@ public class PhasorMeasurementFix : Migration
         Rename.Column("Description_new").OnTable("Measurement").To("Description");
 
         // ActiveMeasurement
-        FluentExtension.AddView(this, "ActiveMeasurement",
+        this.AddView("ActiveMeasurement",
             @"
                 CONCAT(COALESCE(Historian.Acronym, '__'), ':', Measurement.PointID) AS ID,
                 Measurement.SignalID,
@@ -190,7 +190,7 @@ public class PhasorMeasurementFix : Migration
         ");
 
         // PhasorValues
-        FluentExtension.AddView(this, "PhasorValues",
+        this.AddView("PhasorValues",
             @"
                 CONCAT(COALESCE(CONCAT(M.Device, '-P'),''), M.SourceIndex, ':', COALESCE(M.PhasorType, 'V')) AS PointTag,
                 P.PrimaryVoltageID AS PrimaryVoltagePhasorID,
@@ -226,7 +226,7 @@ public class PhasorMeasurementFix : Migration
 
 
         // MeasurementDetail
-        FluentExtension.AddView(this, "MeasurementDetail",
+        this.AddView("MeasurementDetail",
             @"
                 Measurement.PointID,
                 Measurement.SignalID, 
