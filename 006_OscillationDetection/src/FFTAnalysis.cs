@@ -267,8 +267,8 @@ namespace OscillationDetection
                     double maxFreq = 0.0;
                     double maxMagSquare = 0.0;
                     double maxFreqPhase = 0.0;
-                    double totalMaxMagSquare = 0.0;
-                    double concentrateCount = 0.0;
+                    double binCount = 0.0;
+                    double concentrationIndex = 0.0;
                     double totalMagSquare = 0.0;
                     // maxMag is shared with the mode selection later, so it is reset per unit here
                     // and again before mode selection.
@@ -276,9 +276,8 @@ namespace OscillationDetection
 
                     // Bins below 0.02 Hz are ignored so the DC and near-DC drift left after
                     // average removal cannot win. They also do not count toward the energy total.
-                    foreach ((double item1, Complex item2) in spectrumComplex.Where(t => t.Item1 >= 0.02))
+                    foreach ((double freq, Complex phasor) in spectrumComplex.Where(t => t.Item1 >= 0.02))
                     {
-                        (double freq, Complex phasor) = (item1, item2);
                         if (phasor.Magnitude > maxMag && freq >= triggerObj.FreqBandLow && freq <= triggerObj.FreqBandHigh)
                         {
                             // Once a dominant mode is fixed, only peaks within 0.02 Hz of it
@@ -295,29 +294,29 @@ namespace OscillationDetection
                         // Total energy covers all bins at or above 0.02 Hz, not just the search
                         // band. Energy outside the band therefore lowers the index.
                         totalMagSquare += phasor.Magnitude * phasor.Magnitude;
-                        totalMaxMagSquare += 1;
+                        binCount += 1;
                     }
-                    if (totalMaxMagSquare > 0)
+                    if (binCount > 0)
                     {
                         // The energy concentration index is the peak energy divided by the mean
                         // bin energy. With 100 bins, all energy in one bin gives 100 and a flat
                         // spectrum gives 1. If no peak lay in the band, maxMagSquare stays 0 and
                         // the index is 0.
-                        concentrateCount = maxMagSquare * totalMaxMagSquare / totalMagSquare;
+                        concentrationIndex = maxMagSquare * binCount / totalMagSquare;
                     }
 
                     IEnumerable<(double, double)> spectrumSeriesForPlot = spectrumComplex.Select(x => (x.Item1, x.Item2.Magnitude));
-                    SpectrumAndMaxMag spectrumPoints = new SpectrumAndMaxMag((spectrumSeriesForPlot, $"{detector.DetectorKey}A[F{maxFreq:0.00},M{maxMag:0.00},E{concentrateCount:0}]"), maxMag, maxFreq, maxFreqPhase)
+                    SpectrumAndMaxMag spectrumPoints = new SpectrumAndMaxMag((spectrumSeriesForPlot, $"{detector.DetectorKey}A[F{maxFreq:0.00},M{maxMag:0.00},E{concentrationIndex:0}]"), maxMag, maxFreq, maxFreqPhase)
                     {
-                        EnergyConcentrateIndex = concentrateCount,
+                        EnergyConcentrateIndex = concentrationIndex,
                         SpectrumKey = spectrumMetricName
                     };
 
                     // After the first confirmation (m_furtherAnalyzed), both thresholds drop to
                     // 80%. A weakening but ongoing oscillation then still counts on the follow-up
                     // check.
-                    if ((concentrateCount >= triggerObj.MaxPSDRatioThreshold && maxMag >= detector.OsciMagThreshold) ||
-                        (m_furtherAnalyzed && concentrateCount >= triggerObj.MaxPSDRatioThreshold*0.8 && maxMag >= detector.OsciMagThreshold*0.8))
+                    if ((concentrationIndex >= triggerObj.MaxPSDRatioThreshold && maxMag >= detector.OsciMagThreshold) ||
+                        (m_furtherAnalyzed && concentrationIndex >= triggerObj.MaxPSDRatioThreshold*0.8 && maxMag >= detector.OsciMagThreshold*0.8))
                     {
                         // Duration is the share of sliding-DFT windows at the peak frequency whose
                         // amplitude reaches the same threshold used for the magnitude test just
@@ -437,7 +436,7 @@ namespace OscillationDetection
                 {
                     if (m_dominantModeInfo.Count < triggerObj.VoteCountThreshold)
                     {
-                        ComFunc.WriteLog($"\t\tInsufficient units ({m_dominantModeInfo.Count.ToString((System.IFormatProvider)System.Globalization.CultureInfo.InvariantCulture)}) " +
+                        ComFunc.WriteLog($"\t\tInsufficient units ({m_dominantModeInfo.Count.ToString(System.Globalization.CultureInfo.InvariantCulture)}) " +
                                          $"with the dominant mode {m_dominantModeInfo.Frequency:F2} Hz.", ComFunc.LogCfgForcedOscillationNewDetails);
                     }
                     if (m_dominantModeInfo.MaxMagnitude < triggerObj.OscillationMagThresholdP)
@@ -527,30 +526,30 @@ namespace OscillationDetection
 
             List<double> magNA = new List<double>();
             double sumcos = 0, sumsin = 0;
-            int ii_ = 0;
+            int periodIndex = 0;
             double durationCnt = 0;
 
-            List<double> tmp = data.Select(X => X.Value).ToList();
+            List<double> values = data.Select(X => X.Value).ToList();
             // The DC component is removed with the same averaging window as the FFT, so the DFT
             // amplitude matches the FFT magnitude scale.
-            tmp = ComLib.FFT.RemoveAvg(tmp, AveWindowToRemoveDC);
+            values = ComLib.FFT.RemoveAvg(values, AveWindowToRemoveDC);
             for (int ii = 0; ii < data.Count; ii++)
             {
                 // These writes go onto the buffer's own items. The plotted "Osci magnitude" series
                 // (GetDFTMagGen) and filtered values come from here, so the DFT must run before
                 // plotting.
-                data[ii].FilteredV = tmp[ii];
-                ii_ = ii % FramCount;
-                sumcos += tmp[ii] * cosfunc[ii_];
-                sumsin += tmp[ii] * sinfunc[ii_];
+                data[ii].FilteredV = values[ii];
+                periodIndex = ii % FramCount;
+                sumcos += values[ii] * cosfunc[periodIndex];
+                sumsin += values[ii] * sinfunc[periodIndex];
 
                 // The oldest sample is subtracted once the window is full, keeping exactly
                 // FramCount samples in the sums. Earlier partial windows produce no magnitude and
                 // do not count.
                 if (ii >= FramCount)
                 {
-                    sumcos -= tmp[ii - FramCount] * cosfunc[ii_];
-                    sumsin -= tmp[ii - FramCount] * sinfunc[ii_];
+                    sumcos -= values[ii - FramCount] * cosfunc[periodIndex];
+                    sumsin -= values[ii - FramCount] * sinfunc[periodIndex];
                     // Scaling by 2/N turns the one-sided DFT sum into a peak amplitude: a sine of
                     // amplitude 1 at OsciFreq gives 1.
                     double dftmag = 2 * Math.Sqrt((sumcos / FramCount) * (sumcos / FramCount) + (sumsin / FramCount) * (sumsin / FramCount));

@@ -13,10 +13,10 @@ namespace OscillationDetection
         public string Comment;
         public string UnitIDs { get; private set; } = String.Empty;
 
-        public ModeInformation(double freq, double mag, string cmt, string id)
+        public ModeInformation(double freq, double mag, string comment, string id)
         {
             Frequency = freq;
-            Comment = cmt;
+            Comment = comment;
             MaxMagnitude = 0;
             Count = 0;
             AddMagnitude(mag, id);

@@ -193,9 +193,9 @@ public class OscillationDetection : VIFCalculatedMeasurementBase
             extension.Phase = currentMeasurement.Phase?.ToString() ?? "+";
             extension.CurrentDataQualityFlag = new DataQualityFlag();
             extension.VoltageDataQualityFlag = extension.VoltageMagnitude.Select(i => new DataQualityFlag()).ToArray();
-            extension.VoltagePhasorLabel = extension.VoltageMagnitude.Select(@var =>
+            extension.VoltagePhasorLabel = extension.VoltageMagnitude.Select(voltageMagnitude =>
             {
-                ActiveMeasurement? voltageMeasurement = loadMeasurement(DataSource?.Tables["ActiveMeasurements"]?.Select($"ID = '{@var}'").FirstOrDefault()!);
+                ActiveMeasurement? voltageMeasurement = loadMeasurement(DataSource?.Tables["ActiveMeasurements"]?.Select($"ID = '{voltageMagnitude}'").FirstOrDefault()!);
                 PhasorValues? voltagePhasor = loadPhasor(DataSource?.Tables["PhasorValues"].Select($"MagnitudeSignalID = '{voltageMeasurement?.SignalID}'").FirstOrDefault()!);
 
                 // A voltage phasor that cannot be resolved gets an empty label, which keeps the
@@ -325,19 +325,19 @@ public class OscillationDetection : VIFCalculatedMeasurementBase
             }
             try
             {
-                List<double> it = [];
+                List<double> values = [];
                 for (int i = 0; i < parse.Count; i++)
                 {
                     if (double.TryParse(parse[i].Value.Trim(), out double v))
                     {
-                        it.Add(v);
+                        values.Add(v);
                     }
                     else
                     {
                         throw new ArgumentException("Invalid band parameter value: " + parse[i].Value);
                     }
                 }
-                ret.Add(it);
+                ret.Add(values);
             }
             catch (Exception ex)
             {
@@ -479,13 +479,13 @@ public class OscillationDetection : VIFCalculatedMeasurementBase
 
             string deviceNames = "";
             List<Guid> voltages = [];
-            foreach (Detector tmp in votedDetectors)
+            foreach (Detector detector in votedDetectors)
             {
-                if (tmp.MeasurementMetadata is not null)
+                if (detector.MeasurementMetadata is not null)
                 {
                     // Names are concatenated without a separator between detectors.
-                    deviceNames += tmp.MeasurementMetadata.DeviceLabel + "_" + tmp.MeasurementMetadata.CurrentLabel;
-                    voltages.Add(tmp.MeasurementMetadata.VoltageMagnitude[0].SignalID);
+                    deviceNames += detector.MeasurementMetadata.DeviceLabel + "_" + detector.MeasurementMetadata.CurrentLabel;
+                    voltages.Add(detector.MeasurementMetadata.VoltageMagnitude[0].SignalID);
                 }
             }
 
@@ -508,21 +508,21 @@ public class OscillationDetection : VIFCalculatedMeasurementBase
             // Labels are resolved from the first voted detector's current signal. The phasor's
             // AlternateLabel is preferred over Label, and the device's AlternateAcronym over Name,
             // where the metadata has those columns.
-            DataRow? copTmp = DataSource.Tables["ActiveMeasurements"]?.Select($"SignalID = '{details.SignalTag}'").FirstOrDefault();
-            DataRow? deviceTmp = DataSource.Tables["Device"]?.Select($"Acronym = '{copTmp?.ConvertField<string>("Device")}'").FirstOrDefault();
-            DataRow? phasorTmp = DataSource.Tables["PhasorValues"]?.Select($"MagnitudeSignalID = '{details.SignalTag}'")?.FirstOrDefault();
+            DataRow? currentRow = DataSource.Tables["ActiveMeasurements"]?.Select($"SignalID = '{details.SignalTag}'").FirstOrDefault();
+            DataRow? deviceRow = DataSource.Tables["Device"]?.Select($"Acronym = '{currentRow?.ConvertField<string>("Device")}'").FirstOrDefault();
+            DataRow? phasorRow = DataSource.Tables["PhasorValues"]?.Select($"MagnitudeSignalID = '{details.SignalTag}'")?.FirstOrDefault();
 
-            details.PhasorLabel = phasorTmp?.Table.Columns.Contains("AlternateLabel") == true ? phasorTmp.ConvertField<string>("AlternateLabel") ?? "" : "";
+            details.PhasorLabel = phasorRow?.Table.Columns.Contains("AlternateLabel") == true ? phasorRow.ConvertField<string>("AlternateLabel") ?? "" : "";
 
             if (string.IsNullOrWhiteSpace(details.PhasorLabel))
-                details.PhasorLabel = phasorTmp?.ConvertField<string>("Label") ?? "";
+                details.PhasorLabel = phasorRow?.ConvertField<string>("Label") ?? "";
 
-            details.DeviceLabel = deviceTmp?.Table.Columns.Contains("AlternateAcronym") == true ? deviceTmp.ConvertField<string>("AlternateAcronym") ?? "" : "";
+            details.DeviceLabel = deviceRow?.Table.Columns.Contains("AlternateAcronym") == true ? deviceRow.ConvertField<string>("AlternateAcronym") ?? "" : "";
 
             if (string.IsNullOrWhiteSpace(details.DeviceLabel))
-                details.DeviceLabel = deviceTmp?.ConvertField<string>("Name") ?? "";
+                details.DeviceLabel = deviceRow?.ConvertField<string>("Name") ?? "";
 
-            details.CurrentTag = copTmp?.ConvertField<string>("PointTag") ?? "";
+            details.CurrentTag = currentRow?.ConvertField<string>("PointTag") ?? "";
 
             m_lastDetails = details;
             measurement.SetAlarmDetails(details);

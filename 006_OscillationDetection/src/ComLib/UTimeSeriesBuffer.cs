@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace OscillationDetection.ComLib;
@@ -232,11 +231,7 @@ public class UTimeSeriesBuffer<T> : UQueue<T> where T : TimeStamped
         {
             if (Head?.TimeStamp == time)
             {
-                List<T> ret = new(1);
-                CollectionsMarshal.SetCount(ret, 1);
-                var span = CollectionsMarshal.AsSpan(ret);
-                span[0] = Head;
-                return ret;
+                return [Head];
             }
 
             return null;
@@ -254,11 +249,7 @@ public class UTimeSeriesBuffer<T> : UQueue<T> where T : TimeStamped
             {
                 if (flag == 0)
                 {
-                    List<T> ret = new(1);
-                    CollectionsMarshal.SetCount(ret, 1);
-                    var span = CollectionsMarshal.AsSpan(ret);
-                    span[0] = this[i];
-                    return ret;
+                    return [this[i]];
                 }
             }
             else
@@ -273,32 +264,19 @@ public class UTimeSeriesBuffer<T> : UQueue<T> where T : TimeStamped
         // 如果末尾两个正好都是
         if (time.CompareTo(this[minIndex]?.TimeStamp) == 0)
         {
-            List<T> ret = new(1);
-            CollectionsMarshal.SetCount(ret, 1);
-            var span = CollectionsMarshal.AsSpan(ret);
-            span[0] = this[minIndex];
-            return ret;
+            return [this[minIndex]];
         }
 
         // A time within epsilon of either end passes IsInside but may match no item; it then
         // returns the end pair, and the value is extrapolated.
         if (time.CompareTo(this[maxIndex]?.TimeStamp) == 0)
         {
-            List<T> ret = new(1);
-            CollectionsMarshal.SetCount(ret, 1);
-            var span = CollectionsMarshal.AsSpan(ret);
-            span[0] = this[maxIndex];
-            return ret;
+            return [this[maxIndex]];
         }
 
         // 队列中间某处
 
-        List<T> ret2 = new(2);
-        CollectionsMarshal.SetCount(ret2, 2);
-        var span2 = CollectionsMarshal.AsSpan(ret2);
-        span2[0] = this[minIndex];
-        span2[1] = this[maxIndex];
-        return ret2;
+        return [this[minIndex], this[maxIndex]];
     }
 
     public T GetExactItemByTime(DateTime time)
