@@ -1,446 +1,570 @@
-using System;
-using System.Linq;
+namespace OscillationDetection;
+
+using System.ComponentModel;
+using System.Data;
 using System.Text;
+using System.Text.RegularExpressions;
+using AlgorithmCommonLibrary;
 using Gemstone;
+using Gemstone.Data.DataExtensions;
+using Gemstone.Data.Model;
+using Gemstone.Diagnostics;
+using Gemstone.Timeseries;
 using Gemstone.Timeseries.Adapters;
-using OscillationDetection;
+using Gemstone.Timeseries.Model;
+using MathNet.Numerics.Statistics;
 using PowerCalculations;
-using OscillationDetection.Functions;
 
-
-namespace OscillationDetection
+/// <summary>
+/// This adapter is used for oscillation detection and notification.
+/// </summary>
+[Description("Osci-Detection: Detect oscillation with PMU Data, and notify OSL.")]
+public class OscillationDetection : VIFCalculatedMeasurementBase
 {
-    public class ComFunc
+    #region [  Members  ]
+
+    private MeasurementKey? m_oscillationAlarmKey;
+    private Ticks m_lastOscillation = Ticks.MinValue;
+    private readonly List<OscillationSubBandDetector> m_subBandDetectors = [];
+    private OscillationAlarm? m_lastDetails;
+    protected DeviceExtension[] deviceSet = [];
+    #endregion
+
+    #region [  Properties  ]
+
+    /// <summary>
+    /// Sub-band of oscillation frequency. Format: low1,high1|low2,high2|low3,high3|... 
+    /// </summary>
+    [ConnectionStringParameter]
+    [Description("Sub-band of oscillation frequency. Format: low1,high1|low2,high2|low3,high3|...")]
+    [DefaultValue("0.2,15")]
+    public string? SubBandOscillationFrequency { get; set; }
+    /// <summary>
+    /// P and Q oscillation magnitude threshold (MW or MVar) for each sub-band. Format: p1,q1|p2,q2|p3,q3|...
+    /// </summary>
+    [ConnectionStringParameter]
+    [Description("P and Q oscillation magnitude threshold (MW or MVar) for each sub-band. Format: p1,q1|p2,q2|p3,q3|...")]
+    [DefaultValue("")]
+    public string? SubBandOscillationMagnitudeThreshold { get; set; }
+    /// <summary>
+    /// Oscillation duration threshold for each sub-band. Format: t1|t2|t3|... In second
+    /// </summary>
+    [ConnectionStringParameter]
+    [Description("Oscillation duration threshold for each sub-band. Format: t1|t2|t3|... In second")]
+    [DefaultValue("")]
+    public string? SubBandOscillationDurationThreshold { get; set; }
+    /// <summary>
+    /// Default threshold of active power oscillation threshold for all sub-band if SubBandOsciMagThreshold is not specified.
+    /// </summary>
+    [ConnectionStringParameter]
+    [Description("Default threshold of active power oscillation threshold for all sub-band if SubBandOsciMagThreshold is not specified.")]
+    [DefaultValue(2.0d)]
+    public double OscillationMagnitudeThresholdP { get; set; }
+    /// <summary>
+    /// Default threshold of reactive power oscillation threshold for all sub-band if SubBandOsciMagThreshold is not specified.
+    /// </summary>
+    [ConnectionStringParameter]
+    [Description("Default threshold of reactive power oscillation threshold for all sub-band if SubBandOsciMagThreshold is not specified.")]
+    [DefaultValue(2.0d)]
+    public double OscillationMagnitudeThresholdQ { get; set; }
+    /// <summary>
+    /// In second. Default threshold of oscillation duration for all sub-band if SubBandOsciDurationThreshold is not specified.
+    /// </summary>
+    [ConnectionStringParameter]
+    [Description("In second. Default threshold of oscillation duration for all sub-band if SubBandOsciDurationThreshold is not specified.")]
+    [DefaultValue(120.0d)]
+    public double OscillationDurationThreshold { get; set; }
+    /// <summary>
+    /// Default threshold of the ratio of maxPSD/averagePSD.
+    /// </summary>
+    [ConnectionStringParameter]
+    [Description("Default threshold of the ratio of maxPSD/averagePSD.")]
+    [DefaultValue(150.0d)]
+    public double MaxPSDRatioThreshold { get; set; }
+    /// <summary>
+    /// The interval for re-triggerring OSL if an oscillation's duration is very long in seconds. 0 means no retriggering
+    /// </summary>
+    [ConnectionStringParameter]
+    [Description("The interval for re-triggerring OSL if an oscillation's duration is very long in seconds. 0 means no retriggering ")]
+    [DefaultValue(0.0d)]
+    public double ReTriggerSameEventInterval { get; set; }
+    /// <summary>
+    /// Specifies the Folder where the html Reporst are being saved.
+    /// </summary>
+    [ConnectionStringParameter]
+    [Description("Specifies the Folder where the html Reporst are being saved.")]
+    [DefaultValue("")]
+    public string? ReportFolder { get; set; }
+
+    /// <summary>
+    /// This measurement will not work with temporal sessions due to its need to synchronize frames across eligable phasor data.
+    /// </summary>
+    public override bool SupportsTemporalProcessing => false;
+
+    /// <summary>
+    /// Gets the descriptive status of this adapter.
+    /// </summary>
+    public override string Status
     {
-        public static string RootFolder = "OscillationDetection\\";
-        internal static ComLib.ULog FodLogger = new ComLib.ULog(RootFolder + "Log\\", null);
-        public static void WriteLog(string logMsg, ComLib.ULogTypeCfg logCfg=null)
+        get
         {
-            FodLogger.WriteLog(logMsg, logCfg);
+            StringBuilder status = new();
+
+            // Ticks.MinValue means no oscillation has been reported since the adapter started.
+            if (m_lastOscillation > Ticks.MinValue)
+            {
+                status.AppendFormat("Last Oscillation Detected at: {0}", m_lastOscillation);
+                status.AppendLine();
+
+                if (m_lastDetails is not null)
+                    status.Append(m_lastDetails.WriteToFile());
+            }
+
+            status.AppendLine();
+            status.Append(base.Status);
+
+            return status.ToString();
         }
-        public static void WriteException(Exception e, string logMsg, ComLib.ULogTypeCfg logCfg = null)
-        {
-            FodLogger.WriteException(e, logMsg, logCfg);
-        }
-        internal static ComLib.ULogTypeCfg LogCfgForcedOscillationNew = new (
-            "ForcedOscillation_New", "", true, true, ComLib.ExpireType.NeverExpire);
-        internal static ComLib.ULogTypeCfg LogCfgForcedOscillationNewDetails = new (
-            "ForcedOscillation_Detail", "", true, false, ComLib.ExpireType.Yearly);
-        internal static ComLib.ULogTypeCfg LogCfgInvalidPhasor = new (
-            "InvalidPhasor", "InvalidPhasor\\", true, true, ComLib.ExpireType.Daily);
-        internal static ComLib.ULogTypeCfg LogCfgNotification = new (
-            "Notification", "", true, true, ComLib.ExpireType.Yearly);
     }
 
-    public class DataQualityFlag
-    {
-        public double AccumulatedAngError = 0;
-        public double AccumulatedAngErrorViolationTimes = 0;
-        public double AvgFreqError = 0;
-        public double AccumulatedAngErrorTh = 40;
-        public DateTime InValidFlagExpireTime = DateTime.MinValue;
-        
-        public static int FramesPerSecond { get; set; } = 30;
-        public static double NominalFrequency { get; set; } = 60;
-        public static double AvgFreqErrorTh => 0.035;
-        public static double AvgAbsFreqErrorTh => 0.07;
-        public static double AvgAbsFreqError { get; } = 0;
+    #endregion
 
-        /// <summary>
-        /// The first periodic reset comes 30 seconds after construction, not after the first frame.
-        /// </summary>
-        private DateTime m_accumulatedAngErrorRestTime = DateTime.UtcNow.AddSeconds(30);
-        private DateTime m_previousTime = DateTime.MinValue;
-        private double m_calculatedAngle = 0;
-        /// <summary>
-        /// Compares wall-clock time with the expiry, so a flag turns valid again by itself without
-        /// needing new data.
-        /// </summary>
-        public bool IsValid => DateTime.UtcNow.CompareTo(InValidFlagExpireTime) >= 0;
-        public void CheckFreqAngConformity(DateTime timeStamp, PairedData phasorData, double freq)
+    #region [  Public Code  ] 
+
+    /// <summary>
+    /// Initialize <see cref="OscillationDetection"/>.
+    /// </summary>
+    public override void Initialize()
+    {
+        // The base must initialize first because FramesPerSecond and the VIF sets are used below.
+        // The data quality flags share these static rates.
+        base.Initialize();
+        DataQualityFlag.FramesPerSecond = FramesPerSecond;
+        DataQualityFlag.NominalFrequency = GlobalSettings.Default.NominalFrequency;
+
+        InitializeParameters();
+        UpdateVISets();
+
+        // Exactly one output is required because every start and end alarm is published on this
+        // key.
+        if (OutputMeasurements is null || OutputMeasurements.Length != 1)
+            throw new InvalidOperationException("Exactly one output measurement must be specified for the detected oscillation detection");
+
+        m_oscillationAlarmKey = OutputMeasurements[0].Key;
+    }
+
+    /// <summary>
+    /// Builds one DeviceExtension per VIF set and attaches metadata looked up by the current
+    /// magnitude's ID. A device whose metadata is not found is logged and skipped, and its quality
+    /// flags and labels stay unset.
+    /// </summary>
+    private void UpdateVISets()
+    {
+        Func<DataRow, ActiveMeasurement> loadMeasurement = TableOperations<ActiveMeasurement>.LoadRecordFunction();
+        Func<DataRow, PhasorValues> loadPhasor = TableOperations<PhasorValues>.LoadRecordFunction();
+
+        deviceSet = VIFSets.Select(s => new DeviceExtension()
         {
-            if (phasorData == null) //phasor angle is not valid 
-                return;
+            CurrentAngle = s.CurrentAngle,
+            CurrentMagnitude = s.CurrentMagnitude,
+            VoltageAngle = s.VoltageAngle,
+            VoltageMagnitude = s.VoltageMagnitude,
+            CurrentLabel = s.CurrentLabel,
+            DeviceLabel = s.DeviceLabel,
+            Frequencies = s.Frequencies
+        }).ToArray();
+
+        foreach (DeviceExtension extension in deviceSet)
+        {
+            ActiveMeasurement? currentMeasurement = loadMeasurement(DataSource?.Tables["ActiveMeasurements"]?.Select($"ID = '{extension.CurrentMagnitude}'").FirstOrDefault()!);
+            PhasorValues? phasorValues = loadPhasor(DataSource?.Tables["PhasorValues"].Select($"MagnitudeSignalID = '{currentMeasurement?.SignalID}'").FirstOrDefault()!);
+
+            //make sure the metadata is ok
+            if (currentMeasurement is null || phasorValues is null)
+            {
+                OnStatusMessage(MessageLevel.Error, $"Unable to find current measurement with ID '{extension.CurrentMagnitude}'.");
+                continue;
+            }
+
+            extension.BaseKV = currentMeasurement.BaseKV;
+            extension.Latitude = currentMeasurement.Latitude;
+            extension.Longitude = currentMeasurement.Longitude;
+            // A phase with no value is stored as "+".
+            extension.Phase = currentMeasurement.Phase?.ToString() ?? "+";
+            extension.CurrentDataQualityFlag = new DataQualityFlag();
+            extension.VoltageDataQualityFlag = extension.VoltageMagnitude.Select(i => new DataQualityFlag()).ToArray();
+            extension.VoltagePhasorLabel = extension.VoltageMagnitude.Select(voltageMagnitude =>
+            {
+                ActiveMeasurement? voltageMeasurement = loadMeasurement(DataSource?.Tables["ActiveMeasurements"]?.Select($"ID = '{voltageMagnitude}'").FirstOrDefault()!);
+                PhasorValues? voltagePhasor = loadPhasor(DataSource?.Tables["PhasorValues"].Select($"MagnitudeSignalID = '{voltageMeasurement?.SignalID}'").FirstOrDefault()!);
+
+                // A voltage phasor that cannot be resolved gets an empty label, which keeps the
+                // label array aligned with VoltageMagnitude.
+                return voltagePhasor?.Label ?? "";
+            }).ToArray();
+            extension.ClearValues();
+        }
+    }
+
+    /// <summary>
+    /// Values from Settings override the property defaults, and the fallbacks here differ from the
+    /// DefaultValue attributes: P 1.0, Q 0.5, duration 150 s. Each band takes its thresholds by
+    /// position, so band i pairs with the i-th magnitude and duration entries. A missing or short
+    /// entry falls back to the scalar defaults.
+    /// </summary>
+    private void InitializeParameters()
+    {
+        Dictionary<string, string> parameters = Settings;
+
+        if (parameters.TryGetValue("OscillationMagnitudeThresholdP", out string? setting) && double.TryParse(setting, out double doubleValue))
+            OscillationMagnitudeThresholdP = doubleValue;
+        else
+            OscillationMagnitudeThresholdP = 1.0d;
+        if (parameters.TryGetValue("OscillationMagnitudeThresholdQ", out setting) && double.TryParse(setting, out doubleValue))
+            OscillationMagnitudeThresholdQ = doubleValue;
+        else
+            OscillationMagnitudeThresholdQ = 0.5d;
+        if (parameters.TryGetValue("OscillationDurationThreshold", out setting) && double.TryParse(setting, out doubleValue))
+            OscillationDurationThreshold = doubleValue;
+        else
+            OscillationDurationThreshold = 150d;
+        if (parameters.TryGetValue("MaxPSDRatioThreshold", out setting) && double.TryParse(setting, out doubleValue))
+            MaxPSDRatioThreshold = doubleValue;
+        else
+            MaxPSDRatioThreshold = 150d;
+        if (parameters.TryGetValue("ReTriggerSameEventInterval", out setting) && double.TryParse(setting, out doubleValue))
+            ReTriggerSameEventInterval = doubleValue;
+        else
+            ReTriggerSameEventInterval = 0.0d;
+        if (parameters.TryGetValue("ReportFolder", out setting))
+            ReportFolder = setting;
+        else
+            ReportFolder = "";
+
+        List<List<double>>? bandSet = null;
+        List<List<double>>? magSet = null;
+        List<List<double>>? durSet = null;
+
+        if (parameters.TryGetValue("SubBandOscillationFrequency", out setting))
+        {
+            bandSet = GetSubBandParameters(setting);
+        }
+
+        if (parameters.TryGetValue("SubBandOscillationMagnitudeThreshold", out setting))
+        {
+            magSet = GetSubBandParameters(setting);
+        }
+
+        if (parameters.TryGetValue("SubBandOscillationDurationThreshold", out setting))
+        {
+            durSet = GetSubBandParameters(setting);
+        }
+
+        bandSet ??= [];
+        if (bandSet.Count == 0)
+        {
+            // With no parsable band, a single 0.2–15 band is used, so at least one detector always
+            // exists.
+            bandSet.Add([0.2, 15]);
+        }
+
+        for (int i = 0; i < bandSet.Count; i++)
+        {
+            double magThreP = OscillationMagnitudeThresholdP;
+            double magThreQ = OscillationMagnitudeThresholdQ;
+            double durationThre = OscillationDurationThreshold;
+            // A magnitude entry needs both P and Q values. An entry holding only one number is
+            // ignored in favour of both defaults.
+            if (magSet is not null && magSet.Count > i && magSet[i].Count >= 2)
+            {
+                magThreP = magSet[i][0];
+                magThreQ = magSet[i][1];
+            }
+
+            //Read duration threshold
+            if (durSet is not null && durSet.Count > i && durSet[i].Count > 0)
+            {
+                durationThre = durSet[i][0];
+            }
+            // Band bounds are read by index, so a band entry holding only one number throws here.
+            OscillationSubBandDetector subBandDetector = new(this, bandSet[i][0], bandSet[i][1], magThreP, magThreQ, durationThre, FramesPerSecond)
+            {
+                MaxPSDRatioThreshold = MaxPSDRatioThreshold,
+                ReTriggerSameEventInterval = ReTriggerSameEventInterval
+            };
+
+            m_subBandDetectors.Add(subBandDetector);
+        }
+    }
+
+    /// <summary>
+    /// Splits "a,b|c,d" on '|' and pulls the numbers out of each part with a regex. For example,
+    /// "0.2,1|1,3" gives [[0.2,1],[1,3]]. Empty input yields an empty list.
+    /// Parts with no number are skipped, so later bands shift to earlier positions.
+    /// </summary>
+    private static List<List<double>> GetSubBandParameters(string parameters)
+    {
+        List<List<double>> ret = [];
+        if (parameters is null || parameters.Length < 1)
+        {
+            return ret;
+        }
+        string[] bandSet = parameters.Split('|');
+        // The pattern has no sign or exponent, so "-1" parses as 1 and "1e-3" as [1, 3].
+        Regex numReg = new(@"\d+(?:\.\d+)?");
+        foreach (string band in bandSet)
+        {   //Low, high, MagThre_P, MagThre_Q, DurationThre 
+            if (band.Length < 1)
+            {
+                continue;
+            }
+            MatchCollection parse = numReg.Matches(band.Trim());
+            if (parse.Count == 0)
+            {
+                continue;
+            }
             try
             {
-                //Dynamically reset integration of phasor angle and frequency
-                    if (timeStamp.Subtract(m_previousTime).TotalSeconds * FramesPerSecond > 1.5) //some frames are missing
+                List<double> values = [];
+                for (int i = 0; i < parse.Count; i++)
+                {
+                    if (double.TryParse(parse[i].Value.Trim(), out double v))
                     {
-                        // A gap wider than 1.5 frame periods breaks the integration, so the
-                        // tracked angle restarts from the measured angle and no error is computed
-                        // for this frame.
-                        m_calculatedAngle = phasorData.Value1;  
+                        values.Add(v);
                     }
                     else
                     {
-                        // Integrates the frequency deviation into an expected angle drift: at 30
-                        // fps, 60.03 Hz adds 0.03/30*360 = 0.36 degrees per frame.
-                        m_calculatedAngle += ((freq - NominalFrequency) / FramesPerSecond) * 360;
-                        // Wraps the difference between expected and measured angle into about
-                        // -180..180 degrees, so 350 minus -10 counts as 0 rather than 360.
-                        AccumulatedAngError = (m_calculatedAngle - phasorData.Value1) - (Math.Round((m_calculatedAngle - phasorData.Value1) / 360) * 360);
-                        if (Math.Abs(AccumulatedAngError) >= AccumulatedAngErrorTh)
-                        {
-                            AccumulatedAngErrorViolationTimes++;
-                            // The count is cleared every 30 seconds, so more than 30 threshold
-                            // hits inside one window are needed before the phasor is marked
-                            // invalid.
-                            if (AccumulatedAngErrorViolationTimes > 30)
-                            {
-                                // Each further violation pushes the expiry out again, so a phasor
-                                // stays invalid until 5 minutes after its last counted violation.
-                                InValidFlagExpireTime = DateTime.UtcNow.AddMinutes(5);
-                            }
-                        }
-                        // Every 30 seconds of wall-clock time the integration is re-anchored to
-                        // the measured angle, which keeps slow frequency bias from building up
-                        // without limit.
-                        if (DateTime.UtcNow.CompareTo(m_accumulatedAngErrorRestTime) >= 0)
-                        {
-                            m_accumulatedAngErrorRestTime = DateTime.UtcNow.AddSeconds(30);
-                            m_calculatedAngle = phasorData.Value1;
-                            AccumulatedAngError = 0;
-                            AccumulatedAngErrorViolationTimes = 0;
-                        }
+                        throw new ArgumentException("Invalid band parameter value: " + parse[i].Value);
                     }
-                
-                // Updated on every non-null frame, including those that only re-anchored, so the
-                // gap test always compares against the last frame seen.
-                m_previousTime = timeStamp;
+                }
+                ret.Add(values);
             }
-            catch (Exception e)
+            catch (Exception ex)
             {
-                ComFunc.WriteException(e, "Exception during data quality check.");
+                ComFunc.WriteException(ex, "Failed to parse the sub-band parameters.");
+            }
+
+        }
+        return ret;
+    }
+
+    /// <summary>
+    /// Records new measurements and passes them to subscribed clients for processing.
+    /// </summary>
+    protected override void PublishFrame(IFrame frame, int index)
+    {
+        //Robust frequency: median of adjusted frequency measurements of all devices
+        double robustFreq = deviceSet.SelectMany(s => s.Frequencies)
+            .Select(s =>
+                frame.Measurements.TryGetValue(s, out IMeasurement? measurement) ? measurement.AdjustedValue : double.NaN)
+            .Where(f => !double.IsNaN(f))
+            .Median();
+
+        //Get calculated current, voltage phasors and PQ of each device
+        foreach (DeviceExtension extension in deviceSet)
+        {
+            // Values are cleared before reading, so a measurement missing from this frame leaves
+            // the cleared value rather than the previous frame's value.
+            extension.ClearValues();
+            if (frame.Measurements.TryGetValue(extension.CurrentMagnitude, out IMeasurement? temp))
+                extension.Current.Value2 = temp.AdjustedValue;
+            if (frame.Measurements.TryGetValue(extension.CurrentAngle, out temp))
+                extension.Current.Value1 = temp.AdjustedValue;
+
+            for (int i = 0; i < extension.VoltageAngle.Length; i++)
+            {
+                if (frame.Measurements.TryGetValue(extension.VoltageMagnitude[i], out temp))
+                    extension.Voltages[i].Value2 = temp.AdjustedValue;
+                if (frame.Measurements.TryGetValue(extension.VoltageAngle[i], out temp))
+                    extension.Voltages[i].Value1 = temp.AdjustedValue;
             }
         }
 
-    }
-    public static class DataQualityCheck
-    {
-        /// <summary>
-        /// The first report comes about 2 minutes after startup, and each later one comes an hour
-        /// after the previous report.
-        /// </summary>
-        private static DateTime s_nextOutputTime = DateTime.UtcNow.AddMinutes(2);
-        private static ComLib.UTimeSeriesBuffer<ComLib.TimeStampedValue> FREQBuf = new(30, 70, 0);
-        public static bool RecordBadData = false;
-        
-        public static void CheckDataQuality(DateTime timestamp, double medianFreq, DeviceExtension[] currents)
+        // Data quality is checked after all phasors are loaded and before power is computed,
+        // because the power loop reads the flags this call sets.
+        DataQualityCheck.CheckDataQuality(frame.Timestamp, robustFreq, deviceSet);
+
+        //Real-power and reactive power
+        foreach (DeviceExtension extension in deviceSet)
         {
-
-            // An empty device list or a NaN median frequency skips both the checks and the hourly
-            // report for this frame.
-            if (currents.Count() == 0||double.IsNaN(medianFreq))
-                return;
-
-            if(RecordBadData)
-                FREQBuf.Push(new ComLib.TimeStampedValue(timestamp,medianFreq));
-
-            foreach (var v in currents)
+            // Devices with an invalid current flag keep the values set by ClearValues, so their PQ
+            // is not updated on this frame.
+            if (!extension.CurrentDataQualityFlag.IsValid)
+                continue;
+            bool voltageFlag = false;
+            int voltageInd = 0;
+            for (; voltageInd < extension.VoltageMagnitude.Length; voltageInd++)
             {
-                v.CurrentDataQualityFlag.CheckFreqAngConformity(timestamp,v.Current, medianFreq);
-                for (int i=0;i<v.VoltageDataQualityFlag.Length;i++)
-                    v.VoltageDataQualityFlag[i].CheckFreqAngConformity(timestamp, v.Voltages[i], medianFreq);
-
-            }
-            
-            if (DateTime.UtcNow.CompareTo(s_nextOutputTime) < 0)
-                return;
-
-            // The next report time is moved forward even when nothing is invalid and no log line
-            // is written.
-            s_nextOutputTime = DateTime.UtcNow.AddHours(1);
-            StringBuilder msgBuilder = new StringBuilder();
-            if (RecordBadData)
-            {
-                msgBuilder.Append($"FreqBuf,");
-                foreach (var v in FREQBuf)
-                    msgBuilder.Append($"{v?.Value:F6},");
-                msgBuilder.Append($"\r\n");
-            }
-            foreach (var aDevice in currents)
-            {
-                for (var i = 0; i < aDevice.VoltageDataQualityFlag.Length; i++)
-                    if (!aDevice.VoltageDataQualityFlag[i].IsValid)
-                    {
-                        var flag = aDevice.VoltageDataQualityFlag[i];
-                        msgBuilder.AppendLine($"**V**{aDevice.DeviceLabel}_{aDevice.VoltagePhasorLabel[i]}|FreqErr:{flag.AvgFreqError:F6}(TH:{DataQualityFlag.AvgFreqErrorTh:F3})|AbsFreqErr:{DataQualityFlag.AvgAbsFreqError:F6}(TH:{DataQualityFlag.AvgAbsFreqErrorTh:F3})|Expire:{flag.InValidFlagExpireTime:HH:mm:ss}|,");
-                        if(RecordBadData)
-                        {
-                            msgBuilder.Append($"\tPhasorMag,");
-                            msgBuilder.Append($"\r\n");                        
-                        }
-                    }
-                        
-            }
-            foreach (var aDevice in currents)
-            {
-                if (!aDevice.CurrentDataQualityFlag.IsValid)
+                if (extension.VoltageDataQualityFlag[voltageInd].IsValid)
                 {
-                    var flag = aDevice.CurrentDataQualityFlag;
-                    msgBuilder.AppendLine($"**I**{aDevice.DeviceLabel}_{aDevice.CurrentLabel}|FreqErr:{flag.AvgFreqError:F6}(TH:{DataQualityFlag.AvgFreqErrorTh:F3})|AbsFreqErr:{DataQualityFlag.AvgAbsFreqError:F6}(TH:{DataQualityFlag.AvgAbsFreqErrorTh:F3})|Expire:{flag.InValidFlagExpireTime:HH:mm:ss}|,");
-                    if (RecordBadData)
-                    {
-                        msgBuilder.Append($"\tPhasorMag,");
-                        msgBuilder.Append($"\r\n");
-                    }
+                    voltageFlag = true;
+                    break;
+                }
+            }
+            if (voltageFlag)
+            {
+                // Power uses the first voltage phasor whose quality flag is valid, so P and Q can
+                // come from a different bus voltage on each frame. For example, 1000 A at 132 kV
+                // with a 30° current-minus-voltage angle gives 1000*132000*cos(30°)/1e6*3 ≈ 343
+                // MW. The factor 3 makes the product three-phase power.
+                extension.PQ.Value1 = extension.Current.Value2 * extension.Voltages[voltageInd].Value2 * Math.Cos((extension.Current.Value1 - extension.Voltages[voltageInd].Value1) / 180d * Math.PI) / 1e6 * 3;   // MW
+
+                // The sign of Q follows current angle minus voltage angle, so a current leading
+                // the voltage gives positive MVar here.
+                extension.PQ.Value2 = extension.Current.Value2 * extension.Voltages[voltageInd].Value2 * Math.Sin((extension.Current.Value1 - extension.Voltages[voltageInd].Value1) / 180d * Math.PI) / 1e6 * 3;           //MVar
+
+            }
+        }
+
+        // Band-pass filter on PQ signals to detect oscillations in certain frequency band
+        foreach (OscillationSubBandDetector subBandDetector in m_subBandDetectors)
+        {
+            // CurrentTime is set before Detect, so detector callbacks raised during Detect see
+            // this frame's timestamp.
+            subBandDetector.CurrentTime = frame.Timestamp;
+            subBandDetector.Detect(frame.Timestamp, deviceSet);
+        }
+
+        // Log detector buffer statistics every 10 seconds
+        if (new DateTime(frame.Timestamp).Second % 10 != 0 || index != 0)
+            return;
+
+        StringBuilder sb = new();
+        foreach (OscillationSubBandDetector subBandDetector in m_subBandDetectors)
+        {
+            int objCountBuf = 0;
+            int objCountEnv = 0;
+            foreach (KeyValuePair<string, Detector> item in subBandDetector.AllDetectors)
+            {
+                objCountBuf += item.Value.GetMemoryObjCount_buf();
+                objCountEnv += item.Value.GetMemoryObjCount_env();
+            }
+            sb.Clear();
+            sb.Append($"***SubBandDetection:[{subBandDetector.FreqBandLow}--{subBandDetector.FreqBandHigh}]. Detectors:{subBandDetector.AllDetectors.Count}, total data object count in buffer:{objCountBuf}/{objCountEnv}");
+
+            ComFunc.WriteLog(sb.ToString());
+        }
+    }
+
+    #endregion
+
+    #region [  Notification Subscription ]
+    /// <summary>
+    /// Callback function called by detector class to notify or update the notification of oscillation start.
+    /// </summary>
+    /// <param name="timestampNow"></param>
+    /// <param name="oscillationGuid"></param>
+    /// <param name="oscillationStartTime"></param>
+    /// <param name="oscillationFrequency"></param>
+    /// <param name="votedDetectors"></param>
+    public void Notify_OscillationStart(DateTime timestampNow, Guid oscillationGuid, DateTime oscillationStartTime, double oscillationFrequency, List<Detector> votedDetectors)
+    {
+        // The status time is updated even when no alarm key is set.
+        m_lastOscillation = oscillationStartTime;
+        if (m_oscillationAlarmKey is null)
+        {
+            return;
+        }
+        try
+        {
+            // Create an alarm measurement and raise it
+            AlarmMeasurement measurement = new()
+            {
+                Timestamp = timestampNow.Ticks,
+                AlarmTimestamp = oscillationStartTime.Ticks,
+                Value = 1.0d,
+                AlarmID = oscillationGuid,
+                Metadata = m_oscillationAlarmKey.Metadata
+            };
+
+            string deviceNames = "";
+            List<Guid> voltages = [];
+            foreach (Detector detector in votedDetectors)
+            {
+                if (detector.MeasurementMetadata is not null)
+                {
+                    // Names are concatenated without a separator between detectors.
+                    deviceNames += detector.MeasurementMetadata.DeviceLabel + "_" + detector.MeasurementMetadata.CurrentLabel;
+                    voltages.Add(detector.MeasurementMetadata.VoltageMagnitude[0].SignalID);
                 }
             }
 
-            // A line is logged only when some phasor is invalid or bad-data recording added the
-            // frequency buffer dump.
-            if(msgBuilder.Length>0)
-                ComFunc.WriteLog($"\r\n{msgBuilder}", ComFunc.LogCfgInvalidPhasor);
+            ComFunc.WriteLog($"***Notify Start: GUID={oscillationGuid}; Start Time={oscillationStartTime:yyyy-MM-dd HH:mm:ss.fff}; Freq={oscillationFrequency}", ComFunc.LogCfgNotification);
+            ComFunc.WriteLog($"\t Voted Measurements Tag: {deviceNames}", ComFunc.LogCfgNotification);
 
+            // First() throws on an empty vote list. That exception, like any metadata failure
+            // below, is caught and only logged, so no alarm is published.
+            OscillationAlarm details = new()
+            {
+                SignalTag = votedDetectors.First().MeasurementMetadata!.CurrentMagnitude.SignalID,
+                AlarmTime = oscillationStartTime,
+                Name = $"Oscillation {m_oscillationAlarmKey}",
+                VoltageSignalID = voltages.Count > 0 ? voltages[0] : Guid.Empty,
+                Frequency = oscillationFrequency,
+                Tags = votedDetectors.Select(item => item.MeasurementMetadata!.CurrentLabel).ToArray(),
+                LatLong = votedDetectors.Select(d => new[] { d.MeasurementMetadata!.Latitude, d.MeasurementMetadata!.Longitude }).ToArray(),
+            };
+
+            // Labels are resolved from the first voted detector's current signal. The phasor's
+            // AlternateLabel is preferred over Label, and the device's AlternateAcronym over Name,
+            // where the metadata has those columns.
+            DataRow? currentRow = DataSource.Tables["ActiveMeasurements"]?.Select($"SignalID = '{details.SignalTag}'").FirstOrDefault();
+            DataRow? deviceRow = DataSource.Tables["Device"]?.Select($"Acronym = '{currentRow?.ConvertField<string>("Device")}'").FirstOrDefault();
+            DataRow? phasorRow = DataSource.Tables["PhasorValues"]?.Select($"MagnitudeSignalID = '{details.SignalTag}'")?.FirstOrDefault();
+
+            details.PhasorLabel = phasorRow?.Table.Columns.Contains("AlternateLabel") == true ? phasorRow.ConvertField<string>("AlternateLabel") ?? "" : "";
+
+            if (string.IsNullOrWhiteSpace(details.PhasorLabel))
+                details.PhasorLabel = phasorRow?.ConvertField<string>("Label") ?? "";
+
+            details.DeviceLabel = deviceRow?.Table.Columns.Contains("AlternateAcronym") == true ? deviceRow.ConvertField<string>("AlternateAcronym") ?? "" : "";
+
+            if (string.IsNullOrWhiteSpace(details.DeviceLabel))
+                details.DeviceLabel = deviceRow?.ConvertField<string>("Name") ?? "";
+
+            details.CurrentTag = currentRow?.ConvertField<string>("PointTag") ?? "";
+
+            m_lastDetails = details;
+            measurement.SetAlarmDetails(details);
+            OnNewMeasurements(new List<IMeasurement>(1) { measurement });
         }
-
+        catch (Exception ex)
+        {
+            // Failures are logged without rethrowing, so one bad alarm does not stop frame
+            // processing.
+            ComFunc.WriteLog($"\t Exception during osci notification. Msg: {ex.Message}\r\n Stack:{ex.StackTrace}", ComFunc.LogCfgNotification);
+        }
     }
 
-    public class Detector
+    /// <summary>
+    /// Callback function called by detector class to notify or update the notification of oscillation end.
+    /// </summary>
+    /// <param name="timestampNow"></param>
+    /// <param name="oscillationGuid"></param>
+    /// <param name="oscillationEndTime"></param>
+    public void Notify_UpdateOscillationEnd(DateTime timestampNow, Guid oscillationGuid, DateTime oscillationEndTime)
     {
-        private const double EnvelopeInterval = 0.5; //sec
-        private readonly double m_envelopHeightThreshold;
-        private readonly int m_envelopeInterval;
-        private readonly int m_avgEnvelopeRatio;
-        private readonly ComLib.UEnvelopeBuffer<DataForDetection> m_bufferEnvelope;
-        private double m_currentEnvelopHeight;
-        private int m_currentEnvelopHeightUpdateCounter;
-        public double CurrentAvgEnvelopeHeight = 0;
-        private int m_forcedOsciVoteStatus;
-        private double m_duringVotingTotal = 0;
-        private int m_duringVotingValueCount = 0;
-
-        public string DetectorKey;
-        public string ForcedOsciProbabilityStr;
-        public DateTime ForcedOsciVoteTime;
-
-        public DeviceExtension MeasurementMetadata;
-        public double OsciMagThreshold;
-        public OscillationDataType OscillationDataType = OscillationDataType.NONE;
-        public double OsciMagnitude = -1;
-        public OscillationSubBandDetector ParentDetection;
-
-        public Detector(string detectorKey, OscillationSubBandDetector parentDetection, double osciMagThreshold)
+        ComFunc.WriteLog($"***Notify End: GUID={oscillationGuid}; End Time={oscillationEndTime:yyyy-MM-dd HH:mm:ss.fff};", ComFunc.LogCfgNotification);
+        if (m_oscillationAlarmKey is null)
         {
-            DetectorKey = detectorKey;
-            ParentDetection = parentDetection;
-            OsciMagThreshold = osciMagThreshold;
-            // The vote threshold is twice the magnitude threshold, and each envelope height sample
-            // is capped at four times the magnitude threshold, which is twice the vote threshold.
-            m_envelopHeightThreshold = osciMagThreshold * 2;
-
-            // Number of frames between envelope height samples: at 30 fps that is 15 frames, or
-            // 0.5 s.
-            m_envelopeInterval = (int)Math.Floor(parentDetection.FramesPerSecond * EnvelopeInterval);
-            // Smoothing ratio for the running average, with a floor of 3: an EnvelopeResolution of
-            // 20 gives 20/4/0.5 = 10.
-            m_avgEnvelopeRatio = (int)Math.Floor(ParentDetection.EnvelopeResolution/4/EnvelopeInterval);
-            if(m_avgEnvelopeRatio<3)
-                m_avgEnvelopeRatio = 3;
-            // Runs before the buffers exist, and the setter logs only when the status changes, so
-            // the initial reset writes nothing.
-            Reset();
-
-            Buffer = new ComLib.UTimeSeriesBuffer<DataForDetection>(ParentDetection.FramesPerSecond,
-                ParentDetection.BufferLen, 0);
-            m_bufferEnvelope = new ComLib.UEnvelopeBuffer<DataForDetection>(
-                ParentDetection.FramesPerSecond,ParentDetection.BufferLen, parentDetection.EnvelopeResolution, DataForDetection.GetValue);
-            ComFunc.WriteLog($"***Detector {DetectorKey}\tInitial Threshold\t{m_envelopHeightThreshold}");
+            return;
         }
 
-
-        public ComLib.UTimeSeriesBuffer<DataForDetection> Buffer { get; }
-        public ComLib.UEnvelopeLineBuffer<DataForDetection> EnvelopUp => m_bufferEnvelope.UpperEnvelopeLine;
-        public ComLib.UEnvelopeLineBuffer<DataForDetection> EnvelopLow => m_bufferEnvelope.LowerEnvelopeLine;
-
-        /// <summary>
-        /// Vote states: 0 is idle, 1 means above threshold and timing the duration, 2 means voted.
-        /// </summary>
-        private int ForcedOsciVoted
+        // Create an alarm measurement and raise it
+        AlarmMeasurement measurement = new()
         {
-            get => m_forcedOsciVoteStatus;
-            set
-            {
-                if (m_forcedOsciVoteStatus == value)
-                    return;
+            Timestamp = timestampNow.Ticks,
+            AlarmTimestamp = oscillationEndTime.Ticks,
+            Value = 0.0d,
+            AlarmID = oscillationGuid,
+            Metadata = m_oscillationAlarmKey.Metadata
+        };
 
+        // The end alarm reuses the same AlarmID as the start alarm so the two can be paired. Value
+        // 0 marks the end of the oscillation, where 1 marks its start.
+        measurement.SetAlarmDetails(measurement.GetAlarmDetails<OscillationAlarm>());
 
-                // The duration is logged only when leaving a non-zero state, measured from the
-                // moment voting started.
-                string durationStr = m_forcedOsciVoteStatus > 0 ? $" Duration {ParentDetection.CurrentDetectTime.Subtract(ForcedOsciVoteTime).TotalSeconds:F0} s, TH {ParentDetection.DurationThresholdInSecond:F0}({ForcedOsciVoteTime:HH:mm:ss.fff}->{ParentDetection.CurrentDetectTime:HH:mm:ss.fff})" : "";
-                ComFunc.WriteLog($"[{DetectorKey}]\t[{ParentDetection.CurrentDetectTime:HH:mm:ss.fff}]\tForcedOsci {m_forcedOsciVoteStatus} -> {value}, AvgEnvelopeHeight: {CurrentAvgEnvelopeHeight:F2}(Threshold={m_envelopHeightThreshold:F2}){durationStr}");
-                m_forcedOsciVoteStatus = value;
-            }
-        }
-
-
-        public bool IsForcedOsciVoted => ForcedOsciVoted == 2;
-
-        public bool ExceedForcedTh => CurrentAvgEnvelopeHeight >= m_envelopHeightThreshold*0.7; // this flag is used to identify "suspicious" sub-band before 2nd FFT
-
-        public int GetMemoryObjCount_buf()
-        {
-            return Buffer.GetMemoryObjCount();
-        }
-        public int GetMemoryObjCount_env()
-        {
-            return m_bufferEnvelope.GetMemoryObjCount();
-        }
-
-        public void Detect(DateTime ts, double dataValue)
-        {
-            var mea = new DataForDetection(ts, dataValue);
-            RawDataProcessAndBuffer(mea);
-            AvgEnvelopeBasedVote();
-        }
-
-        private void RawDataProcessAndBuffer(DataForDetection oneMea)
-        {
-            Buffer.Push(oneMea);
-
-            //update upper and lower envelop
-            m_bufferEnvelope.Push(oneMea);
-
-
-            // The counter rolls over after m_envelopeInterval + 1 pushes, so at 30 fps the height
-            // is sampled every 16 frames.
-            if (++m_currentEnvelopHeightUpdateCounter > m_envelopeInterval) //must be greater.
-            {
-                m_currentEnvelopHeight = m_bufferEnvelope.GetEnvelopeHeight(ParentDetection.CurrentDetectTime);
-                if (m_currentEnvelopHeight > OsciMagThreshold*4)
-                    m_currentEnvelopHeight = OsciMagThreshold*4;
-                m_currentEnvelopHeightUpdateCounter = 0;
-                
-                //To compute CurrentAvgEnvelopeHeight=CurrentAvgEnvelopeHeight*(1- 1/m_avgEnvelopeRatio)+m_currentEnvelopHeight/m_avgEnvelopeRatio;
-                if (CurrentAvgEnvelopeHeight <= 0)
-                    CurrentAvgEnvelopeHeight = m_currentEnvelopHeight;
-                CurrentAvgEnvelopeHeight = CurrentAvgEnvelopeHeight * (m_avgEnvelopeRatio - 1) / m_avgEnvelopeRatio +
-                                           m_currentEnvelopHeight / m_avgEnvelopeRatio;
-            }
-            // Collects the average height on every frame while in state 1, to give the mean
-            // reported once the vote succeeds.
-            if (ForcedOsciVoted == 1)
-            {
-                m_duringVotingTotal += CurrentAvgEnvelopeHeight;
-                m_duringVotingValueCount++;
-
-            }
-
-        }
-
-
-        public void RemoveOldData(DateTime oldTimeThreshold)
-        {
-            Buffer.RemoveOldData(oldTimeThreshold);
-            m_bufferEnvelope.RemoveOldData(oldTimeThreshold);
-        }
-
-        public void Reset()
-        {
-            ForcedOsciVoteTime = DateTime.MaxValue;
-            ForcedOsciVoted = 0;
-        }
-
-
-        public void AvgEnvelopeBasedVote()
-        {
-            var currentAvgHeight = CurrentAvgEnvelopeHeight;
-            var currentT = ParentDetection.CurrentDetectTime;
-            if (ForcedOsciVoted == 0 && currentAvgHeight >= m_envelopHeightThreshold)
-            {
-                ForcedOsciVoted = 1;
-                // The start time is recorded only when moving from state 0 to 1, so the duration
-                // counts continuous time above threshold.
-                ForcedOsciVoteTime = currentT;
-                m_duringVotingTotal = 0;
-                m_duringVotingValueCount = 0;
-                
-
-            }
-
-            if (ForcedOsciVoted == 1)
-            {
-                if (currentAvgHeight < m_envelopHeightThreshold)
-                    ForcedOsciVoted = 0;
-                else if (currentT.Subtract(ForcedOsciVoteTime).TotalSeconds >= ParentDetection.DurationThresholdInSecond)
-                {
-                    ForcedOsciVoted = 2;
-                    ForcedOsciProbabilityStr = m_duringVotingValueCount>0? $"[AvgEnv {m_duringVotingTotal/m_duringVotingValueCount:F3},ThF{m_envelopHeightThreshold:F2}]":"";
-                }
-
-            }
-
-            // if voted, reset when out of voting flag or 1.5 times duration has passed
-            if (    ParentDetection.EventConfirmed
-                    || ForcedOsciVoted != 2
-                    || !(currentT.Subtract(ForcedOsciVoteTime).TotalSeconds >
-                         1.5 * ParentDetection.DurationThresholdInSecond)
-                    || !(currentAvgHeight < m_envelopHeightThreshold)) return;
-
-            // Sec: set votes to 0
-            ForcedOsciVoted = 0;
-            ForcedOsciVoteTime = DateTime.MaxValue;
-            ForcedOsciProbabilityStr = "";
-        }
-
-        public void ReDetrendValue()
-        {
-            // The newest sample is used as the reference level, so detrended values are offsets
-            // from the latest value, not from a mean.
-            if (Buffer.Count==0||Buffer.Tail==null)
-                return;
-            double meanValue = Buffer.Tail.Value;
-            foreach (var d in Buffer)
-            {
-                if (d == null)
-                    continue;
-                d.DetrendedValue = d.Value - meanValue;
-            }
-        }
+        OnNewMeasurements(new List<IMeasurement>(1) { measurement });
     }
-
-    public class DataForDetection :ComLib.TimeStampedValue
-    {
-        public DataForDetection( DateTime timeStamp,double value) :base( timeStamp, value)
-        {
-        }
-
-        public double DetrendedValue;
-        public double FilteredV;
-        public double DFTMag;
-
-        public static ComLib.GetValue<DataForDetection> GetValue
-        {
-            get { return a => a.Value; }
-        }
-        /// <summary>
-        /// These casts assume every TimeStamped passed in is really a DataForDetection.
-        /// </summary>
-        public static ComLib.GetValue<ComLib.TimeStamped> GetValueGen => A => ((DataForDetection)A).Value;
-        public static ComLib.GetValue<ComLib.TimeStamped> GetDetrendGen => A => ((DataForDetection)A).DetrendedValue;
-        public static ComLib.GetValue<ComLib.TimeStamped> GetDFTMagGen = A => ((DataForDetection)A).DFTMag;
-        public static ComLib.GetValue<ComLib.TimeStamped> GetFilteredValue = A => ((DataForDetection)A).FilteredV;
-
-    }
-    public class DeviceExtension : VIFCalculatedMeasurementBase.VIFSet
-    {
-        public double BaseKV;
-        public string Phase;
-        public double Longitude;
-        public double Latitude;
-        public DataQualityFlag CurrentDataQualityFlag;
-        public DataQualityFlag[] VoltageDataQualityFlag;
-        public string[] VoltagePhasorLabel;
-        public PairedData Current;
-        public PairedData[] Voltages;
-        public PairedData PQ;
-        public void ClearValues()
-        {
-            Current = new PairedData(){Value1=double.NaN, Value2 = double.NaN};
-            // Sized from VoltageMagnitude, giving one NaN pair for each voltage.
-            Voltages = VoltageMagnitude.Select(x => new PairedData(){Value1=double.NaN,Value2=double.NaN}).ToArray();
-            PQ = new PairedData(){Value1=double.NaN, Value2 = double.NaN};
-        }
-
-    }
+    #endregion
 }
