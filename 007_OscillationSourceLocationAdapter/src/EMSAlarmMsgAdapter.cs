@@ -165,11 +165,9 @@ namespace OscillationSourceLocationAdapters
 
                 // The file name uses the identification alarm time, not the oscillation start
                 // time, so two identifications with the same second overwrite each other's file.
-                DateTime oscTs = identification.AlarmTime;
-
                 // With the default pattern, an alarm time of 14:05:09 on a given day yields a name
                 // like OscillationAlarm_yyyyMMdd_140509, with no extension added.
-                string filePath = Path.Combine(OutputDirectory, OutputFileName.Interpolate(new { Timestamp = oscTs }));
+                string filePath = Path.Combine(OutputDirectory, OutputFileName.Interpolate(new { Timestamp = identification.AlarmTime }));
 
                 // Write to file
                 try
@@ -196,10 +194,9 @@ namespace OscillationSourceLocationAdapters
         private string OutputMessage(OscillationAlarm oscillation, ComputationDetails computation, IdentificationDetails identification, DateTime? oscEnd)
         {
             // Find max source generator impact (P or Q) and associated MVA rating
-            double osFreq = oscillation.Frequency;
             // Frequencies below 1 Hz get a third decimal so low-frequency modes keep their
             // resolution, e.g. 0.254 gives "0.254" while 1.254 gives "1.25".
-            string frequency = osFreq.ToString(oscillation.Frequency >= 1.0D ? "F2" : "F3");
+            string frequency = oscillation.Frequency.ToString(oscillation.Frequency >= 1.0D ? "F2" : "F3");
             string magStat;
             MagnitudeInfo magInfo;
             // Only the first entry of each list is compared, which assumes both lists are sorted

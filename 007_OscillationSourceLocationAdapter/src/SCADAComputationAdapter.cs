@@ -181,9 +181,7 @@ public class SCADAComputationAdapter : FacileActionAdapterBase
         // QueueMeasurementsForProcessing depend on Initialize having run.
         m_identificationQueue = new();
 
-        (List<DELabel> labels, Matrix<double> matrix) t = DELabel.LoadFromClassificationFile(ClassificationFile);
-        m_deLabels = t.labels;
-        m_deNum = t.matrix;
+        (m_deLabels, m_deNum) = DELabel.LoadFromClassificationFile(ClassificationFile);
 
         // The tag list order fixes the column order of the power matrices, and rank entries index
         // back into it.
@@ -209,12 +207,12 @@ public class SCADAComputationAdapter : FacileActionAdapterBase
 
                 // Columns are station, generator ID, MW tag and MVAR tag; extra columns are
                 // ignored, and lines with fewer than four are dropped.
-                string[] tp = line.Split(",");
+                string[] columns = line.Split(",");
 
-                if (tp.Length < 4)
+                if (columns.Length < 4)
                     continue;
 
-                m_scadaTags.Add(new SCADATag() { MWTagName = tp[2], MVARTagName = tp[3], Station = tp[0], GeneratorID = tp[1] });
+                m_scadaTags.Add(new SCADATag() { MWTagName = columns[2], MVARTagName = columns[3], Station = columns[0], GeneratorID = columns[1] });
             }
         }
     }
@@ -258,7 +256,7 @@ public class SCADAComputationAdapter : FacileActionAdapterBase
             return new[] { tag.MWTagName, tag.MVARTagName };
         }).ToArray();
 
-        Dictionary<string, List<Tuple<long, double>>>? data = PIBufferAdapter.Default.ReadBuffer(start, end, tags.ToArray(), SCADASamplingRate);
+        Dictionary<string, List<Tuple<long, double>>>? data = PIBufferAdapter.Default.ReadBuffer(start, end, tags, SCADASamplingRate);
 
         if (data.Count == 0)
         {
@@ -294,13 +292,9 @@ public class SCADAComputationAdapter : FacileActionAdapterBase
             j++;
         }
 
-        (Matrix<double> matrix, int[] IDs) = RemoveColumnByThreshold(mwMatrix, 1);
-        mwMatrix = matrix;
-        int[] idMW = IDs;
+        (mwMatrix, int[] idMW) = RemoveColumnByThreshold(mwMatrix, 1);
 
-        (matrix, IDs) = RemoveColumnByThreshold(mvarMatrix, 1);
-        mvarMatrix = matrix;
-        int[] idMVAR = IDs;
+        (mvarMatrix, int[] idMVAR) = RemoveColumnByThreshold(mvarMatrix, 1);
 
         if (idMW.Length == 0 && idMVAR.Length == 0)
         {
@@ -308,13 +302,9 @@ public class SCADAComputationAdapter : FacileActionAdapterBase
             return;
         }
 
-        (matrix, int[] ID) = RemoveColumnByThreshold(mwMatrix, .2);
-        mwMatrix = matrix;
-        int[] id_mw = ID;
+        (mwMatrix, int[] id_mw) = RemoveColumnByThreshold(mwMatrix, .2);
 
-        (matrix, ID) = RemoveColumnByThreshold(mvarMatrix, .2);
-        mvarMatrix = matrix;
-        int[] id_mvar = ID;
+        (mvarMatrix, int[] id_mvar) = RemoveColumnByThreshold(mvarMatrix, .2);
 
         // Maps second-pass positions back through the first-pass IDs, giving indexes into
         // m_scadaTags.
@@ -337,10 +327,10 @@ public class SCADAComputationAdapter : FacileActionAdapterBase
         double mvar_max = mileageMvar.DefaultIfEmpty().Max();
         // Both series are divided by the shared maximum, so MW and MVAR indexes stay comparable
         // and the top unit scores 1. A side with no units counts as 0.
-        double m_max = Math.Max(mw_max, mvar_max);
+        double maxMileage = Math.Max(mw_max, mvar_max);
 
-        mileageMW = mileageMW.Select(d => d / m_max).ToArray();
-        mileageMvar = mileageMvar.Select(d => d / m_max).ToArray();
+        mileageMW = mileageMW.Select(d => d / maxMileage).ToArray();
+        mileageMvar = mileageMvar.Select(d => d / maxMileage).ToArray();
 
         List<SCADARankDetails> mileages = new List<SCADARankDetails>();
 
@@ -532,14 +522,14 @@ public class SCADAComputationAdapter : FacileActionAdapterBase
         int start = (int)Math.Floor(inputMatrix.NRows * (1d - percentage));
         List<int> idsToKeep = new List<int>();
 
-        for (int row = 0; row < inputMatrix.NColumns; row++)
+        for (int column = 0; column < inputMatrix.NColumns; column++)
         {
 
-            double[] subset = inputMatrix.GetColumnEnumerable(row).Skip(start).ToArray();
+            double[] subset = inputMatrix.GetColumnEnumerable(column).Skip(start).ToArray();
 
             // MWThreshold is applied to MVAR columns as well.
             if (subset.Max() > MWThreshold || subset.Min() < -MWThreshold)
-                idsToKeep.Add(row);
+                idsToKeep.Add(column);
         }
 
         Matrix<double> retMatrix = new Matrix<double>(inputMatrix.NRows, idsToKeep.Count, 0);

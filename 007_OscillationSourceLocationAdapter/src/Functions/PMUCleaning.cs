@@ -103,9 +103,9 @@ namespace OscillationSourceLocationAdapters.Functions
             // typical level across all PMUs.
             for (int i = 0; i < Im.NColumns; i++)
             {
-                medianMagnitude[i] = Gemstone.Numeric.Analysis.NumericAnalysisExtensions.NaNAwareMedian(Im.GetColumnEnumerable(i), true);
+                medianMagnitude[i] = Im.GetColumnEnumerable(i).NaNAwareMedian(true);
             }
-            double medianOfMedians = Gemstone.Numeric.Analysis.NumericAnalysisExtensions.NaNAwareMedian(medianMagnitude, true);
+            double medianOfMedians = medianMagnitude.NaNAwareMedian(true);
             // if the mediam of one column (PMU) is 100x larege than the median of medians, set this column to NaN
             Im = Im.TransformByColumn((d, i) =>
             {
@@ -229,7 +229,7 @@ namespace OscillationSourceLocationAdapters.Functions
                     // first array and the indices as the second. The fit uses up to
                     // 2*samplingFrequncy valid samples, counted from the start.
                     var validPoints = d
-                        .Select((v, i) => new Tuple<double, double>(v, (double)i))
+                        .Select((v, i) => new Tuple<double, double>(v, i))
                          .Where(v => !double.IsNaN(v.Item1))
                          .Take(2 * samplingFrequncy);
                     CurveFit.LeastSquares(validPoints.Select(v => v.Item1).ToArray(), validPoints.Select(v => v.Item2).ToArray(), out double a, out double b);
@@ -247,7 +247,7 @@ namespace OscillationSourceLocationAdapters.Functions
                     // use the distance from the end of the column.
                     var validPoints = d
                         .Reverse()
-                        .Select((v, i) => new Tuple<double, double>(v, (double)i))
+                        .Select((v, i) => new Tuple<double, double>(v, i))
                         .Where(v => !double.IsNaN(v.Item1))
                         .Take(2 * samplingFrequncy);
                     CurveFit.LeastSquares(validPoints.Select(v => v.Item1).ToArray(), validPoints.Select(v => v.Item2).ToArray(), out double a, out double b);
