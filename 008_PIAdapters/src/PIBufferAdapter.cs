@@ -120,7 +120,7 @@ public class PIBufferAdapter : ProxyInputAdapterBase
         let parts = line.Split(":")
         select parts.Length > 2 ? [string.Join(":", parts.Take(parts.Length - 1)), parts.Last()] : parts)
     .Where(t => t.Length == 2 && !string.IsNullOrWhiteSpace(t[0]))
-    .ToDictionary(line => line[0].Trim(), line => line[1].Split(';').Select(d =>
+    .ToDictionary(pair => pair[0].Trim(), pair => pair[1].Split(';').Select(d =>
     {
         // Each sample is expected as "value,timestamp"; any entry without exactly one comma,
         // including the empty piece after a trailing ';', is dropped rather than failing the whole
@@ -131,11 +131,11 @@ public class PIBufferAdapter : ProxyInputAdapterBase
         // The second field is the timestamp key and the first the value, so the order inside a
         // sample is the reverse of the resulting tuple. A malformed number here throws and aborts
         // the whole read.
-        var key = long.Parse(parts[1]);
+        var timestamp = long.Parse(parts[1]);
         // Parsed with the current culture, so a remote reply using a different decimal separator
         // would be misread or throw.
         var value = double.Parse(parts[0]);
-        return new Tuple<long, double>(key, value);
+        return new Tuple<long, double>(timestamp, value);
     }).Where(p => p != null).ToList());
 
     /// <summary>
